@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Input;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using BatchLayoutGeneratorPro.Abstractions;
+using BatchLayoutGeneratorPro.Models;
+using BatchLayoutGeneratorPro.ViewModels;
+
+namespace App.Licensing
+{
+    public static class LayoutExporter
+    {
+        public static List<ExportLayoutItem> ReadExportableLayouts(Database a, Editor b)
+        {
+            var results = new List<ExportLayoutItem>();
+            try
+            {
+                using (Transaction tr = a.TransactionManager.StartTransaction())
+                {
+                    DBDictionary lays = (DBDictionary)tr.GetObject(a.LayoutDictionaryId, OpenMode.ForRead);
+                    foreach (DBDictionaryEntry entry in lays)
+                    {
+                        // The model space entry is skipped; only paper layouts are offered for
+                        // export.
+                        if (entry.Key.Equals("Model", StringComparison.OrdinalIgnoreCase)) continue;
+                        Layout lay = (Layout)tr.GetObject(entry.Value, OpenMode.ForRead);
+                        results.Add(new ExportLayoutItem(entry.Value, lay.LayoutName));
+                    }
+                    tr.Commit();
+                }
+                // Sorted by name, ignoring case, so the list order does not depend on dictionary
+                // order.
+                results.Sort((x, y) => string.Compare(x.OriginalLayoutName, y.OriginalLayoutName, StringComparison.OrdinalIgnoreCase));
+                return results;
+            }
+            catch(Exception ex)
+            {
+                b.WriteMessage($"\n[GR] Could not read layouts for export: {ex.Message}");
+                // Null, not an empty list, signals a read failure; callers must tell the two
+                // apart.
+                return null;
+            }
+        }
+
+        public static void RunExport(ExportLayoutViewModel ems,
+                                Document document,
+                                Editor ed,
+                                IEnumerable<ExportLayoutItem> ask)
+        {
+            var ws = HostServices.App;
+            Document active = ws.ActiveDocument;
+            // The export deletes layouts in the document it is given, so it must match the drawing
+            // the user is looking at; otherwise the run stops.
+            if (active == null || !ReferenceEquals(active, document))
+            {
+                ems.ExportProgressText = "Export cancelled: the active drawing changed. The list has been reloaded for the current drawing.";
+                ed.WriteMessage($"\n[GR] {ems.ExportProgressText}");
+                return;
+            }
+
+            var selectedItems = ask.Where(i => i.IsSelected).ToList();
+
+            if (selectedItems.Count == 0)
+            {
+                ed.WriteMessage("\n[GR] Export cancelled — no layouts selected.");
+                return;
+            }
+
+            if (String.IsNullOrWhiteSpace(ems.OutputDirectory))
+            {
+                ed.WriteMessage("\n[GR] Export cancelled — output directory is not set.");
+                return;
+            }
+
+            // Each export saves the database under a new name, so the drawing needs an existing
+            // file to save back to first.
+            if (String.IsNullOrWhiteSpace(document.Database.Filename))
+            {
+                HostServices.Dialogs.ShowAlert("The drawing must be saved before exporting layouts.\n\nPlease save the drawing and try again.");
+                ed.WriteMessage("\n[GR] Export cancelled — drawing has not been saved.");
+                return;
+            }
+
+            string dir = ems.OutputDirectory;
+            int ok = 0;
+            int lost = 0;
+
+            try
+            {
+                using (document.LockDocument())
+                {
+                    // Saves the current state to its own file before any layout is deleted, so the
+                    // user's drawing on disk holds every layout.
+                    document.Database.SaveAs(document.Database.Filename, true, DwgVersion.AC1032, document.Database.SecurityParameters);
+                }
+                ems.IsExporting = true;
+                ems.ExportTotal = selectedItems.Count;
+                ems.ExportProgress = 0;
+                ems.ExportProgressText = String.Empty;
+                CommandManager.InvalidateRequerySuggested();
+                // Pumping the dispatcher lets the progress display redraw while this loop runs on
+                // the UI thread.
+                DispatcherPump.PumpMessages();
+
+                foreach (var item in selectedItems)
+                {
+                    // The displayed number is one-based: with 3 selected, the first pass reads
+                    // "Exporting 1 of 3".
+                    int package = ems.ExportProgress + 1;
+                    ems.ExportProgressText = $"Exporting {package} of {ems.ExportTotal}: {item.OriginalLayoutName}";
+                    CommandManager.InvalidateRequerySuggested();
+                    DispatcherPump.PumpMessages();
+
+                    string path = System.IO.Path.Combine(dir, item.ExportFileName + ".dwg");
+                    // A failed layout is counted and logged, and the loop goes on with the
+                    // remaining selections.
+                    try
+                    {
+                        ExportSingleLayout(document, item.OriginalLayoutName, path);
+                        ++ok;
+                    }
+                    catch (Exception ex)
+                    {
+                        ed.WriteMessage($"\n[GR] Failed to export layout \"{item.OriginalLayoutName}\" → \"{path}\": {ex.Message}");
+                        ++lost;
+                    }
+                    ems.ExportProgress++;
+                    DispatcherPump.PumpMessages();
+                }
+
+                if (lost == 0)
+                {
+                    ed.WriteMessage($"\n[GR] Export complete — {ok} layout(s) written to \"{dir}\".");
+                    HostServices.Dialogs.ShowAlert($"Successfully exported {ok} layout(s) to:\n{dir}");
+                }
+                else
+                {
+                    ed.WriteMessage($"\n[GR] Export finished — {ok} succeeded, {lost} failed. See command line for per-file errors.");
+                    HostServices.Dialogs.ShowAlert($"Export finished with errors.\n{ok} succeeded, {lost} failed.\nCheck the command line for details.");
+                }
+            }
+            catch (Exception ex)
+            {
+                ed.WriteMessage("\n[GR] Export aborted: " + ex.Message);
+                HostServices.Dialogs.ShowAlert("Export failed:\n" + ex.Message);
+            }
+            finally
+            {
+                // Always runs, so the exporting flag and the command states are reset even after
+                // an abort.
+                ems.IsExporting = false;
+                ems.ExportProgressText = String.Empty;
+                CommandManager.InvalidateRequerySuggested();
+            }
+        }
+
+        private static void ExportSingleLayout(Document a, string b, string c)
+        {
+            try
+            {
+                using (var _ = a.LockDocument())
+                {
+                    // The kept layout is made current first, because the current layout cannot be
+                    // deleted.
+                    LayoutManager.Current.CurrentLayout = b;
+
+                    using (var tr = a.TransactionManager.StartTransaction())
+                    {
+                        var lays = (DBDictionary)tr.GetObject(a.Database.LayoutDictionaryId, OpenMode.ForRead);
+                        // Collect the names first, then delete, so the dictionary is not
+                        // modified while it is being enumerated.
+                        var others = new List<string>();
+
+                        foreach (DBDictionaryEntry l in lays)
+                        {
+                            if (!l.Key.Equals("Model", StringComparison.OrdinalIgnoreCase) && !l.Key.Equals(b, StringComparison.OrdinalIgnoreCase))
+                            {
+                                others.Add(l.Key);
+                            }
+                        }
+                        foreach (var key in others)
+                        {
+                            LayoutManager.Current.DeleteLayout(key);
+                        }
+
+                        // The database is saved under the export path with only the model and this
+                        // layout; later exports then run on that reduced copy.
+                        a.Database.SaveAs(c, false, DwgVersion.AC1032, a.Database.SecurityParameters);
+                        tr.Abort();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // The original exception is not kept as the inner exception; only its message
+                // reaches RunExport's per-file log line.
+                throw new Exception("LiveExport Error on " + b + ": " + ex.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,154 @@
+using System; using System.Collections.Generic; using System.Linq; using BatchLayoutGeneratorPro.Core.UI.Ribbon;
+namespace App.Licensing;
+/// <summary>Immutable command button or one of its configured dropdown child definitions.</summary>
+public sealed class RibbonButton2
+{
+    private readonly string _id; private readonly string _label; private readonly IconKey _command; private readonly string _toolTip; private readonly ToggleState _size; private readonly string _commandToken; private readonly string _url; private readonly string _commandArgument; private readonly IReadOnlyList<RibbonButton2> _dropDownItems; private readonly Nullable<IconTheme> _iconTheme; private readonly string _resolvedToken;
+
+    public RibbonButton2(string id, string label, IconKey command, string toolTip, ToggleState size, string commandToken, string url = null, string resolvedToken = null, string commandArgument = null, IReadOnlyList<RibbonButton2> dropDownItems = null, Nullable<IconTheme> iconTheme = null)
+    {
+        // XOR check: a button needs exactly one action, a command token or a URL. Both set or both
+        // blank throws, so the LinkedIn button passes null for commandToken.
+        if (string.IsNullOrWhiteSpace(commandToken) == string.IsNullOrWhiteSpace(url))
+        {
+            throw new ArgumentException("Button '" + id + "' must define exactly one of commandToken or url.");
+        }
+        // An argument is only sent with a command, so pairing it with a URL-only button is
+        // rejected rather than silently dropped.
+        if (!string.IsNullOrWhiteSpace(commandArgument) && string.IsNullOrWhiteSpace(commandToken))
+        {
+            throw new ArgumentException("Button '" + id + "' has a commandArgument but no commandToken.");
+        }
+        _id = id;
+        _label = label;
+        _command = command;
+        _toolTip = toolTip;
+        _size = size;
+        _commandToken = commandToken;
+        _url = url;
+        _commandArgument = commandArgument;
+        _dropDownItems = dropDownItems;
+        _iconTheme = iconTheme;
+        // Without an explicit resolvedToken the command token is used. URL buttons must pass one,
+        // as the LinkedIn button does with "LinkedIn", or the value stays null.
+        _resolvedToken = resolvedToken ?? commandToken;
+    }
+
+    public string Id => _id;
+    public string Label => _label;
+    public IconKey Command => _command;
+    public string ToolTip => _toolTip;
+    public ToggleState Size => _size;
+    public string CommandToken => _commandToken;
+    public string Url => _url;
+    public string CommandArgument => _commandArgument;
+    public IReadOnlyList<RibbonButton2> DropDownItems => _dropDownItems;
+    public Nullable<IconTheme> IconTheme => _iconTheme;
+    public string ResolvedToken => _resolvedToken;
+    /// <summary>
+    /// Labels use "\n" to split over two lines on large buttons. This flattens "Assembly\nManager"
+    /// to "Assembly Manager" for single-line places such as menus.
+    /// </summary>
+    public string SingleLineLabel => Label.Replace("\n", " ");
+}
+/// <summary>Immutable panel definition. Order in the list defines ribbon left-to-right order.</summary>
+public sealed class RibbonPanel2
+{
+    private readonly string _id; private readonly string _title; private readonly IReadOnlyList<RibbonButton2> _commands;
+
+    /// <summary>
+    /// The constructor keeps the given list as is. Callers pass arrays, so the left-to-right order
+    /// is the array order.
+    /// </summary>
+    public RibbonPanel2(string id, string label, IReadOnlyList<RibbonButton2> buttons)
+    {
+        _id = id;
+        _title = label;
+        _commands = buttons;
+    }
+
+    public string Id => _id;
+    public string Label => _title;
+    public IReadOnlyList<RibbonButton2> Buttons => _commands;
+}
+/// <summary>Immutable tab definition holding its panels in display order.</summary>
+public sealed class RibbonTab2
+{
+    private readonly string _id; private readonly string _label; private readonly IReadOnlyList<RibbonPanel2> _panels;
+
+    public RibbonTab2(string id, string label, IReadOnlyList<RibbonPanel2> panels)
+    {
+        _id = id;
+        _label = label;
+        _panels = panels;
+    }
+
+    public string Id => _id;
+    public string Label => _label;
+    public IReadOnlyList<RibbonPanel2> Panels => _panels;
+}
+/// <summary>Single source of truth for the Layout Pro tab shape.</summary>
+public static class RibbonLayout
+{
+    public const string TabId = "GRLAYOUTPRO_TAB"; public const string TabLabel = "Layout Pro"; public const string LinkedInUrl = "https://www.linkedin.com/in/example-profile/";
+
+    /// <summary>
+    /// Builds a new tab graph on each call. Panel order is Smart Blocks, Generation, Management,
+    /// About &amp; Contact, taken from the list below.
+    /// </summary>
+    public static RibbonTab2 BuildTab()
+    {
+        RibbonPanel2 smartBlocks = new RibbonPanel2("GRLAYOUTPRO_PANEL_SMARTBLOCKS", "Smart Blocks", new RibbonButton2[]
+        {
+            new RibbonButton2("GRLAYOUTPRO_BTN_ASSEMBLIES", "Assembly\nManager", IconKey.Assemblies, "Define, edit, and delete layout assemblies stored in the drawing.", ToggleState.Off, "GR_Assemblies"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_INSERTASSEMBLY", "Insert\nAssembly", IconKey.InsertAssembly, "Insert an assembly's viewport Smart Blocks into Model Space.", ToggleState.Off, "GR_InsertAssembly"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_RENUMBER", "Spatial\nRenumber", IconKey.Renumber, "Renumber selected Smart Blocks by spatial order (left-to-right, top-to-bottom, or pick order).", ToggleState.Off, "GR_RenumberLayouts"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_PALETTE", "Role\nPalette", IconKey.Palette, "Open the modeless palette for assigning viewport roles to boundaries.", ToggleState.Off, "GR_Palette")
+        });
+        RibbonPanel2 generation = new RibbonPanel2("GRLAYOUTPRO_PANEL_GENERATION", "Generation", new RibbonButton2[]
+        {
+            new RibbonButton2("GRLAYOUTPRO_BTN_GENERATE", "Generate\nLayouts", IconKey.Generate, "Batch-generate Paper Space layouts from the selected Smart Blocks.", ToggleState.Off, "GR_GenerateLayouts"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_SYNC", "Sync\nLayouts", IconKey.Sync, "Update existing layouts in place from their Smart Blocks (selection or Entire drawing).", ToggleState.Off, "GR_SyncLayouts")
+        });
+        // The style items are built before the Management panel because the Ribbon Style button
+        // takes them as its dropdown children.
+        RibbonButton2[] styleItems = CreateRibbonStyleItems();
+        RibbonPanel2 management = new RibbonPanel2("GRLAYOUTPRO_PANEL_MANAGEMENT", "Management", new RibbonButton2[]
+        {
+            new RibbonButton2("GRLAYOUTPRO_BTN_LAYOUTMANAGER", "Layouts\nManager", IconKey.LayoutManager, "Bulk rename and reorder layout tabs in a modeless manager.", ToggleState.Off, "GR_LayoutManager"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_EXPORT", "Export\nLayouts", IconKey.Export, "Batch-export layouts to individual DWG files.", ToggleState.Off, "GR_EXPORTLAYOUT"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_SETTINGS", "Global\nSettings", IconKey.Settings, "Configure global styling: fonts, labels, frames, and hatching.", ToggleState.Off, "GR_Settings"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_RIBBONSTYLE", "Ribbon\nStyle", IconKey.RibbonStyle, "Choose the ribbon icon theme: FlatLine, Duotone, TwoTone, SolidGlyph, or Blueprint.  The typed GR_RibbonStyle command offers the same choices.", ToggleState.Off, "GR_RibbonStyle", dropDownItems: styleItems)
+        });
+        RibbonPanel2 about = new RibbonPanel2("GRLAYOUTPRO_PANEL_ABOUT", "About & Contact", new RibbonButton2[]
+        {
+            new RibbonButton2("GRLAYOUTPRO_BTN_HELP", "Help", IconKey.Help, "Open the Layout Pro help in your browser — every command, the full workflow, and troubleshooting.", ToggleState.Off, "GR_Help"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_ABOUT", "About", IconKey.About, "Product information, version, and support contact.", ToggleState.Off, "GR_About"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_CHECKUPDATES", "Check for\nUpdates", IconKey.CheckUpdates, "Check online whether a newer version of Batch Layout Generator Pro is available.", ToggleState.Off, "GR_CheckUpdates"),
+            new RibbonButton2("GRLAYOUTPRO_BTN_LINKEDIN", "LinkedIn", IconKey.LinkedIn, "Open the product LinkedIn page in your browser.", ToggleState.Off, null, LinkedInUrl, "LinkedIn")
+        });
+        List<RibbonPanel2> panels = new List<RibbonPanel2> { smartBlocks, generation, management, about };
+        return new RibbonTab2(TabId, TabLabel, panels);
+    }
+
+    /// <summary>
+    /// Builds one dropdown entry per IconTheme value in enum order, so a new theme gets a menu
+    /// entry with no edit here.
+    /// </summary>
+    private static RibbonButton2[] CreateRibbonStyleItems()
+    {
+        IconTheme[] themes = (IconTheme[])Enum.GetValues(typeof(IconTheme));
+        RibbonButton2[] items = new RibbonButton2[themes.Length];
+        for (int i = 0; i < themes.Length; i++)
+        {
+            IconTheme theme = themes[i];
+            // The catalog name is used for the label, the argument and the id suffix. For example
+            // TwoTone gives id GRLAYOUTPRO_BTN_RIBBONSTYLE_TWOTONE and argument "TwoTone".
+            string name = IconThemeCatalog.GetThemeName(theme);
+            // Every child uses IconKey.Generate and ToggleState.On, and iconTheme is set so each
+            // entry can be drawn in its own theme.
+            items[i] = new RibbonButton2("GRLAYOUTPRO_BTN_RIBBONSTYLE_" + name.ToUpperInvariant(), name, IconKey.Generate, "Switch the ribbon icons to the " + name + " theme.", ToggleState.On, "GR_RibbonStyle", commandArgument: name, iconTheme: theme);
+        }
+        return items;
+    }
+}
