@@ -15,7 +15,7 @@ namespace App.Licensing
         {
             foreach (var x in Providers)
             {
-                if (x.Theme() == t)
+                if (x.Theme == t)
                 {
                     return x;
                 }

@@ -88,7 +88,7 @@ namespace App.Licensing
                 string message =
                     "Apply cancelled: the active drawing changed. " +
                     "The list has been reloaded for the current drawing — re-apply your changes there.";
-                viewModel.SetStatusPublic(message, isBusy: false, isWarning: true);
+                viewModel.SetStatusPublic(message, isSuccess: false, isError: true);
                 ed.WriteMessage("\n[GR] " + message);
                 return;
             }
@@ -102,7 +102,7 @@ namespace App.Licensing
 
             if (renameItems.Count == 0 && deleteItems.Count == 0 && reorderItems.Count == 0)
             {
-                viewModel.SetStatusPublic("Nothing to apply — no pending changes detected.", isBusy: false, isWarning: false);
+                viewModel.SetStatusPublic("Nothing to apply — no pending changes detected.", isSuccess: false, isError: false);
                 return;
             }
 
@@ -111,8 +111,8 @@ namespace App.Licensing
             {
                 viewModel.SetStatusPublic(
                     "Apply failed: Cannot delete all layouts. At least one must remain.",
-                    isBusy: false,
-                    isWarning: true);
+                    isSuccess: false,
+                    isError: true);
                 ed.WriteMessage("\n[GR] Apply failed: AutoCAD requires at least one Paper Space layout.");
                 return;
             }
@@ -203,22 +203,22 @@ namespace App.Licensing
                         }
 
                         string summary = BuildSummary(renameItems.Count, reorderItems.Count, deleteItems.Count);
-                        // The busy flag stays true here while the regen after unlock is still to
-                        // run. The finally block clears the progress state.
-                        viewModel.SetStatusPublic(summary, isBusy: true, isWarning: false);
+                        // The summary is shown as a success; the finally block clears the
+                        // progress state.
+                        viewModel.SetStatusPublic(summary, isSuccess: true, isError: false);
                         ed.WriteMessage("\n[GR] " + summary);
                         applied = true;
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception acexp)
                     {
                         string emsg = "Apply failed (AutoCAD): " + acexp.Message;
-                        viewModel.SetStatusPublic(emsg, isBusy: false, isWarning: true);
+                        viewModel.SetStatusPublic(emsg, isSuccess: false, isError: true);
                         ed.WriteMessage("\n[GR] " + emsg);
                     }
                     catch (System.Exception generic)
                     {
                         string emsg2 = "Apply failed: " + generic.Message;
-                        viewModel.SetStatusPublic(emsg2, isBusy: false, isWarning: true);
+                        viewModel.SetStatusPublic(emsg2, isSuccess: false, isError: true);
                         ed.WriteMessage("\n[GR] " + emsg2);
                     }
                 }

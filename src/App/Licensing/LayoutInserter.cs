@@ -1396,6 +1396,9 @@ namespace App.Licensing
             }
         }
 
+        private static void ApplyLineType(Entity entity, Database db, Transaction tr, string lineType)
+            => ViewportHelpers.SetLinetypeSafe(entity, db, tr, lineType, 0.0);
+
         private static ObjectId EnsureAttributeTextStyle(Database db, Transaction tr, GlobalSettings s)
         {
             TextStyleTable styles = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);

@@ -53,6 +53,11 @@ namespace App.Licensing {
         _statusMessage=value;
       }
     }
+    public bool SupportsTrial {
+      get {
+        return true;
+      }
+    }
     internal string LastResponseBody {
       get {
         return _lastResponseBody;
@@ -294,7 +299,7 @@ namespace App.Licensing {
         lock(_sync) {
           LicenseRecord state=LoadCache();
           if(state==null) {
-            return new BatchLayoutGeneratorPro.Abstractions.LicenseSnapshot(BatchLayoutGeneratorPro.Abstractions.LicenseStatus.Unknown, null, null, null, null, null, false);
+            return new BatchLayoutGeneratorPro.Abstractions.LicenseSnapshot(BatchLayoutGeneratorPro.Abstractions.LicenseStatus.NotActivated, null, null, null, null, null, false);
           }
           DateTime utc=_utcNow();
           BatchLayoutGeneratorPro.Abstractions.LicenseStatus status;

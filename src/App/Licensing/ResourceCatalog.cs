@@ -31,11 +31,37 @@ namespace App.Licensing
         Variant11,
         Variant12,
         Variant13,
+        Assemblies,
+        InsertAssembly,
+        Renumber,
+        Palette,
+        Generate,
+        Sync,
+        LayoutManager,
+        Export,
+        Settings,
+        RibbonStyle,
+        Help,
+        About,
+        CheckUpdates,
+        LinkedIn,
+        CopySource,
+        StopMap,
+        ResetSettings,
+        Batch,
+        Preview,
+        History,
+        Clearance,
+        Lineweight,
+        Theme,
+        Updates,
+        Feedback,
     }
 
     public enum ToggleState
     {
         Off,
         On,
+        Large = Off,
     }
 }

@@ -135,7 +135,7 @@ public static partial class ViewportHelpers
 
         // The settings are read before the transaction so that CreateViewportHatch gets the
         // current hatch style.
-        var settings = GlobalSettingsStore.Instance().Settings();
+        var settings = GlobalSettingsStore.Instance.Settings;
 
         using (var trans = viewportId.Database.TransactionManager.StartTransaction())
         {
@@ -468,7 +468,7 @@ public static partial class ViewportHelpers
         // regenerated.
         if (assemblyNameById.Count == 0) return;
 
-        var settings = GlobalSettingsStore.Instance().Settings();
+        var settings = GlobalSettingsStore.Instance.Settings;
 
         var doc = GetOpenDocumentForDatabase(db);
         if (doc != null)
@@ -640,11 +640,11 @@ public static partial class ViewportHelpers
             // given value. Worked example: a scale with 1 paper unit to 50 drawing units has a
             // ratio of 0.02.
             var info = GetAnnotationScales(db)
-                .FirstOrDefault(s => s.Height() != 0.0
-                                  && Math.Abs(s.Width() / s.Height() - scale) < 1e-9);
+                .FirstOrDefault(s => s.Height != 0.0
+                                  && Math.Abs(s.Width / s.Height - scale) < 1e-9);
             // The *VARIES* placeholder is never shown as a scale name.
-            if (info != null && info.Name() != "*VARIES*")
-                return info.Name() + " (" + ratioText + ")";
+            if (info != null && info.Name != "*VARIES*")
+                return info.Name + " (" + ratioText + ")";
         }
         catch
         {
@@ -698,6 +698,18 @@ public static partial class ViewportHelpers
         // A weight that the entity rejects is ignored, so the entity keeps its current line
         // weight.
         try { ent.LineWeight = (LineWeight)weight; } catch { }
+    }
+
+    internal static void SetLinetypeSafe(Entity ent, Database db, Transaction trans, string linetype, double scale)
+    {
+        // A linetype that the drawing does not hold is skipped, so the entity keeps its own.
+        try
+        {
+            var linetypes = (LinetypeTable)trans.GetObject(db.LinetypeTableId, OpenMode.ForRead);
+            if (!string.IsNullOrEmpty(linetype) && linetypes.Has(linetype)) ent.Linetype = linetype;
+            if (scale > 0) ent.LinetypeScale = scale;
+        }
+        catch { }
     }
 
     private static Transparency ToTransparency(byte opacity)

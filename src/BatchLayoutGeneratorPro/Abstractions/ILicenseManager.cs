@@ -22,7 +22,8 @@ namespace BatchLayoutGeneratorPro.Abstractions
         LicenseStatus StartTrial();
         bool Deactivate();
         LicenseStatus Validate();
-        string LastActionMessage { get; }
+        string StatusMessage { get; }
+        bool SupportsTrial { get; }
         LicenseSnapshot GetSnapshot();
     }
 }

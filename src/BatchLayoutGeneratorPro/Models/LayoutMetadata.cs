@@ -58,7 +58,7 @@ namespace BatchLayoutGeneratorPro.Models
         public override string ToString()
         {
             // The id is cut to 8 characters for display; ids shorter than that are shown whole.
-            var shortId = AssemblyId.Length >= 8 ? AssemblyId[..8] : AssemblyId;
+            var shortId = AssemblyId.Length >= 8 ? AssemblyId.Substring(0, 8) : AssemblyId;
             return $"Assembly[{shortId}] / Page {PageNumber}";
         }
 

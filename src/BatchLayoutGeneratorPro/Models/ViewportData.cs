@@ -5,37 +5,6 @@ using System.Text.Json.Serialization;
 namespace BatchLayoutGeneratorPro.Models
 {
     /// <summary>
-    /// Represents the semantic role or purpose of a viewport within a layout page.
-    /// </summary>
-    public enum ViewportRole
-    {
-        /// <summary>
-        /// Drawing border, title block area, or outer frame.
-        /// </summary>
-        Perimeter = 0,
-
-        /// <summary>
-        /// Primary drawing view (plan, elevation, section, isometric).
-        /// </summary>
-        Main = 1,
-
-        /// <summary>
-        /// Detail cutout or callout view.
-        /// </summary>
-        Detail = 2,
-
-        /// <summary>
-        /// Textual note block or annotation area.
-        /// </summary>
-        Notes = 3,
-
-        /// <summary>
-        /// User-defined role. The CustomRoleLabel property stores the display name.
-        /// </summary>
-        Custom = 4
-    }
-
-    /// <summary>
     /// Represents a single viewport configuration for batch layout generation.
     /// Encapsulates handles to model geometry, clipping boundaries, target page metadata,
     /// and default rendering options that travel with each generated viewport.
@@ -49,7 +18,7 @@ namespace BatchLayoutGeneratorPro.Models
         public Guid ViewportDataId { get; set; } = Guid.NewGuid();
 
         /// <summary>
-        /// Semantic role (Perimeter, Main, Detail, Notes, or Custom). 
+        /// Semantic role (see <see cref="ViewportRole"/>). 
         /// </summary>
         [JsonPropertyName("role")]
         public ViewportRole Role { get; set; }

@@ -660,8 +660,8 @@ namespace BatchLayoutGeneratorPro.ViewModels
             {
                 model.PageList.Add(new LayoutPage(
                     selectedLayouts[i].LayoutName,
-                    sequence:   i,
-                    layoutName: selectedLayouts[i].LayoutName));
+                    pageIndex:  i,
+                    sourceLayoutName: selectedLayouts[i].LayoutName));
             }
             model.MarkModified();
 
@@ -787,7 +787,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
         /// </summary>
         private AssemblyRowViewModel CreateAssemblyRow(LayoutAssembly model)
         {
-            return new AssemblyRowViewModel(model, markAsDirty: MarkAsDirty);
+            return new AssemblyRowViewModel(model, onDirty: MarkAsDirty);
         }
 
         /// <summary>Marks the ViewModel as having unsaved changes.</summary>

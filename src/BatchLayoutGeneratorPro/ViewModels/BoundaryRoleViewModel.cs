@@ -614,7 +614,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                         ViewportHelpers.SetRoleAttribute(id,
                             ViewportHelpers.BuildViewportLabel(
                                 data,
-                                GlobalSettingsStore.Instance().Settings(),
+                                GlobalSettingsStore.Instance.Settings,
                                 doc.Database));
                         updated++;
                     }
@@ -666,7 +666,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 {
                     // Hatching is applied through the viewport helpers and is not written into the
                     // ViewportData mapping.
-                    ViewportHelpers.ApplyHatchToViewports(ids, show, GlobalSettingsStore.Instance().Settings());
+                    ViewportHelpers.ApplyHatchToViewports(ids, show, GlobalSettingsStore.Instance.Settings);
 
                     foreach (var id in ids)
                     {
@@ -724,7 +724,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 // excludes it by name.
                 _availableScales.Add(new AnnotationScaleItem("*VARIES*", -1, -1));
                 foreach (var s in scales)
-                    _availableScales.Add(new AnnotationScaleItem(s.Name(), s.Width(), s.Height()));
+                    _availableScales.Add(new AnnotationScaleItem(s.Name, s.Width, s.Height));
 
                 // The *VARIES* item has just been added, so this is always true on success. A
                 // failure before this line leaves the flag false, and loading is tried again on

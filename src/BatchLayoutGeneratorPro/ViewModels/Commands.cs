@@ -312,18 +312,18 @@ namespace BatchLayoutGeneratorPro.ViewModels
                         LayoutSynchronizer.GenerateLayouts(acDoc, selectedIds);
 
                     ed.WriteMessage(
-                        $"\n[GR] Done. {result.Position()} sheet(s) created, " +
-                        $"{result.Offset()} viewport(s) synced.");
+                        $"\n[GR] Done. {result.Position} sheet(s) created, " +
+                        $"{result.Offset} viewport(s) synced.");
                     // Zero created and zero synced means no selected object was a recognised
                     // viewport block, so a hint is printed in addition to the totals.
-                    if (result.Position() == 0 && result.Offset() == 0)
+                    if (result.Position == 0 && result.Offset == 0)
                     {
                         ed.WriteMessage(
                             $"\n[GR] {selectedIds.Count} object(s) were selected but none " +
                             "produced a sheet. Check they are GR_VP_ Smart Blocks with role/page " +
                             "data (select them with GR_Palette open to inspect).");
                     }
-                    foreach (var warning in result.Orders())
+                    foreach (var warning in result.Orders)
                     {
                         ed.WriteMessage("\n[GR]   \u2022 " + warning);
                     }
@@ -425,9 +425,9 @@ namespace BatchLayoutGeneratorPro.ViewModels
                         LayoutSynchronizer.SyncExistingLayouts(acDoc, selectedIds);
 
                     ed.WriteMessage(
-                        $"\n[GR] Done. {result.Position()} sheet(s) updated, " +
-                        $"{result.Offset()} viewport(s) synced.");
-                    foreach (var warning in result.Orders())
+                        $"\n[GR] Done. {result.Position} sheet(s) updated, " +
+                        $"{result.Offset} viewport(s) synced.");
+                    foreach (var warning in result.Orders)
                     {
                         ed.WriteMessage("\n[GR]   \u2022 " + warning);
                     }
@@ -611,7 +611,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     // fields are lost for that block.
                     try
                     {
-                        vd = LayoutStore.LoadViewportMapping(block.BlockId());
+                        vd = LayoutStore.LoadViewportMapping(block.BlockId);
                         if (vd == null)
                         {
                             vd = new ViewportData();
@@ -625,19 +625,19 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     // fresh mapping a reference back to the block it belongs to.
                     if (string.IsNullOrEmpty(vd.ModelBoundaryHandle))
                     {
-                        vd.ModelBoundaryHandle = block.BlockId().Handle.ToString();
+                        vd.ModelBoundaryHandle = block.BlockId.Handle.ToString();
                     }
                     vd.PageNumber = next;
 
-                    LayoutStore.SaveViewportMapping(block.BlockId(), vd);
+                    LayoutStore.SaveViewportMapping(block.BlockId, vd);
                     // The role attribute label is rebuilt after the mapping is saved. That way the
                     // visible label reflects the new page number under the current global
                     // settings.
                     ViewportHelpers.SetRoleAttribute(
-                        block.BlockId(),
+                        block.BlockId,
                         ViewportHelpers.BuildViewportLabel(
                             vd,
-                            GlobalSettingsStore.Instance().Settings(),
+                            GlobalSettingsStore.Instance.Settings,
                             db));
                     next++;
                     renumbered++;
@@ -679,7 +679,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
             if (doc == null) return;
             Editor ed = doc.Editor;
 
-            GlobalSettings settings = GlobalSettingsStore.Instance().Settings();
+            GlobalSettings settings = GlobalSettingsStore.Instance.Settings;
             IconTheme current = settings.IconTheme;
 
             var opts = new PromptKeywordOptions(
@@ -712,7 +712,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
             // The setting is saved before the ribbon is rebuilt, so the rebuild reads the new
             // theme.
             settings.IconTheme = next;
-            GlobalSettingsStore.Instance().SaveSettings();
+            GlobalSettingsStore.Instance.SaveSettings();
             HostServices.Ribbon.Rebuild();
             ed.WriteMessage("\n[GR] Ribbon icon theme set to " + IconThemeCatalog.GetThemeName(next) + ".");
         }

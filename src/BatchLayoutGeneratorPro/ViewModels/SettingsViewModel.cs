@@ -39,7 +39,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
         {
             // Clone() keeps edits isolated from the live settings; writing to the store's own
             // instance would apply changes even after Cancel.
-            _draft = GlobalSettingsStore.Instance().Settings().Clone();
+            _draft = GlobalSettingsStore.Instance.Settings.Clone();
 
             LineTypeOptions = new ObservableCollection<string>
             {
@@ -623,7 +623,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
         {
             // The drawing is refreshed only when the store accepts the draft; the window still
             // closes and the flag still clears when it does not.
-            if (GlobalSettingsStore.Instance().UpdateSettings(_draft))
+            if (GlobalSettingsStore.Instance.UpdateSettings(_draft))
             {
                 var doc = BatchLayoutGeneratorPro.Abstractions.HostServices.App.ActiveDocument;
                 if (doc != null)
@@ -632,7 +632,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     {
                         // Styles are read back from the store, not from the draft, so the drawing
                         // gets exactly what was committed.
-                        ViewportHelpers.RefreshLayoutStyles(doc, GlobalSettingsStore.Instance().Settings());
+                        ViewportHelpers.RefreshLayoutStyles(doc, GlobalSettingsStore.Instance.Settings);
                         // Regen makes the new styles visible in the open drawing without a manual
                         // REGEN.
                         doc.Editor.Regen();

@@ -47,7 +47,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
         /// merely after BuildTab ran.
         /// </summary>
         public bool IsBuilt =>
-            _definition != null && Autodesk.Windows.ComponentManager.Ribbon?.FindTab(_definition.Id()) != null;
+            _definition != null && Autodesk.Windows.ComponentManager.Ribbon?.FindTab(_definition.Id) != null;
 
         bool BatchLayoutGeneratorPro.Abstractions.IRibbonHost.VerboseLogging
         {
@@ -288,7 +288,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
             RibbonTab2 def = _definition;
             // Makes BuildTab idempotent: every trigger can call it freely and the tab is never
             // duplicated.
-            bool alreadyPresent = ribbon.FindTab(def.Id()) != null;
+            bool alreadyPresent = ribbon.FindTab(def.Id) != null;
             Log($"FindTab existing? {alreadyPresent}");
 
             if (alreadyPresent)
@@ -300,25 +300,25 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
 
             var tab = new RibbonTab
             {
-                Title = def.Label(),
-                Id = def.Id(),
+                Title = def.Label,
+                Id = def.Id,
                 IsVisible = true
             };
 
-            foreach (RibbonPanel2 panelDef in def.Panels())
+            foreach (RibbonPanel2 panelDef in def.Panels)
             {
                 var panelSource = new RibbonPanelSource
                 {
-                    Title = panelDef.Label(),
-                    Id = string.IsNullOrEmpty(panelDef.Id())
-                        ? def.Id() + "_PANEL_" + panelDef.Label().Replace(" ", string.Empty).ToUpperInvariant()
-                        : panelDef.Id()
+                    Title = panelDef.Label,
+                    Id = string.IsNullOrEmpty(panelDef.Id)
+                        ? def.Id + "_PANEL_" + panelDef.Label.Replace(" ", string.Empty).ToUpperInvariant()
+                        : panelDef.Id
                 };
 
                 // All small buttons of a panel share one row panel, separated by row breaks, so
                 // they stack vertically beside the large buttons whatever order they appear in.
                 RibbonRowPanel currentRow = null;
-                foreach (RibbonButton2 itemDef in panelDef.Buttons())
+                foreach (RibbonButton2 itemDef in panelDef.Buttons)
                 {
                     // A non-null DropDownItems list, even an empty one, makes the item a split
                     // button.
@@ -326,7 +326,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                         ? CreateSplitButton(itemDef, icons)
                         : CreateButton(itemDef, icons);
 
-                    if (itemDef.Size() == ToggleState.Large)
+                    if (itemDef.Size == ToggleState.Large)
                     {
                         panelSource.Items.Add(ribbonItem);
                     }
@@ -348,7 +348,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 tab.Panels.Add(new RibbonPanel { Source = panelSource, IsVisible = true });
             }
 
-            Log($"adding tab, panels={def.Panels().Count}");
+            Log($"adding tab, panels={def.Panels.Count}");
             ribbon.Tabs.Add(tab);
 
             // Explicit layout pass so the new tab's visuals are materialised right away.
@@ -364,7 +364,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
 
             // Checked again because Tabs.Add can return without the tab being findable; this is
             // logged only.
-            if (ribbon.FindTab(def.Id()) != null)
+            if (ribbon.FindTab(def.Id) != null)
             {
                 Log("tab added OK");
             }
@@ -390,7 +390,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 return;
             }
 
-            RibbonTab? existing = ribbon.FindTab(_definition.Id());
+            RibbonTab? existing = ribbon.FindTab(_definition.Id);
 
             if (existing != null)
             {
@@ -402,11 +402,11 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
         private static RibbonButton CreateButton(RibbonButton2 def, IIconProvider icons)
         {
             // Each tile resolves its own icon theme when set, otherwise uses the tab-wide provider.
-            bool isLarge = def.Size() == ToggleState.Large;
+            bool isLarge = def.Size == ToggleState.Large;
             // A per-tile icon theme overrides the tab-wide provider; the child buttons of a split
             // button get the tab-wide provider passed in.
-            IIconProvider tileIcons = def.IconTheme() != null
-                ? IconThemeCatalog.FindTheme(def.IconTheme().Value)
+            IIconProvider tileIcons = def.IconTheme != null
+                ? IconThemeCatalog.FindTheme(def.IconTheme.Value)
                 : icons;
 
             var button = new RibbonButton
@@ -415,8 +415,8 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 Text = def.Label,
                 ShowText = true,
                 ShowImage = true,
-                Image = tileIcons.GetIcon(def.Command(), 16),
-                LargeImage = tileIcons.GetIcon(def.Command(), 32),
+                Image = tileIcons.GetIcon(def.Command, 16),
+                LargeImage = tileIcons.GetIcon(def.Command, 32),
                 Size = isLarge ? RibbonItemSize.Large : RibbonItemSize.Standard,
                 Orientation = isLarge ? System.Windows.Controls.Orientation.Vertical : System.Windows.Controls.Orientation.Horizontal,
                 CommandHandler = RibbonCommandDispatcher.Instance,
@@ -427,13 +427,13 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
             {
                 Title = def.SingleLineLabel,
                 Content = def.ToolTip,
-                Command = def.CommandToken() ?? def.Url(),
+                Command = def.CommandToken ?? def.Url,
                 IsHelpEnabled = false
             };
 
             // The help link is attached only when the help file exists on disk; otherwise the
             // tooltip has no help.
-            Uri helpUri = ResolveHelpUri(def.ResolvedToken());
+            Uri helpUri = ResolveHelpUri(def.ResolvedToken);
             if (helpUri != null)
             {
                 toolTip.HelpSource = helpUri;
@@ -449,7 +449,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
 
         private static RibbonSplitButton CreateSplitButton(RibbonButton2 def, IIconProvider icons)
         {
-            bool isLarge = def.Size() == ToggleState.Large;
+            bool isLarge = def.Size == ToggleState.Large;
 
             var splitButton = new RibbonSplitButton
             {
@@ -457,8 +457,8 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 Text = def.Label,
                 ShowText = true,
                 ShowImage = true,
-                Image = icons.GetIcon(def.Command(), 16),
-                LargeImage = icons.GetIcon(def.Command(), 32),
+                Image = icons.GetIcon(def.Command, 16),
+                LargeImage = icons.GetIcon(def.Command, 32),
                 Size = isLarge ? RibbonItemSize.Large : RibbonItemSize.Standard,
                 Orientation = isLarge ? System.Windows.Controls.Orientation.Vertical : System.Windows.Controls.Orientation.Horizontal,
                 IsSplit = false,
@@ -476,11 +476,11 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
             {
                 Title = def.SingleLineLabel,
                 Content = def.ToolTip,
-                Command = def.CommandToken() ?? def.Url(),
+                Command = def.CommandToken ?? def.Url,
                 IsHelpEnabled = false
             };
 
-            Uri helpUri = ResolveHelpUri(def.ResolvedToken());
+            Uri helpUri = ResolveHelpUri(def.ResolvedToken);
             if (helpUri != null)
             {
                 toolTip.HelpSource = helpUri;
@@ -615,7 +615,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                     sb.AppendLine($"    tab Id='{tab.Id}' Title='{tab.Title}' IsVisible={tab.IsVisible} Panels={tab.Panels.Count}");
                 }
 
-                RibbonTab ourTab = _definition != null ? ribbon.FindTab(_definition.Id()) : null;
+                RibbonTab ourTab = _definition != null ? ribbon.FindTab(_definition.Id) : null;
                 if (ourTab == null)
                 {
                     sb.Append("    OUR TAB: absent from ribbon.Tabs");
@@ -730,11 +730,11 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
 
                 // A non-empty URL wins over the command token; the link is opened through the
                 // shell's default handler.
-                if (!string.IsNullOrEmpty(def.Url()))
+                if (!string.IsNullOrEmpty(def.Url))
                 {
                     try
                     {
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(def.Url()) { UseShellExecute = true });
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(def.Url) { UseShellExecute = true });
                     }
                     catch
                     {
@@ -745,10 +745,10 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 {
                     // The trailing space works as Enter at the command line, ending the command
                     // name and then its argument.
-                    string command = def.CommandToken() + " ";
-                    if (!string.IsNullOrEmpty(def.CommandArgument()))
+                    string command = def.CommandToken + " ";
+                    if (!string.IsNullOrEmpty(def.CommandArgument))
                     {
-                        command += def.CommandArgument() + " ";
+                        command += def.CommandArgument + " ";
                     }
 
                     Document doc = Application.DocumentManager.MdiActiveDocument;

@@ -223,7 +223,7 @@ namespace BatchLayoutGeneratorPro.Views.Controls
         {
             // A failure to query trial availability just hides Start Free Trial instead of
             // breaking the render.
-            try { return manager.IsTrialAvailable; }
+            try { return manager.SupportsTrial; }
             catch { return false; }
         }
 
@@ -331,7 +331,7 @@ namespace BatchLayoutGeneratorPro.Views.Controls
                 default:
                     // The manager's own message is preferred, since it can say why the key was
                     // rejected. The generic text is used only when there is none.
-                    ShowResult(manager.LastActionMessage ?? "The license key could not be activated.", "Brush.Error");
+                    ShowResult(manager.StatusMessage ?? "The license key could not be activated.", "Brush.Error");
                     break;
             }
         }
@@ -365,7 +365,7 @@ namespace BatchLayoutGeneratorPro.Views.Controls
             // still says the key was deactivated on this computer.
             ShowResult(deactivated
                           ? "License deactivated — the activation is now free for another computer."
-                          : (manager.LastActionMessage ?? "License deactivated on this computer."),
+                          : (manager.StatusMessage ?? "License deactivated on this computer."),
                        deactivated ? "Brush.Success" : "Brush.Warning");
             Refresh();
             LicenseStateChanged?.Invoke(this, EventArgs.Empty);
@@ -393,7 +393,7 @@ namespace BatchLayoutGeneratorPro.Views.Controls
                     ? "Free trial started — every feature is unlocked until " + FormatDate(snap.ExpiresAtUtc.Value) + "."
                     : "Free trial started — every feature is unlocked.";
                 // Any message from the manager is appended even on a successful start.
-                var message = manager.LastActionMessage;
+                var message = manager.StatusMessage;
                 bool hadMessage = !string.IsNullOrWhiteSpace(message);
                 // Any extra manager message turns the success into a warning colour while keeping
                 // the start confirmation.
@@ -402,7 +402,7 @@ namespace BatchLayoutGeneratorPro.Views.Controls
             }
             else
             {
-                ShowResult(manager.LastActionMessage ?? "The free trial could not be started.", "Brush.TextSecondary");
+                ShowResult(manager.StatusMessage ?? "The free trial could not be started.", "Brush.TextSecondary");
             }
 
             Refresh();

@@ -8,14 +8,14 @@ namespace BatchLayoutGeneratorPro.Core.UI.Ribbon
         /// <summary>
         /// NextTheme cycles by integer value, so members must stay numbered 0 to n-1 without gaps.
         /// </summary>
-        FlatLine,
+        FlatLine = 0,
 
-        Duotone,
+        Duotone = 1,
 
-        TwoTone,
+        TwoTone = 2,
 
-        SolidGlyph,
+        SolidGlyph = 3,
 
-        Blueprint
+        Blueprint = 4
     }
 }
