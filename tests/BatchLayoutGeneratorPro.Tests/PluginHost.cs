@@ -20,6 +20,10 @@ namespace BatchLayoutGeneratorPro.Tests
                 if (_started) return;
                 if (Autodesk.Windows.ComponentManager.Ribbon == null) Autodesk.Windows.ComponentManager.CreateRibbon();
                 if (AcApp.DocumentManager.MdiActiveDocument == null) AcApp.DocumentManager.Open(null);
+                // A fresh stamp keeps the check at load inside its 24h throttle: no test fetches the manifest URL the code names.
+                string stamp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BatchLayoutGeneratorPro", "update_check.stamp");
+                Directory.CreateDirectory(Path.GetDirectoryName(stamp));
+                File.WriteAllText(stamp, DateTime.UtcNow.ToString("o"));
                 new AcadPluginApplication().Initialize();
                 _started = true;
             }

@@ -45,7 +45,7 @@ namespace App.Licensing
                     return "GR: not activated — run GR_About and open the License tab.";
                 case LicenseStatus.OfflineGrace:
                     return "GR: your license could not be re-validated online for "
-                        + LicenseService2.StartupValidationDays + " days — connect to the internet and try again.";
+                        + LicenseService.OfflineGraceDays + " days — connect to the internet and try again.";
                 default:
                     return "GR: license validation failed — run GR_About and open the License tab to re-enter your license key, or contact support.";
             }
