@@ -1,9 +1,10 @@
 // Stand-in for WPF's PresentationCore under Mono (not the real library): plain data holders that
 // let the plug-in's classes load and its icon code run; nothing is drawn. Only the members the
 // plug-in uses, plus getters for what the constructors store. Freezable, DependencyObject and Rect
-// come from Mono's own WindowsBase.
+// come from the WindowsBase stand-in (stubs/Wpf/WindowsBase).
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Windows.Media.Animation;
 
 namespace System.Windows
@@ -28,14 +29,20 @@ namespace System.Windows.Input
 namespace System.Windows.Media.Animation
 {
     /// <summary>
-    /// Base of the media classes, as in WPF. Mono's Freezable.Freeze, Clone and IsFrozen throw
-    /// NotImplementedException, so FreezeCore answers false: CanFreeze reads false here and a
-    /// caller can skip Freeze.
+    /// Base of the media classes, as in WPF. Their values live in plain fields rather than
+    /// dependency properties, so CloneCore copies those fields too (Freezable values cloned).
     /// </summary>
     public abstract class Animatable : Freezable
     {
         protected override Freezable CreateInstanceCore() => (Freezable)Activator.CreateInstance(GetType());
-        protected override bool FreezeCore(bool isChecking) => false;
+
+        protected override void CloneCore(Freezable sourceFreezable)
+        {
+            base.CloneCore(sourceFreezable);
+            for (var t = GetType(); t != typeof(Animatable); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    f.SetValue(this, f.GetValue(sourceFreezable) is Freezable value ? value.Clone() : f.GetValue(sourceFreezable));
+        }
     }
 }
 
@@ -103,8 +110,7 @@ namespace System.Windows.Media
         /// <summary>Keeps the path text; it is not parsed.</summary>
         public static Geometry Parse(string source) => new StreamGeometry(source);
 
-        /// <summary>A shallow copy (Mono's Freezable.Clone is not implemented).</summary>
-        public new Geometry Clone() => (Geometry)MemberwiseClone();
+        public new Geometry Clone() => (Geometry)base.Clone();
     }
 
     /// <summary>What Geometry.Parse returns, as in WPF; ToString gives the path text back.</summary>
