@@ -115,7 +115,7 @@ namespace System.Windows
 
         public void Freeze()
         {
-            if (!CanFreeze) throw new InvalidOperationException("Specified value of type '" + GetType().Name + "' must have IsFrozen set to false to modify.");
+            if (!CanFreeze) throw new InvalidOperationException("This Freezable cannot be frozen.");
             if (_frozen) return;
             FreezeCore(false);
             _frozen = true;
