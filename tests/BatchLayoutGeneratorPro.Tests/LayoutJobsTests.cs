@@ -357,7 +357,7 @@ namespace BatchLayoutGeneratorPro.Tests
         }
 
         [Theory]
-        [InlineData("missing.dwt", "Plan A", "Template file not found: \"{0}\". Aborting.")]
+        [InlineData("layout-jobs-missing.dwt", "Plan A", "Template file not found: \"{0}\". Aborting.")]
         [InlineData("", "Gone", "Layout for page \"Gone\" not found in source. Skipping.")]
         public void InsertReportsAMissingTemplateFileOrLayout(string file, string layout, string message)
         {
