@@ -100,7 +100,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 case Extents2d e: return J(e.MinPoint.X, e.MinPoint.Y, e.MaxPoint.X, e.MaxPoint.Y);
                 case Color c: return J(c.ColorIndex, (int)c.ColorMethod);
                 case Transparency t: return t.Alpha.ToString(Inv);
-                case FontDescriptor f: return "\"" + Escape(f.TypeFace) + "|" + (f.Bold ? 1 : 0) + "|" + (f.Italic ? 1 : 0);
+                case FontDescriptor f: return "\"" + Escape(f.TypeFace ?? string.Empty) + "|" + (f.Bold ? 1 : 0) + "|" + (f.Italic ? 1 : 0);
                 default: throw new NotSupportedException("Cannot store " + value.GetType().Name);
             }
         }

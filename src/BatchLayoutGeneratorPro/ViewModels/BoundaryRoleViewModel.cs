@@ -807,6 +807,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 SelectedRoleItem = _availableRoles.Count > 0 ? _availableRoles[0] : null;
                 RepeatOnAllPages = false;
                 ShowHatching = false;
+                ShowLabel = true;
                 PageNumber = 1;
                 // Setting the field directly with _isLoading set means resetting the form never
                 // writes a scale of 0 to the blocks.
