@@ -220,13 +220,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     /// <summary>
     /// Objects are edited in place. Aborting (disposing without Commit) removes the objects that
-    /// were added through this transaction again.
+    /// were added through this transaction again and brings back the layouts deleted while it was
+    /// open; a nested transaction's commit hands those deletes on to the one around it.
     /// </summary>
     public sealed class Transaction : IDisposable
     {
         private readonly Database _db;
         private readonly TransactionManager _manager;
         private readonly List<DBObject> _added = new List<DBObject>();
+        private readonly List<Action> _undo = new List<Action>();
         private bool _done;
 
         internal Transaction(Database db, TransactionManager manager) { _db = db; _manager = manager; }
@@ -252,16 +254,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (add && !_added.Contains(obj)) _added.Add(obj);
         }
 
+        /// <summary>A change made while this transaction is open that an abort takes back (layout deletes).</summary>
+        internal void OnAbort(Action undo) => _undo.Add(undo);
+
         public void Commit()
         {
             _added.Clear();
             _done = true;
             _manager.End(this);
+            _manager.TopTransaction?._undo.AddRange(_undo);
         }
 
         public void Abort()
         {
             if (_done) return;
+            for (int i = _undo.Count - 1; i >= 0; i--)
+                _undo[i]();
             for (int i = _added.Count - 1; i >= 0; i--)
                 _added[i].RemoveForAbort();
             _added.Clear();
@@ -381,6 +389,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (layout.ModelType) throw new AcRx.Exception(AcRx.ErrorStatus.NotApplicable, "The Model layout cannot be deleted.");
             if (db.Layouts.Count(l => !l.ModelType) == 1)
                 throw new AcRx.Exception(AcRx.ErrorStatus.NotApplicable, "The last paper space layout cannot be deleted.");
+            var orders = db.Layouts.ToDictionary(l => l, l => l.TabOrder);
+            var current = db.CurrentLayoutId;
+            db.TransactionManager.TopTransaction?.OnAbort(() =>
+            {
+                layout.Erase(false);
+                foreach (var pair in orders) pair.Key.TabOrderRaw = pair.Value;
+                db.CurrentLayoutId = current;
+            });
             if (db.CurrentLayoutId == id)
                 db.CurrentLayoutId = db.Layouts.Where(l => !l.ModelType && l != layout).OrderBy(l => l.TabOrder).First().ObjectId;
             layout.Erase();

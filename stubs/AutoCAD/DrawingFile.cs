@@ -38,7 +38,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 H(db.BlockTableId), H(db.LayerTableId), H(db.TextStyleTableId), H(db.LinetypeTableId),
                 H(db.NamedObjectsDictionaryId), H(db.LayoutDictionaryId), H(db.CurrentLayoutId)
             }));
-            foreach (var obj in db.AllObjects.Where(o => !o.IsErased).OrderBy(o => o.Handle.Value))
+            foreach (var obj in db.AllObjects.Where(o => !Gone(o)).OrderBy(o => o.Handle.Value))
             {
                 lines.Add($"OBJ {obj.Handle.Value} {obj.GetType().Name} {H(obj.OwnerId)} {H(obj.ExtensionDictionary)}");
                 foreach (var p in Stored(obj.GetType()))
@@ -47,6 +47,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     lines.Add("L " + list + "=" + value);
             }
             return lines;
+        }
+
+        /// <summary>Erased, or owned through its owners by an erased object (a deleted layout's paper space contents): not saved.</summary>
+        private static bool Gone(DBObject obj)
+        {
+            for (var o = obj; o != null; o = o.OwnerId.Object)
+                if (o.IsErased) return true;
+            return false;
         }
 
         private static string H(ObjectId id) => id.IsNull || id.IsErased ? "0" : id.Handle.Value.ToString(Inv);
@@ -100,7 +108,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 case Extents2d e: return J(e.MinPoint.X, e.MinPoint.Y, e.MaxPoint.X, e.MaxPoint.Y);
                 case Color c: return J(c.ColorIndex, (int)c.ColorMethod);
                 case Transparency t: return t.Alpha.ToString(Inv);
-                case FontDescriptor f: return "\"" + Escape(f.TypeFace) + "|" + (f.Bold ? 1 : 0) + "|" + (f.Italic ? 1 : 0);
+                case FontDescriptor f: return "\"" + Escape(f.TypeFace ?? string.Empty) + "|" + (f.Bold ? 1 : 0) + "|" + (f.Italic ? 1 : 0);
                 default: throw new NotSupportedException("Cannot store " + value.GetType().Name);
             }
         }

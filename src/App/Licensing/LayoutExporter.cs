@@ -187,7 +187,7 @@ namespace App.Licensing
                         }
 
                         // The database is saved under the export path with only the model and this
-                        // layout; later exports then run on that reduced copy.
+                        // layout; the abort then brings the deleted layouts back for later exports.
                         a.Database.SaveAs(c, false, DwgVersion.AC1032, a.Database.SecurityParameters);
                         tr.Abort();
                     }
