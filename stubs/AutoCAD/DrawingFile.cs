@@ -38,7 +38,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 H(db.BlockTableId), H(db.LayerTableId), H(db.TextStyleTableId), H(db.LinetypeTableId),
                 H(db.NamedObjectsDictionaryId), H(db.LayoutDictionaryId), H(db.CurrentLayoutId)
             }));
-            foreach (var obj in db.AllObjects.Where(o => !o.IsErased).OrderBy(o => o.Handle.Value))
+            foreach (var obj in db.AllObjects.Where(o => !Gone(o)).OrderBy(o => o.Handle.Value))
             {
                 lines.Add($"OBJ {obj.Handle.Value} {obj.GetType().Name} {H(obj.OwnerId)} {H(obj.ExtensionDictionary)}");
                 foreach (var p in Stored(obj.GetType()))
@@ -47,6 +47,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     lines.Add("L " + list + "=" + value);
             }
             return lines;
+        }
+
+        /// <summary>Erased, or owned through its owners by an erased object (a deleted layout's paper space contents): not saved.</summary>
+        private static bool Gone(DBObject obj)
+        {
+            for (var o = obj; o != null; o = o.OwnerId.Object)
+                if (o.IsErased) return true;
+            return false;
         }
 
         private static string H(ObjectId id) => id.IsNull || id.IsErased ? "0" : id.Handle.Value.ToString(Inv);
