@@ -21,7 +21,8 @@ public static class Program
         var documents = AcApp.DocumentManager;
         documents.Open(args.Length > 0 ? args[0] : null);
         Autodesk.Windows.ComponentManager.CreateRibbon();
-        Editor.Input = Console.In;
+        var input = new HostInput(Console.In);
+        Editor.Input = input;
 
         var plugin = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BatchLayoutGeneratorPro.dll"));
         var commands = FindCommands(plugin);
@@ -42,9 +43,14 @@ public static class Program
                 continue;
             }
             Run(line, commands);
-            // Commands that buttons or the plug-in sent to the command line run next.
+            // Strings that buttons or the plug-in sent to the command line run next, as if typed:
+            // a space ends the command name and each following word answers the next prompt.
             while (Document.CommandQueue.Count > 0)
-                Run(Document.CommandQueue.Dequeue().Replace("^C", string.Empty).Trim().TrimStart('_'), commands);
+            {
+                var words = Document.CommandQueue.Dequeue().Replace("^C", string.Empty).Trim().Split(' ');
+                input.Push(words.Skip(1));
+                Run(words[0].TrimStart('_'), commands);
+            }
             AcApp.RaiseIdle();
         }
 
@@ -71,6 +77,22 @@ public static class Program
             catch (SystemException) { }
         }
         return found;
+    }
+
+    /// <summary>Standard input, preceded by answers that a sent command string carries.</summary>
+    private sealed class HostInput : TextReader
+    {
+        private readonly TextReader _inner;
+        private readonly Queue<string> _pending = new Queue<string>();
+
+        public HostInput(TextReader inner) { _inner = inner; }
+
+        public void Push(IEnumerable<string> lines)
+        {
+            foreach (var line in lines) _pending.Enqueue(line);
+        }
+
+        public override string ReadLine() => _pending.Count > 0 ? _pending.Dequeue() : _inner.ReadLine();
     }
 
     private static readonly Dictionary<Type, object> Instances = new Dictionary<Type, object>();
