@@ -26,9 +26,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static event SystemVariableChangedEventHandler SystemVariableChanged;
 
-        /// <summary>Text written to the host's alert boxes (the example host prints it).</summary>
-        public static Action<string> AlertSink { get; set; } = message => Console.WriteLine("[alert] " + message);
-
         public static object GetSystemVariable(string name)
         {
             if (string.Equals(name, "CTAB", StringComparison.OrdinalIgnoreCase) && DocumentManager.MdiActiveDocument != null)
@@ -51,12 +48,13 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         }
 
         internal static void RaiseSystemVariableChanged(string name) =>
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name));
 
         /// <summary>Raises the host's idle event (the example host does so between commands).</summary>
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
 
-        public static void ShowAlertDialog(string message) => AlertSink(message);
+        /// <summary>The host's alert box: here the message is printed.</summary>
+        public static void ShowAlertDialog(string message) => Console.WriteLine("[alert] " + message);
 
         public static bool? ShowModalWindow(System.Windows.Window window) => window.ShowDialog();
 
@@ -98,9 +96,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class SystemVariableChangedEventArgs : EventArgs
     {
-        public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
+        public SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
-        public bool Changed { get; }
     }
 
     public sealed class DocumentCollectionEventArgs : EventArgs

@@ -197,7 +197,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database db) { _db = db; }
 
         public Transaction TopTransaction => _open.Count == 0 ? null : _open[_open.Count - 1];
-        public int NumberOfActiveTransactions => _open.Count;
 
         public Transaction StartTransaction()
         {
@@ -205,8 +204,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _open.Add(tr);
             return tr;
         }
-
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
 
         internal void End(Transaction tr) { _open.Remove(tr); }
 
@@ -286,7 +283,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Key { get; }
         public ObjectId Value { get; }
         public bool IsCloned { get; }
-        public bool IsPrimary { get; internal set; }
     }
 
     public sealed class IdMapping : IEnumerable, IDisposable
@@ -308,7 +304,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => db.BlockTable.Get(BlockTableRecord.ModelSpace);
-        public static ObjectId GetBlockPaperSpaceId(Database db) => db.BlockTable.Get(BlockTableRecord.PaperSpace);
     }
 
     public sealed class LayoutManager
@@ -320,8 +315,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private static Database Db => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database
             ?? throw new AcRx.Exception(AcRx.ErrorStatus.NotApplicable, "No active document.");
-
-        public int LayoutCount => Db.Layouts.Count();
 
         public string CurrentLayout
         {

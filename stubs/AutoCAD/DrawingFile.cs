@@ -274,11 +274,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var owner = ownerId.Object;
                 if (owner is DBDictionary dict && obj is Layout layout && dict.Contains(layout.LayoutName) && _cloning == DuplicateRecordCloning.Ignore)
                 {
-                    _map.Add(new IdPair(id, dict.GetAt(layout.LayoutName), false) { IsPrimary = true });
+                    _map.Add(new IdPair(id, dict.GetAt(layout.LayoutName), false));
                     return;
                 }
                 var copy = Create(obj);
-                _map.Add(new IdPair(id, copy.ObjectId, true) { IsPrimary = true });
+                _map.Add(new IdPair(id, copy.ObjectId, true));
                 string key = obj is Layout l ? l.LayoutName : (obj.OwnerId.Object as DBDictionary)?.KeyOf(id) ?? "*A" + copy.Handle;
                 Attach(copy, owner, key);
                 Fill(obj, copy);

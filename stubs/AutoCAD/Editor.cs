@@ -60,7 +60,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowNegative { get; set; } = true;
         public bool AllowZero { get; set; } = true;
         public int LowerLimit { get; set; } = int.MinValue;
-        public int UpperLimit { get; set; } = int.MaxValue;
     }
 
     public sealed class PromptKeywordOptions : PromptOptions
@@ -72,7 +71,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public string MessageForAdding { get; set; }
         public bool AllowDuplicates { get; set; }
-        public bool SingleOnly { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
         public event SelectionTextInputEventHandler KeywordInput;
         internal void RaiseKeyword(string keyword) => KeywordInput?.Invoke(this, new SelectionTextInputEventArgs(keyword));
@@ -211,7 +209,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (!int.TryParse(line.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value)) { WriteMessageLine("Requires an integer value."); continue; }
                 if (value < 0 && !options.AllowNegative) { WriteMessageLine("Value must be positive."); continue; }
                 if (value == 0 && !options.AllowZero) { WriteMessageLine("Value must not be zero."); continue; }
-                if (value < options.LowerLimit || value > options.UpperLimit) { WriteMessageLine("Value out of range."); continue; }
+                if (value < options.LowerLimit) { WriteMessageLine("Value out of range."); continue; }
                 return new PromptIntegerResult(PromptStatus.OK, value);
             }
         }

@@ -10,7 +10,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public double GetDistanceTo(Point2d p) => Math.Sqrt((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y));
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1})", X, Y);
     }
 
@@ -20,8 +19,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public static Vector3d XAxis => new Vector3d(1, 0, 0);
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
@@ -35,7 +32,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
-        public double DistanceTo(Point3d p) => (this - p).Length;
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d a, Vector3d v) => new Point3d(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
@@ -94,8 +90,6 @@ namespace Autodesk.AutoCAD.Geometry
         }
 
         public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
 
         public Matrix3d Inverse()
         {

@@ -128,10 +128,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
         public double TwistAngle { get; set; }
         public bool On { get; set; }
-        public bool Locked { get; set; }
         public StandardScaleType StandardScale { get; set; } = StandardScaleType.CustomScale;
         public ObjectId NonRectClipEntityId { get; set; }
-        public bool NonRectClipOn { get; set; }
 
         /// <summary>Paper units per model unit: the viewport's height over its view height.</summary>
         public double CustomScale

@@ -30,13 +30,11 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         public FontDescriptor(string typeFace, bool bold, bool italic, int characterSet, int pitchAndFamily)
         {
-            TypeFace = typeFace; Bold = bold; Italic = italic; CharacterSet = characterSet; PitchAndFamily = pitchAndFamily;
+            TypeFace = typeFace; Bold = bold; Italic = italic;
         }
         public string TypeFace { get; }
         public bool Bold { get; }
         public bool Italic { get; }
-        public int CharacterSet { get; }
-        public int PitchAndFamily { get; }
     }
 }
 
@@ -45,19 +43,16 @@ namespace Autodesk.AutoCAD.Windows
     [Flags]
     public enum PaletteSetStyles { ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8, NameEditable = 16, Snappable = 32, ShowTabForSingle = 64, UsePaletteNameAsTitleForSingle = 128 }
 
-    /// <summary>The host's dockable palette window: here it only keeps its state and its pages' names.</summary>
+    /// <summary>The host's dockable palette window: here it only keeps its state.</summary>
     public class PaletteSet : IDisposable
     {
         private bool _visible;
 
-        public PaletteSet(string name, Guid toolId) { Name = name; ToolId = toolId; }
+        public PaletteSet(string name, Guid toolId) { Name = name; }
 
         public string Name { get; }
-        public Guid ToolId { get; }
         public PaletteSetStyles Style { get; set; }
         public System.Drawing.Size MinimumSize { get; set; }
-        public System.Drawing.Size Size { get; set; }
-        public int Count { get; private set; }
         public bool IsDisposed { get; private set; }
 
         public bool Visible
@@ -66,29 +61,17 @@ namespace Autodesk.AutoCAD.Windows
             set
             {
                 if (IsDisposed) throw new ObjectDisposedException(Name);
-                if (_visible == value) return;
                 _visible = value;
-                StateChanged?.Invoke(this, new PaletteSetStateEventArgs(value ? StateEventIndex.Show : StateEventIndex.Hide));
             }
         }
 
-        public event EventHandler<PaletteSetStateEventArgs> StateChanged;
-
-        /// <summary>Adds a page hosting a WPF element (the element itself stays with the caller).</summary>
-        public void AddVisual(string name, System.Windows.UIElement element) => Count++;
+        /// <summary>Adds a page hosting a WPF element; nothing is drawn here.</summary>
+        public void AddVisual(string name, System.Windows.UIElement element) { }
 
         public void Dispose()
         {
             _visible = false;
             IsDisposed = true;
         }
-    }
-
-    public enum StateEventIndex { Show = 0, Hide = 1 }
-
-    public sealed class PaletteSetStateEventArgs : EventArgs
-    {
-        public PaletteSetStateEventArgs(StateEventIndex state) { NewState = state; }
-        public StateEventIndex NewState { get; }
     }
 }

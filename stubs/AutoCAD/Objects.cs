@@ -36,7 +36,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public RXClass GetRXClass() => new RXClass("AcDb" + GetType().Name);
 
         public void UpgradeOpen() { IsWriteEnabled = true; }
-        public void DowngradeOpen() { IsWriteEnabled = false; }
 
         public void CreateExtensionDictionary()
         {
@@ -136,9 +135,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
         public bool IsPlottable { get; set; } = true;
-        public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
     }
 
     public sealed class LinetypeTableRecord : SymbolTableRecord { }
@@ -160,8 +156,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Explodable { get; set; } = true;
         public ObjectId LayoutId { get; internal set; }
         public bool IsLayout => !LayoutId.IsNull;
-        public bool IsAnonymous => Name.StartsWith("*", StringComparison.Ordinal);
-        public bool HasAttributeDefinitions => this.Cast<ObjectId>().Any(id => id.Object is AttributeDefinition);
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -365,7 +359,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Vertices.Insert(index, (point, bulge));
 
         public Point2d GetPoint2dAt(int index) => Vertices[index].Point;
-        public Point3d GetPoint3dAt(int index) => new Point3d(Vertices[index].Point.X, Vertices[index].Point.Y, Elevation);
         public double GetBulgeAt(int index) => Vertices[index].Bulge;
 
         public override Extents3d GeometricExtents => Extents3d.Of(Vertices.Select(v => new Point3d(v.Point.X, v.Point.Y, Elevation)));
@@ -558,7 +551,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double PatternScale { get; set; } = 1.0;
         public string PatternName { get; private set; } = "SOLID";
         public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
-        public int NumberOfLoops => Loops.Count;
 
         public void SetHatchPattern(HatchPatternType type, string name)
         {
