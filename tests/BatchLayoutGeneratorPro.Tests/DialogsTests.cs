@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Serialization;
 using System.Text.Json;
 using App.Licensing;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -338,18 +336,13 @@ namespace BatchLayoutGeneratorPro.Tests
         // ---- helpers -----------------------------------------------------------------------
 
         /// <summary>
-        /// GR_Palette behind the gate. The palette's constructor builds its WPF view, which can't
-        /// load under Mono: an instance made without it, holding a new view model, stands in for
-        /// it, and BoundaryPaletteSet.Show does the rest (monitor on, current selection loaded).
+        /// GR_Palette behind the gate: BoundaryPaletteSet.Show builds the palette (its view over a new
+        /// view model), turns the monitor on and loads the current selection.
         /// </summary>
         private static BoundaryRoleViewModel OpenPalette()
         {
-            var vm = new BoundaryRoleViewModel();
-            var palette = FormatterServices.GetUninitializedObject(typeof(BoundaryPaletteSet));
-            typeof(BoundaryPaletteSet).GetField("<ViewModel>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(palette, vm);
-            typeof(BoundaryPaletteSet).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, palette);
             BoundaryPaletteSet.Show();
-            return vm;
+            return BoundaryPaletteSet.GetViewModel();
         }
 
         /// <summary>Runs an action, then puts the shared settings and their file back.</summary>

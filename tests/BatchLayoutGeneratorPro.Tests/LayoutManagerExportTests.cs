@@ -11,9 +11,10 @@ using Xunit;
 namespace BatchLayoutGeneratorPro.Tests
 {
     /// <summary>
-    /// GR_LayoutManager and GR_EXPORTLAYOUT behind the licence gate. LayoutWindowCoordinator can't
-    /// load under Mono (its views need WPF), so the view models are wired to LayoutCommands and
-    /// LayoutExporter the way the coordinator joins them.
+    /// GR_LayoutManager and GR_EXPORTLAYOUT behind the licence gate. Under Mono no XAML loads, so
+    /// the coordinator's views can't be built (their constructors fill the NumberingCombo the XAML
+    /// names): the view models are wired to LayoutCommands and LayoutExporter the way
+    /// LayoutWindowCoordinator joins them.
     /// </summary>
     public class LayoutManagerExportTests
     {

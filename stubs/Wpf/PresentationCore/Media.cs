@@ -1,7 +1,8 @@
 // Stand-in for WPF's PresentationCore under Mono (not the real library): plain data holders that
 // let the plug-in's classes load and its icon code run; nothing is drawn. Only the members the
-// plug-in uses, plus getters for what the constructors store. Freezable, DependencyObject and Rect
-// come from the WindowsBase stand-in (stubs/Wpf/WindowsBase).
+// plug-in uses, plus getters for what the constructors store (UIElement: the members the views'
+// code uses, as plain values). Freezable, DependencyObject and Rect come from the WindowsBase
+// stand-in (stubs/Wpf/WindowsBase).
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
@@ -13,11 +14,31 @@ namespace System.Windows
     {
         /// <summary>Nothing is ever shown here.</summary>
         public bool IsVisible => false;
+        public bool IsEnabled { get; set; } = true;
+        public Visibility Visibility { get; set; }
+
+        /// <summary>No element takes the keyboard focus here: the focus events are never raised.</summary>
+        public bool IsKeyboardFocusWithin => false;
+        public event Input.KeyboardFocusChangedEventHandler GotKeyboardFocus;
+        public event Input.KeyboardFocusChangedEventHandler LostKeyboardFocus;
     }
+
+    public enum Visibility { Visible = 0, Hidden = 1, Collapsed = 2 }
+
+    public class RoutedEventArgs : EventArgs
+    {
+        public bool Handled { get; set; }
+    }
+
+    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
 }
 
 namespace System.Windows.Input
 {
+    public class KeyboardFocusChangedEventArgs : RoutedEventArgs { }
+
+    public delegate void KeyboardFocusChangedEventHandler(object sender, KeyboardFocusChangedEventArgs e);
+
     public static class CommandManager
     {
         public static event EventHandler RequerySuggested;

@@ -1,26 +1,77 @@
 // Stand-in for WPF's PresentationFramework under Mono (not the real library): windows that open
 // nothing and dialogs that answer at once, so that the plug-in's classes load and its non-UI code
-// runs. Only the members the plug-in uses outside its XAML views; the controls below are empty so
-// that the view classes, whose fields name them, can load (the views themselves can't be shown).
+// runs. Only the members the plug-in uses. The views can be constructed but show nothing: no XAML
+// is loaded (Application.LoadComponent does nothing), so their named elements stay null and no
+// handler named in the XAML is attached; the controls are plain holders of the values set on them.
+using System.Collections;
+using System.ComponentModel;
 using System.Globalization;
 
 namespace System.Windows
 {
-    public class FrameworkElement : UIElement
+    public class Application
     {
-        public object DataContext { get; set; }
+        /// <summary>No XAML is loaded here: the component is left as its constructor made it.</summary>
+        public static void LoadComponent(object component, Uri resourceLocator) { }
     }
 
-    public class Window : FrameworkElement
+    public class FrameworkElement : UIElement
     {
-        /// <summary>Never raised: no window opens here.</summary>
-        public event EventHandler Closed { add { } remove { } }
+        public static readonly DependencyProperty DataContextProperty = DependencyProperty.Register(nameof(DataContext),
+            typeof(object), typeof(FrameworkElement), new PropertyMetadata(null, (d, e) => ((FrameworkElement)d).DataContextChanged?.Invoke(d, e)));
+
+        public object DataContext
+        {
+            get => GetValue(DataContextProperty);
+            set => SetValue(DataContextProperty, value);
+        }
+
+        public event DependencyPropertyChangedEventHandler DataContextChanged;
+
+        /// <summary>Nothing is laid out here: never loaded, and Loaded is never raised.</summary>
+        public bool IsLoaded => false;
+        public event RoutedEventHandler Loaded;
+
+        /// <summary>No resources are loaded here.</summary>
+        public object TryFindResource(object resourceKey) => null;
+    }
+
+    public static class SystemColors
+    {
+        public static Media.SolidColorBrush ControlTextBrush { get; } = new Media.SolidColorBrush(Media.Color.FromRgb(0, 0, 0));
+    }
+
+    public class Window : Controls.ContentControl
+    {
+        private bool _closed;
+
+        public event CancelEventHandler Closing;
+        public event EventHandler Closed;
+
+        public bool? DialogResult { get; set; }
 
         /// <summary>No window can open here: the dialog reads as dismissed.</summary>
         public bool? ShowDialog() => null;
         public void Show() { }
-        public void Close() { }
         public bool Activate() => false;
+
+        /// <summary>As for a window never shown: Closing (which may cancel), then Closed, once.</summary>
+        public void Close()
+        {
+            if (_closed) return;
+            var e = new CancelEventArgs();
+            Closing?.Invoke(this, e);
+            if (e.Cancel) return;
+            _closed = true;
+            Closed?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>There is no element tree here: only a window is its own window.</summary>
+        public static Window GetWindow(DependencyObject dependencyObject)
+        {
+            if (dependencyObject == null) throw new ArgumentNullException(nameof(dependencyObject));
+            return dependencyObject as Window;
+        }
     }
 
     public enum MessageBoxButton { OK = 0, OKCancel = 1, YesNoCancel = 3, YesNo = 4 }
@@ -56,24 +107,97 @@ namespace System.Windows.Controls
 {
     public enum Orientation { Horizontal = 0, Vertical = 1 }
 
-    public class UserControl : FrameworkElement { }
+    public class Control : FrameworkElement { }
+    public class ContentControl : Control { }
+    public class HeaderedContentControl : ContentControl { }
+    public class UserControl : ContentControl { }
+    public class TabItem : HeaderedContentControl { }
+    public class Panel : FrameworkElement { }
+    public class StackPanel : Panel { }
 
-    // Types of the views' named elements.
-    public class Button : FrameworkElement { }
-    public class ComboBox : FrameworkElement { }
-    public class DataGrid : FrameworkElement { }
-    public class ListBox : FrameworkElement { }
-    public class StackPanel : FrameworkElement { }
-    public class TabControl : FrameworkElement { }
-    public class TabItem : FrameworkElement { }
-    public class TextBlock : FrameworkElement { }
-    public class TextBox : FrameworkElement { }
+    public class ItemsControl : Control
+    {
+        public IEnumerable ItemsSource { get; set; }
+    }
+
+    public class ComboBox : Primitives.Selector { }
+    public class ListBox : Primitives.Selector { }
+    public class TabControl : Primitives.Selector { }
+
+    public class DataGrid : Primitives.MultiSelector
+    {
+        /// <summary>Nothing scrolls here.</summary>
+        public void ScrollIntoView(object item) { }
+    }
+
+    public class Button : Primitives.ButtonBase { }
+
+    public class TextBlock : FrameworkElement
+    {
+        public string Text { get; set; } = string.Empty;
+        public Media.Brush Foreground { get; set; }
+    }
+
+    public class TextBox : Primitives.TextBoxBase
+    {
+        public string Text { get; set; } = string.Empty;
+        public void Clear() => Text = string.Empty;
+    }
+
+    public class SelectionChangedEventArgs : RoutedEventArgs { }
+    public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
+
+    public class TextChangedEventArgs : RoutedEventArgs { }
+    public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
+}
+
+// No user acts here: the events of the controls below are never raised.
+namespace System.Windows.Controls.Primitives
+{
+    public class Selector : ItemsControl
+    {
+        public object SelectedItem { get; set; }
+        public event SelectionChangedEventHandler SelectionChanged;
+    }
+
+    public class MultiSelector : Selector
+    {
+        public IList SelectedItems { get; } = new ArrayList();
+    }
+
+    public class ButtonBase : ContentControl
+    {
+        public event RoutedEventHandler Click;
+    }
+
+    public class TextBoxBase : Control
+    {
+        public event TextChangedEventHandler TextChanged;
+    }
 }
 
 namespace System.Windows.Documents
 {
-    public class Hyperlink : DependencyObject { }
-    public class Run : DependencyObject { }
+    public class Hyperlink : DependencyObject
+    {
+        public Uri NavigateUri { get; set; }
+        public event Navigation.RequestNavigateEventHandler RequestNavigate;
+    }
+
+    public class Run : DependencyObject
+    {
+        public string Text { get; set; } = string.Empty;
+    }
+}
+
+namespace System.Windows.Navigation
+{
+    public class RequestNavigateEventArgs : RoutedEventArgs
+    {
+        public Uri Uri { get; set; }
+    }
+
+    public delegate void RequestNavigateEventHandler(object sender, RequestNavigateEventArgs e);
 }
 
 namespace System.Windows.Data
