@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Navigation;
 using App.Licensing;
-using BatchLayoutGeneratorPro.Views.Controls;
 
 namespace BatchLayoutGeneratorPro.Views
 {
@@ -13,12 +12,17 @@ namespace BatchLayoutGeneratorPro.Views
     /// </summary>
     public partial class AboutWindow : Window
     {
-        private const string ProductDisplayName = "Batch Layout Generator Pro";
+        public const string ProductDisplayName = "Batch Layout Generator Pro";
+
+        private bool _showLicenseTab;
 
         public AboutWindow()
         {
             InitializeComponent();
+        }
 
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             ProductNameText.Text = ProductDisplayName;
             VersionText.Text = "Version " + (version?.ToString(3) ?? "unknown");
@@ -28,22 +32,13 @@ namespace BatchLayoutGeneratorPro.Views
             ProductLinkText.Text = LicenseService.ProductPageUrl;
             SupportLink.NavigateUri = new Uri("mailto:" + LicenseService.SupportEmail);
             SupportLinkText.Text = LicenseService.SupportEmail;
-
-            // Set before the panel's Loaded, so its first Refresh draws this identity.
-            LicensePanel.Options = new LicensePanelOptions
-            {
-                ProductName = ProductDisplayName,
-                ProductCode = LicenseService.AnnualProductCode,
-                ApiBaseUrl = LicenseService.LicenseApiUrl,
-                RenewUrl = LicenseService.ProductPageUrl,
-                KeyPlaceholder = "XXXX-XXXX-XXXX-XXXX"
-            };
+            if (_showLicenseTab) Tabs.SelectedItem = LicenseTab;
         }
 
-        /// <summary>Selects the License tab; call before showing the window.</summary>
+        /// <summary>Selects the License tab when the window loads; call before showing the window.</summary>
         public void ShowLicenseTab()
         {
-            Tabs.SelectedItem = LicenseTab;
+            _showLicenseTab = true;
         }
 
         private void Link_RequestNavigate(object sender, RequestNavigateEventArgs e)

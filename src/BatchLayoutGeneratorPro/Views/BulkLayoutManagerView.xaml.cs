@@ -1,4 +1,3 @@
-using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -19,7 +18,6 @@ namespace BatchLayoutGeneratorPro.Views
         public BulkLayoutManagerView()
         {
             InitializeComponent();
-            NumberingCombo.ItemsSource = Enum.GetValues(typeof(NumberingPosition));
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using System.ComponentModel;
 using System.Windows;
 using BatchLayoutGeneratorPro.ViewModels;
@@ -17,7 +16,6 @@ namespace BatchLayoutGeneratorPro.Views
         public ExportLayoutView()
         {
             InitializeComponent();
-            NumberingCombo.ItemsSource = Enum.GetValues(typeof(NumberingPosition));
         }
 
         /// <summary>

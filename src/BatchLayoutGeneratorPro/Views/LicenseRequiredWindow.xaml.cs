@@ -10,7 +10,7 @@ namespace BatchLayoutGeneratorPro.Views
         public LicenseRequiredWindow(string message)
         {
             InitializeComponent();
-            MessageText.Text = message ?? string.Empty;
+            DataContext = message ?? string.Empty;
         }
 
         private void OkBtn_Click(object sender, RoutedEventArgs e)

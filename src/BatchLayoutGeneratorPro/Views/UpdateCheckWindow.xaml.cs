@@ -20,13 +20,16 @@ namespace BatchLayoutGeneratorPro.Views
             InitializeComponent();
             _checker = checker;
             _info = info;
-            CurrentVersionText.Text = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? string.Empty;
-            if (info != null) Render(info);
         }
 
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
-            if (_info != null) return;
+            CurrentVersionText.Text = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? string.Empty;
+            if (_info != null)
+            {
+                Render(_info);
+                return;
+            }
 
             StatusText.Text = "Checking for updates…";
 
