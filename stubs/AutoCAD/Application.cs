@@ -56,9 +56,22 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         /// <summary>The host's alert box: here the message is printed.</summary>
         public static void ShowAlertDialog(string message) => Console.WriteLine("[alert] " + message);
 
-        public static bool? ShowModalWindow(System.Windows.Window window) => window.ShowDialog();
+        private static readonly List<object> Shown = new List<object>();
 
-        public static void ShowModelessWindow(IntPtr owner, System.Windows.Window window, bool persistSizeAndPosition) => window.Show();
+        /// <summary>The windows the host was asked to show (modal or modeless), in order.</summary>
+        public static IReadOnlyList<object> ShownWindows => Shown;
+
+        public static bool? ShowModalWindow(System.Windows.Window window)
+        {
+            Shown.Add(window);
+            return window.ShowDialog();
+        }
+
+        public static void ShowModelessWindow(IntPtr owner, System.Windows.Window window, bool persistSizeAndPosition)
+        {
+            Shown.Add(window);
+            window.Show();
+        }
 
         public static void UpdateScreen() { }
     }

@@ -1,38 +1,53 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows;
 using App.Licensing;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 using BatchLayoutGeneratorPro.Models;
 using BatchLayoutGeneratorPro.ViewModels;
 using Xunit;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BatchLayoutGeneratorPro.Tests
 {
     /// <summary>
-    /// GR_LayoutManager and GR_EXPORTLAYOUT behind the licence gate. Under Mono no XAML loads, so
-    /// the coordinator's views can't be built (their constructors fill the NumberingCombo the XAML
-    /// names): the view models are wired to LayoutCommands and LayoutExporter the way
-    /// LayoutWindowCoordinator joins them.
+    /// GR_LayoutManager and GR_EXPORTLAYOUT behind the licence gate: the windows are opened through
+    /// LayoutWindowCoordinator as the commands do, and driven through the commands of the view
+    /// model each window hands to its bindings. The coordinator keeps one window per kind, tied to
+    /// a drawing: every drawing a test opens is closed after it, which tears its window down.
     /// </summary>
-    public class LayoutManagerExportTests
+    public class LayoutManagerExportTests : IDisposable
     {
-        private static Document DrawingWith(params string[] names)
+        private readonly List<Document> _drawings = new List<Document>();
+
+        public void Dispose()
+        {
+            foreach (var doc in _drawings.Where(d => !d.IsDisposed)) AcApp.DocumentManager.Close(doc);
+        }
+
+        private Document DrawingWith(params string[] names)
         {
             var doc = PluginHost.Open();
+            _drawings.Add(doc);
             LayoutManager.Current.RenameLayout("Layout1", names[0]);
             foreach (var name in names.Skip(1)) LayoutManager.Current.CreateLayout(name);
             return doc;
         }
 
-        private static BulkLayoutManagerViewModel OpenManager(Document doc)
+        /// <summary>Runs what the command runs after the licence gate; returns the one window it handed to the host.</summary>
+        private static Window Show(Action<Document, Editor> open, Document doc)
         {
-            var vm = new BulkLayoutManagerViewModel(LayoutCommands.ReadLayouts(doc.Database, doc.Editor));
-            vm.ReloadRequested += (_, _) => LayoutCommands.RefreshLayouts(vm, doc, doc.Editor);
-            vm.ApplyRequested += (_, updated) => LayoutCommands.ApplyChanges(vm, doc, doc.Editor, updated);
-            return vm;
+            int shown = AcApp.ShownWindows.Count;
+            PluginHost.Run("", () => open(doc, doc.Editor));
+            return (Window)AcApp.ShownWindows.Skip(shown).Single();
         }
+
+        private static BulkLayoutManagerViewModel OpenManager(Document doc) =>
+            (BulkLayoutManagerViewModel)Show(LayoutWindowCoordinator.OpenBulkLayoutManager, doc).DataContext;
 
         private static LayoutRenameItem Select(BulkLayoutManagerViewModel vm, string name)
         {
@@ -52,7 +67,10 @@ namespace BatchLayoutGeneratorPro.Tests
         public void LayoutManagerDeletesThenRenamesThenReordersTheLayouts()
         {
             var doc = DrawingWith("Cover", "Plan", "Section", "Detail", "Notes");
-            var vm = OpenManager(doc);
+            var window = Show(LayoutWindowCoordinator.OpenBulkLayoutManager, doc);
+            var vm = (BulkLayoutManagerViewModel)window.DataContext;
+            bool closed = false;
+            window.Closed += (_, _) => closed = true;
 
             Select(vm, "Plan");
             vm.MarkForDeletionCommand.Execute(null);
@@ -68,6 +86,13 @@ namespace BatchLayoutGeneratorPro.Tests
             Assert.Equal(new[] { "Title", "Plan", "Notes", "Detail" }, vm.Layouts.Select(l => l.OriginalName));
             Assert.Equal(new[] { 1, 2, 3, 4 }, vm.Layouts.Select(l => l.CurrentTabOrder));
             Assert.True(vm.IsStatusSuccess, vm.StatusMessage);
+
+            // Another drawing made active: Reload reads that one; closing it tears the window down.
+            var other = DrawingWith("Other");
+            vm.ReloadCommand.Execute(null);
+            Assert.Equal(new[] { "Other" }, vm.Layouts.Select(l => l.OriginalName));
+            AcApp.DocumentManager.Close(other);
+            Assert.True(closed);
         }
 
         [Theory]
@@ -128,8 +153,10 @@ namespace BatchLayoutGeneratorPro.Tests
             string dir = Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "out"));
             doc.Database.SaveAs(Path.Combine(dir, "job.dwg"), DwgVersion.Current);
-            var vm = new ExportLayoutViewModel(LayoutExporter.ReadExportableLayouts(doc.Database, doc.Editor));
-            vm.ExportRequested += (_, layouts) => LayoutExporter.RunExport(vm, doc, doc.Editor, layouts);
+            var window = Show(LayoutWindowCoordinator.OpenBatchExporter, doc);
+            var vm = (ExportLayoutViewModel)window.DataContext;
+            bool closed = false;
+            window.Closed += (_, _) => closed = true;
 
             vm.Layouts.First(l => l.OriginalLayoutName == "Notes").IsSelected = false;
             vm.PrefixText = "A-";
@@ -142,6 +169,15 @@ namespace BatchLayoutGeneratorPro.Tests
                 Assert.Equal(new[] { "Model", layout }, ReadDrawing(Path.Combine(vm.OutputDirectory, "A-" + layout + ".dwg")).Layouts());
             Assert.Equal(new[] { "Model", "Plan", "Section", "Detail", "Notes" }, doc.Database.Layouts());
             Directory.Delete(dir, true);
+
+            // Another drawing made active: the command run again reloads the open window for it;
+            // closing that drawing tears the window down.
+            var other = DrawingWith("Other");
+            output = PluginHost.Run("", () => LayoutWindowCoordinator.OpenBatchExporter(other, other.Editor));
+            Assert.Contains("Batch Layout Exporter is already open", output);
+            Assert.Equal(new[] { "Other" }, vm.Layouts.Select(l => l.OriginalLayoutName));
+            AcApp.DocumentManager.Close(other);
+            Assert.True(closed);
         }
 
         [Theory]
@@ -188,8 +224,8 @@ namespace BatchLayoutGeneratorPro.Tests
             var doc = DrawingWith("Plan", "Section");
             string dir = Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            var vm = new ExportLayoutViewModel(LayoutExporter.ReadExportableLayouts(doc.Database, doc.Editor)) { OutputDirectory = dir };
-            vm.ExportRequested += (_, layouts) => LayoutExporter.RunExport(vm, doc, doc.Editor, layouts);
+            var vm = (ExportLayoutViewModel)Show(LayoutWindowCoordinator.OpenBatchExporter, doc).DataContext;
+            vm.OutputDirectory = dir;
 
             string output = PluginHost.Run("", () => vm.ExportCommand.Execute(null));
 

@@ -1,15 +1,19 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using App.Licensing;
 using BatchLayoutGeneratorPro.Abstractions;
+using BatchLayoutGeneratorPro.ViewModels;
+using BatchLayoutGeneratorPro.Views;
 using Xunit;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BatchLayoutGeneratorPro.Tests
 {
     /// <summary>
-    /// GR_CheckUpdates' checker against a manifest served on this machine (the running build is
-    /// 1.0.0), and the throttle of the check at load.
+    /// GR_CheckUpdates' window and its checker against a manifest served on this machine (the
+    /// running build is 1.0.0), and the throttle of the check at load.
     /// </summary>
     public class UpdateCheckTests
     {
@@ -38,6 +42,12 @@ namespace BatchLayoutGeneratorPro.Tests
                 Assert.Equal("http://127.0.0.1/blgp.zip", info.DownloadUrl);
                 Assert.Equal("2025-05-01", info.ReleasedDate);
             }
+
+            // The command hands its window to the host (no XAML loads here, so no check runs in it).
+            PluginHost.Start();
+            int shown = AcApp.ShownWindows.Count;
+            new Commands().CheckForUpdates();
+            Assert.IsType<UpdateCheckWindow>(Assert.Single(AcApp.ShownWindows.Skip(shown)));
         }
 
         [Theory]
