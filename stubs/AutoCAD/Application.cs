@@ -64,12 +64,14 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static bool? ShowModalWindow(System.Windows.Window window)
         {
             Shown.Add(window);
+            Console.WriteLine("[host] dialog " + window.GetType().Name);
             return window.ShowDialog();
         }
 
         public static void ShowModelessWindow(IntPtr owner, System.Windows.Window window, bool persistSizeAndPosition)
         {
             Shown.Add(window);
+            Console.WriteLine("[host] window " + window.GetType().Name);
             window.Show();
         }
 
