@@ -42,12 +42,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database => _db;
         internal DBObject Object => _db?.Lookup(_handle);
 
-        public DBObject GetObject(OpenMode mode)
-        {
-            var tr = _db?.TransactionManager.TopTransaction;
-            if (tr == null) throw new AcRx.Exception(AcRx.ErrorStatus.NotApplicable, "No transaction is open.");
-            return tr.GetObject(this, mode);
-        }
 
         public bool Equals(ObjectId other) => ReferenceEquals(_db, other._db) && _handle == other._handle;
         public override bool Equals(object obj) => obj is ObjectId o && Equals(o);

@@ -204,8 +204,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool Contains(string key) => _entries.TryGetValue(key, out var id) && !id.IsErased;
 
-        public bool Contains(ObjectId id) => _entries.ContainsValue(id) && !id.IsErased;
-
         public ObjectId GetAt(string key) =>
             Contains(key) ? _entries[key] : throw new AcRx.Exception(AcRx.ErrorStatus.KeyNotFound, "eKeyNotFound: " + key);
 
@@ -228,12 +226,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!_entries.Remove(key)) throw new AcRx.Exception(AcRx.ErrorStatus.KeyNotFound, "eKeyNotFound: " + key);
         }
 
-        public void Remove(ObjectId id)
-        {
-            var key = _entries.FirstOrDefault(e => e.Value == id).Key;
-            if (key == null) throw new AcRx.Exception(AcRx.ErrorStatus.KeyNotFound, "eKeyNotFound");
-            _entries.Remove(key);
-        }
 
         internal string KeyOf(ObjectId id) => _entries.FirstOrDefault(e => e.Value == id).Key;
         internal void Rekey(ObjectId id, string newKey)
