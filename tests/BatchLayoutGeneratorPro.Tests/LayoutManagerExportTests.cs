@@ -168,6 +168,21 @@ namespace BatchLayoutGeneratorPro.Tests
             foreach (var layout in new[] { "Plan", "Section", "Detail" })
                 Assert.Equal(new[] { "Model", layout }, ReadDrawing(Path.Combine(vm.OutputDirectory, "A-" + layout + ".dwg")).Layouts());
             Assert.Equal(new[] { "Model", "Plan", "Section", "Detail", "Notes" }, doc.Database.Layouts());
+
+            // A second export from the same window, after an edit: the drawing's own file gets the
+            // edit, and the first export's files keep only their one layout.
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var model = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                model.AppendEntity(new DBText { TextString = "edit between exports" });
+                tr.Commit();
+            }
+            foreach (var item in vm.Layouts) item.IsSelected = item.OriginalLayoutName == "Notes";
+            PluginHost.Run("", () => vm.ExportCommand.Execute(null));
+            Assert.Equal(Path.Combine(dir, "job.dwg"), doc.Database.Filename);
+            Assert.Contains("edit between exports", File.ReadAllText(Path.Combine(dir, "job.dwg")));
+            foreach (var layout in new[] { "Plan", "Section", "Detail" })
+                Assert.Equal(new[] { "Model", layout }, ReadDrawing(Path.Combine(vm.OutputDirectory, "A-" + layout + ".dwg")).Layouts());
             Directory.Delete(dir, true);
 
             // Another drawing made active: the command run again reloads the open window for it;

@@ -75,8 +75,8 @@ namespace App.Licensing
                 return;
             }
 
-            // Each export saves the database under a new name, so the drawing needs an existing
-            // file to save back to first.
+            // Each export saves the database under a new name, so the drawing needs a file of its
+            // own to save back to afterwards.
             if (String.IsNullOrWhiteSpace(document.Database.Filename))
             {
                 HostServices.Dialogs.ShowAlert("The drawing must be saved before exporting layouts.\n\nPlease save the drawing and try again.");
@@ -85,6 +85,7 @@ namespace App.Licensing
             }
 
             string dir = ems.OutputDirectory;
+            string own = document.Database.Filename;
             int ok = 0;
             int lost = 0;
 
@@ -129,6 +130,13 @@ namespace App.Licensing
                     }
                     ems.ExportProgress++;
                     DispatcherPump.PumpMessages();
+                }
+
+                // Saves the drawing back to its own file, so it stays tied to it and a later
+                // export leaves the exported files as they are.
+                using (document.LockDocument())
+                {
+                    document.Database.SaveAs(own, true, DwgVersion.AC1032, document.Database.SecurityParameters);
                 }
 
                 if (lost == 0)
