@@ -60,6 +60,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId this[int index] => _ids[index];
         public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
         public bool Contains(ObjectId id) => _ids.Contains(id);
+        internal void RemoveAll(Predicate<ObjectId> match) => _ids.RemoveAll(match);
         public IEnumerator<ObjectId> GetEnumerator() => _ids.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -170,6 +171,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void SaveAs(string fileName, DwgVersion version) => SaveAs(fileName, false, version, null);
 
+        /// <summary>Leaves in ids only the objects that no live object of the drawing points at.</summary>
+        public void Purge(ObjectIdCollection ids)
+        {
+            var used = new HashSet<ObjectId>(DrawingFile.Pointers(this));
+            ids.RemoveAll(used.Contains);
+        }
+
         /// <summary>
         /// Copies the objects and everything they own or point at into the database that owns
         /// ownerId. Named table records that the target already holds are mapped, not copied.
@@ -211,8 +219,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     /// <summary>
     /// Objects are edited in place. Aborting (disposing without Commit) removes the objects that
-    /// were added through this transaction again and brings back the layouts deleted while it was
-    /// open; a nested transaction's commit hands those deletes on to the one around it.
+    /// were added through this transaction again and takes back the erasing of objects opened for
+    /// write through it; a nested transaction's commit hands those on to the one around it. As on
+    /// the host, what the layout manager deletes is not taken back.
     /// </summary>
     public sealed class Transaction : IDisposable
     {
@@ -237,6 +246,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var obj = id.Object;
             if (obj == null || (obj.IsErased && !openErased)) throw new AcRx.Exception(AcRx.ErrorStatus.WasErased, "eWasErased");
             obj.IsWriteEnabled = mode == OpenMode.ForWrite;
+            if (mode == OpenMode.ForWrite)
+            {
+                bool erased = obj.IsErased;
+                _undo.Add(() => obj.IsErased = erased);
+            }
             return obj;
         }
 
@@ -244,9 +258,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (add && !_added.Contains(obj)) _added.Add(obj);
         }
-
-        /// <summary>A change made while this transaction is open that an abort takes back (layout deletes).</summary>
-        internal void OnAbort(Action undo) => _undo.Add(undo);
 
         public void Commit()
         {
@@ -376,14 +387,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (layout.ModelType) throw new AcRx.Exception(AcRx.ErrorStatus.NotApplicable, "The Model layout cannot be deleted.");
             if (db.Layouts.Count(l => !l.ModelType) == 1)
                 throw new AcRx.Exception(AcRx.ErrorStatus.NotApplicable, "The last paper space layout cannot be deleted.");
-            var orders = db.Layouts.ToDictionary(l => l, l => l.TabOrder);
-            var current = db.CurrentLayoutId;
-            db.TransactionManager.TopTransaction?.OnAbort(() =>
-            {
-                layout.Erase(false);
-                foreach (var pair in orders) pair.Key.TabOrderRaw = pair.Value;
-                db.CurrentLayoutId = current;
-            });
             if (db.CurrentLayoutId == id)
                 db.CurrentLayoutId = db.Layouts.Where(l => !l.ModelType && l != layout).OrderBy(l => l.TabOrder).First().ObjectId;
             layout.Erase();

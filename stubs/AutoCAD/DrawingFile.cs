@@ -57,6 +57,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return false;
         }
 
+        /// <summary>The ids that the live objects point at: a layer, a text style, a block, a hatch's boundary.</summary>
+        internal static IEnumerable<ObjectId> Pointers(Database db) =>
+            db.AllObjects.Where(o => !Gone(o)).SelectMany(o => Stored(o.GetType())
+                .Where(p => p.PropertyType == typeof(ObjectId)).Select(p => (ObjectId)p.GetValue(o))
+                .Concat(o is Hatch h ? h.Loops : Enumerable.Empty<ObjectId>()));
+
         private static string H(ObjectId id) => id.IsNull || id.IsErased ? "0" : id.Handle.Value.ToString(Inv);
 
         private static IEnumerable<(string, string)> Lists(DBObject obj)

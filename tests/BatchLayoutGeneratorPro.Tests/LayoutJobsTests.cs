@@ -126,6 +126,8 @@ namespace BatchLayoutGeneratorPro.Tests
             var doc = PluginHost.Open();
             DrawPlanTemplates();
             var saved = SaveAssembly(doc.Database, "Road", string.Empty, "Plan A", "Plan B");
+            saved.PageList[1].ViewportDataList.Add(new ViewportData { RepeatOnAllPages = true });
+            LayoutStore.SaveAssemblies(doc.Database, new List<LayoutAssembly> { saved });
 
             string output = Insert(doc, "100,50");
 
@@ -139,6 +141,7 @@ namespace BatchLayoutGeneratorPro.Tests
             Assert.Equal((400.0, 250.0), (extents.MaxPoint.X - extents.MinPoint.X, extents.MaxPoint.Y - extents.MinPoint.Y));
             var data = LayoutStore.LoadViewportMapping(blocks["GR_VP_Plan B_1"].ObjectId);
             Assert.Equal((saved.AssemblyId.ToString(), "Road", "Plan B", "Plan B"), (data.AssemblyId, data.AssemblyName, data.PageName, data.AssemblyViewportTag));
+            Assert.True(data.RepeatOnAllPages);
         }
 
         [Fact]
@@ -354,6 +357,13 @@ namespace BatchLayoutGeneratorPro.Tests
             Assert.Equal("1/1 ", Report(result));
             Assert.Equal(new[] { "Model", "Layout1", "Ext - Plan A - 1" }, doc.Database.Layouts());
             Assert.Equal(new Point2d(110, 150), Viewports(doc.Database, "Ext - Plan A - 1")[2].ViewCenter);
+
+            // A layout of the drawing's own that shares its name with the template's is kept, not
+            // taken over as the new sheet.
+            LayoutManager.Current.CreateLayout("Plan B");
+            SetPage(blocks["GR_VP_Plan B_1"].ObjectId, 2);
+            PluginHost.Run(null, () => result = LayoutSynchronizer.GenerateLayouts(doc, new[] { blocks["GR_VP_Plan B_1"].ObjectId }));
+            Assert.Equal(new[] { "Model", "Layout1", "Ext - Plan A - 1", "Plan B", "Ext - Plan B - 2" }, doc.Database.Layouts());
         }
 
         [Theory]

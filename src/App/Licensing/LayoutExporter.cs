@@ -189,13 +189,18 @@ namespace App.Licensing
                                 others.Add(l.Key);
                             }
                         }
+                        // Each other layout and its paper space block are erased through the
+                        // transaction, not deleted through the layout manager, so the abort below
+                        // brings them back.
                         foreach (var key in others)
                         {
-                            LayoutManager.Current.DeleteLayout(key);
+                            var other = (Layout)tr.GetObject(lays.GetAt(key), OpenMode.ForWrite);
+                            tr.GetObject(other.BlockTableRecordId, OpenMode.ForWrite).Erase();
+                            other.Erase();
                         }
 
                         // The database is saved under the export path with only the model and this
-                        // layout; the abort then brings the deleted layouts back for later exports.
+                        // layout; the abort then brings the erased layouts back for later exports.
                         a.Database.SaveAs(c, false, DwgVersion.AC1032, a.Database.SecurityParameters);
                         tr.Abort();
                     }

@@ -59,8 +59,8 @@ namespace App.Licensing
                     // The side database is created without a default drawing, because ReadDwgFile
                     // fills it in.
                     sourceDb = new Database(false, true);
-                    sourceDb.ReadDwgFile(assembly.DWTPath, FileShare.Read, true, string.Empty);
                     disposeSourceDb = true;
+                    sourceDb.ReadDwgFile(assembly.DWTPath, FileShare.Read, true, string.Empty);
                 }
 
                 Dg(string.Concat(
@@ -511,11 +511,15 @@ namespace App.Licensing
                     }
                 }
 
-                // Remaining cloned support objects are erased explicitly, best effort.
+                // Remaining cloned support objects are erased explicitly, best effort. Purge first
+                // keeps back those that something still uses, such as a layer or linetype that the
+                // new frames are on.
+                var unused = new ObjectIdCollection(plan.GetClonedIds().Where(id => !id.IsNull && !id.IsErased).ToArray());
+                db.Purge(unused);
                 int purged = 0;
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
-                    foreach (ObjectId objectId in plan.GetClonedIds())
+                    foreach (ObjectId objectId in unused)
                     {
                         try
                         {
@@ -1090,7 +1094,8 @@ namespace App.Licensing
                         Notes = "Auto-generated viewport frame for layout \"" + page.PageName + "\".",
                         PageNumber = vpInfo.PageNumber,
                         CustomScale = vpInfo.CustomScale,
-                        ShowHatching = vpInfo.ShowHatching
+                        ShowHatching = vpInfo.ShowHatching,
+                        RepeatOnAllPages = vpInfo.RepeatOnAllPages
                     };
                     xrecordQueue.Add(new ValueTuple<ObjectId, ViewportData>(vpBrId, vpData));
                 }

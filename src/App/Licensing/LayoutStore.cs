@@ -121,7 +121,11 @@ namespace App.Licensing
                 }
 
                 // Overwrites any earlier data, so a shorter save leaves no stale chunks behind.
-                record.Data = ToResultBuffer(json);
+                // The buffer is copied into the record, so this one is released at once.
+                using (ResultBuffer buffer = ToResultBuffer(json))
+                {
+                    record.Data = buffer;
+                }
                 tr.Commit();
             }
 
@@ -149,7 +153,12 @@ namespace App.Licensing
                 }
 
                 var record = (Xrecord)tr.GetObject(namedObjects.GetAt(AssembliesKey), OpenMode.ForRead);
-                string json = ReadText(record.Data);
+                string json;
+                // The getter hands out a new buffer each time, released once its text is read.
+                using (ResultBuffer buffer = record.Data)
+                {
+                    json = ReadText(buffer);
+                }
                 // Commits before parsing; the text is already copied out, so parsing runs with no
                 // transaction open.
                 tr.Commit();
@@ -212,7 +221,11 @@ namespace App.Licensing
                     tr.AddNewlyCreatedDBObject(record, true);
                 }
 
-                record.Data = ToResultBuffer(json);
+                // The buffer is copied into the record, so this one is released at once.
+                using (ResultBuffer buffer = ToResultBuffer(json))
+                {
+                    record.Data = buffer;
+                }
                 tr.Commit();
             }
 
@@ -246,7 +259,12 @@ namespace App.Licensing
                 }
 
                 var record = (Xrecord)tr.GetObject(extension.GetAt(ViewportMappingKey), OpenMode.ForRead);
-                string json = ReadText(record.Data);
+                string json;
+                // The getter hands out a new buffer each time, released once its text is read.
+                using (ResultBuffer buffer = record.Data)
+                {
+                    json = ReadText(buffer);
+                }
                 tr.Commit();
                 return Guard(
                     "read viewport mapping",
@@ -340,7 +358,11 @@ namespace App.Licensing
                     tr.AddNewlyCreatedDBObject(record, true);
                 }
 
-                record.Data = ToResultBuffer(json);
+                // The buffer is copied into the record, so this one is released at once.
+                using (ResultBuffer buffer = ToResultBuffer(json))
+                {
+                    record.Data = buffer;
+                }
                 tr.Commit();
             }
 
@@ -379,7 +401,12 @@ namespace App.Licensing
                 }
 
                 var record = (Xrecord)tr.GetObject(extension.GetAt(LayoutMetadataKey), OpenMode.ForRead);
-                string json = ReadText(record.Data);
+                string json;
+                // The getter hands out a new buffer each time, released once its text is read.
+                using (ResultBuffer buffer = record.Data)
+                {
+                    json = ReadText(buffer);
+                }
                 tr.Commit();
                 return Guard(
                     "read layout metadata",

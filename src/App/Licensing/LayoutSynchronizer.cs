@@ -1129,10 +1129,11 @@ public static class LayoutSynchronizer
         var idsToClone = new ObjectIdCollection(new[] { layoutIdToClone });
         var idMap = new IdMapping();
         // DuplicateRecordCloning.Ignore keeps existing records in the target drawing when names
-        // clash.
+        // clash. A layout that collides with one in the target is therefore not cloned but mapped
+        // to the target's own, and the check below refuses it.
         sourceDb.WblockCloneObjects(idsToClone, targetDb.LayoutDictionaryId, idMap, DuplicateRecordCloning.Ignore, false);
 
-        if (!idMap.Contains(layoutIdToClone)) return false;
+        if (!idMap.Contains(layoutIdToClone) || !idMap[layoutIdToClone].IsCloned) return false;
 
         var clonedLayoutId = idMap[layoutIdToClone].Value;
         var clonedLayout = (Layout)targetTr.GetObject(clonedLayoutId, OpenMode.ForWrite);

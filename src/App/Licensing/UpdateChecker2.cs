@@ -75,9 +75,9 @@ namespace App.Licensing
                 {
                     DiagnosticsLog.LogMessage($"GR_CheckUpdates: HTTP {(int)response.StatusCode} {response.StatusCode} from {i_url} — treating " +
                             "as 'no update information available'");
-                    // A non-success status yields Unavailable rather than NoInformation; the two
-                    // differ only in the last of their three flags, which lets callers tell an
-                    // HTTP error from a network or parse failure.
+                    // A non-success status yields Unavailable rather than NoInformation: a check
+                    // that reached the server but whose information is unavailable, which lets
+                    // callers tell an HTTP error from a network or parse failure.
                     return Unavailable(current);
                 }
 

@@ -235,6 +235,11 @@ public static partial class ViewportHelpers
                 // Every reference to the shared definition is visited, not only the ids passed in,
                 // so sibling inserts of the same block get the same hatch flag and label.
                 var allRefIds = btr.GetBlockReferenceIds(true, false);
+                // A dynamic block reference whose properties were changed points at an anonymous
+                // copy of the definition, so the references of that copy are visited as well.
+                if (sourceRef.IsDynamicBlock)
+                    foreach (ObjectId copyRefId in ((BlockTableRecord)trans.GetObject(sourceRef.BlockTableRecord, OpenMode.ForRead)).GetBlockReferenceIds(true, false))
+                        allRefIds.Add(copyRefId);
 
                 foreach (ObjectId refId in allRefIds)
                 {
