@@ -47,6 +47,23 @@ namespace BatchLayoutGeneratorPro.Tests
         }
 
         [Fact]
+        public void LoadingLayoutsTicksTheSavedPagesSoSavingKeepsThem()
+        {
+            var db = PluginHost.Open().Database;
+            LayoutManager.Current.CreateLayout("Sheet-A");
+            var assembly = new LayoutAssembly("Plans", string.Empty);
+            assembly.PageList.Add(new LayoutPage("Sheet-A", 0, "Sheet-A"));
+            LayoutStore.SaveAssemblies(db, new[] { assembly }.ToList());
+            var vm = new AssemblyManagerViewModel(db);
+
+            vm.SelectedAssembly = vm.Assemblies[0];
+            vm.LoadLayoutsCommand.Execute(null);
+            vm.SaveAndCloseCommand.Execute(null);
+
+            Assert.Equal(new[] { "Sheet-A" }, LayoutStore.LoadAssemblies(db).Single().PageList.Select(p => p.SourceLayoutName));
+        }
+
+        [Fact]
         public void LayoutsOfAnExternalTemplateBecomeThePagesOfTheAssembly()
         {
             string template = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dwt");
@@ -210,6 +227,8 @@ namespace BatchLayoutGeneratorPro.Tests
         {
             var doc = PluginHost.Open();
             var block = SmartBlock(doc.Database);
+            doc.Database.ObjectContextManager.GetContextCollection("ACDB_ANNOTATIONSCALES")
+                .Add(new AnnotationScale { Name = "1/4\" = 1'-0\"", PaperUnits = 1, DrawingUnits = 48 });
             doc.Editor.SetImpliedSelection(new[] { block });
             try
             {
@@ -224,6 +243,13 @@ namespace BatchLayoutGeneratorPro.Tests
                 Assert.Equal((ViewportRole.Plan, 3, 0.02), (data.Role, data.PageNumber, data.CustomScale));
                 Assert.Equal(50.0, Open<BlockReference>(block).ScaleFactors.X);
                 Assert.Equal("VP: Pg 3 | 3 | Plan View | 1:50 (0.02)", Label(block).Text);
+
+                // A named scale whose ratio has no short decimal form is kept whole.
+                vm.SelectedAnnotationScale = vm.AvailableScales.Single(s => s.DrawingUnits == 48);
+                Assert.Equal(48.0, Open<BlockReference>(block).ScaleFactors.X);
+                doc.Editor.SetImpliedSelection(new ObjectId[0]);
+                doc.Editor.SetImpliedSelection(new[] { block });
+                Assert.Equal(48.0, vm.SelectedAnnotationScale?.DrawingUnits);
             }
             finally
             {
@@ -274,6 +300,12 @@ namespace BatchLayoutGeneratorPro.Tests
                 doc.Editor.SetImpliedSelection(new[] { unmapped });
 
                 Assert.Equal(((int?)1, false, true), (vm.PageNumber, vm.ShowHatching, vm.ShowLabel));
+
+                // Hatching turned on for the unmapped block shows again when it is selected again.
+                vm.ShowHatching = true;
+                doc.Editor.SetImpliedSelection(new[] { mapped });
+                doc.Editor.SetImpliedSelection(new[] { unmapped });
+                Assert.True(vm.ShowHatching);
             }
             finally
             {

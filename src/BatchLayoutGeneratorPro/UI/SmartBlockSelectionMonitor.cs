@@ -57,11 +57,10 @@ namespace BatchLayoutGeneratorPro.UI
             dm.DocumentActivated -= OnDocumentActivated;
             dm.DocumentToBeDestroyed -= OnDocumentToBeDestroyed;
 
-            Document activeDoc = dm.MdiActiveDocument;
-
-            if (activeDoc != null)
+            // Every open document is unhooked, since each one activated while enabled was hooked.
+            foreach (Document doc in dm)
             {
-                UnhookDocument(activeDoc);
+                UnhookDocument(doc);
             }
 
             _enabled = false;

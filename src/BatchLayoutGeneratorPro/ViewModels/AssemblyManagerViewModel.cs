@@ -532,14 +532,15 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 }
 
                 // Add each layout as a checkbox item.
-                // Default: nothing is ticked — user must explicitly pick which layouts
-                // belong to this assembly.
+                // The layouts already among the row's pages come ticked, so a commit keeps them;
+                // the user picks any others that belong to this assembly.
+                var saved = _selectedAssembly.GetModel().PageList.Select(p => p.SourceLayoutName).ToList();
                 foreach (string l in layouts)
                 {
                     // Event handlers are attached to each new item. Old items are dropped on Clear
                     // without being detached, so they stay referenced only through their own
                     // events.
-                    var item = new LayoutSelectionItem(l, isSelected: false);
+                    var item = new LayoutSelectionItem(l, isSelected: saved.Contains(l, StringComparer.OrdinalIgnoreCase));
                     item.PropertyChanged += OnLayoutItemSelectionChanged;
                     _availableLayouts.Add(item);
                 }
@@ -599,6 +600,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 LayoutStore.SaveAssemblies(_db, models);
 
                 // Sync the assembly names stored on existing Smart Block members.
+                bool syncWarned = false;
                 try
                 {
                     // This runs only after SaveAssemblies succeeds. If it fails, the saved
@@ -614,14 +616,15 @@ namespace BatchLayoutGeneratorPro.ViewModels
                         + memberEx.Message,
                         success: false,
                         error:   false);
+                    syncWarned = true;
                 }
 
                 // This is cleared even if the name sync failed, because the assemblies themselves
                 // were saved.
                 HasUnsavedChanges = false;
-                // When sources are missing, the success message is skipped so the earlier warning
-                // stays visible.
-                if (missingSourceCount == 0)
+                // When sources are missing or the name sync failed, the success message is skipped
+                // so the earlier warning stays visible.
+                if (missingSourceCount == 0 && !syncWarned)
                 {
                     string pageInfo = selectedAssemblyPageCount > 0
                         ? $"  ({selectedAssemblyPageCount} layout page{(selectedAssemblyPageCount == 1 ? "" : "s")} assigned to '{_selectedAssembly?.Name}')"

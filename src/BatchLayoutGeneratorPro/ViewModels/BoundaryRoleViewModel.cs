@@ -123,8 +123,8 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 if (_isLoading || value == null || value.Name == "*VARIES*") return;
 
                 // Picking a scale goes through the CustomScaleText setter, and that setter is what
-                // saves the scale to the blocks.
-                CustomScaleText = value.CustomScale.ToString("G6", CultureInfo.InvariantCulture);
+                // saves the scale to the blocks. The round-trip form keeps the ratio whole.
+                CustomScaleText = value.CustomScale.ToString("R", CultureInfo.InvariantCulture);
             }
         }
 
@@ -664,8 +664,11 @@ namespace BatchLayoutGeneratorPro.ViewModels
 
                 using (doc.LockDocument())
                 {
-                    // Hatching is applied through the viewport helpers and is not written into the
-                    // ViewportData mapping.
+                    // A block with no mapping yet gets one, so that the viewport helpers write the
+                    // flag into every selected block's mapping and the form reads it back.
+                    foreach (var id in ids)
+                        if (LayoutStore.LoadViewportMapping(id) == null)
+                            LayoutStore.SaveViewportMapping(id, new ViewportData { ModelBoundaryHandle = id.Handle.ToString() });
                     ViewportHelpers.ApplyHatchToViewports(ids, show, GlobalSettingsStore.Instance.Settings);
 
                     foreach (var id in ids)

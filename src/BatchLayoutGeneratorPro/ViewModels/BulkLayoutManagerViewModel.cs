@@ -528,13 +528,13 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 }
 
                 // The search text is escaped, so it is matched literally, never as a pattern, and
-                // case is ignored. The replacement is passed through as a regex substitution
-                // string, so a "$" in ReplaceText is read as a group reference.
+                // case is ignored. The replacement's "$" is doubled, so it is inserted literally
+                // too and never read as a group reference.
                 if (!string.IsNullOrEmpty(_searchText))
                     working = Regex.Replace(
                         working,
                         Regex.Escape(_searchText),
-                        _replaceText,
+                        _replaceText.Replace("$", "$$"),
                         RegexOptions.IgnoreCase);
 
                 if (!string.IsNullOrEmpty(_prefixText))

@@ -593,9 +593,9 @@ namespace BatchLayoutGeneratorPro.ViewModels
             // ---- Sort and write back --------------------------------------
             var sorted = ViewportBlockSorter.SortViewports(recognised, direction);
 
-            // Page numbers advance only after a successful write. A skipped block therefore does
-            // not leave a gap: for start 5 with the second of three blocks failing, the pages
-            // become 5 and 6.
+            // Page numbers advance once a block's mapping is written. A block skipped before that
+            // therefore does not leave a gap: for start 5 with the second of three blocks failing,
+            // the pages become 5 and 6; one whose label alone fails keeps its number.
             int next = startPage;
             int renumbered = 0;
             foreach (var block in sorted)
@@ -630,6 +630,8 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     vd.PageNumber = next;
 
                     LayoutStore.SaveViewportMapping(block.BlockId, vd);
+                    next++;
+                    renumbered++;
                     // The role attribute label is rebuilt after the mapping is saved. That way the
                     // visible label reflects the new page number under the current global
                     // settings.
@@ -639,8 +641,6 @@ namespace BatchLayoutGeneratorPro.ViewModels
                             vd,
                             GlobalSettingsStore.Instance.Settings,
                             db));
-                    next++;
-                    renumbered++;
                 }
                 catch (System.Exception ex)
                 {
@@ -660,12 +660,11 @@ namespace BatchLayoutGeneratorPro.ViewModels
             }
 
             // The reported range is computed from the count, for example start 3 with 4 blocks
-            // gives "3–6". When every block is skipped, renumbered is 0 and the range reads
-            // backwards, for example "3–2".
+            // gives "3–6". When every block is skipped, renumbered is 0 and no range is shown.
             ed.WriteMessage(
                 $"\n[GR] Renumbered {renumbered} block(s) " +
-                $"[{direction}] starting at page {startPage} " +
-                $"(now {startPage}\u2013{startPage + renumbered - 1}).");
+                $"[{direction}] starting at page {startPage}" +
+                (renumbered > 0 ? $" (now {startPage}\u2013{startPage + renumbered - 1})." : "."));
         }
 
         // ---- GR_RibbonStyle : pick the GR ribbon + panel icon set ------------------

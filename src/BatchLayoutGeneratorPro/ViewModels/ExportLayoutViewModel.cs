@@ -250,7 +250,9 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 throw new ArgumentNullException(nameof(freshLayouts));
 
             // Clear raises a Reset event, in which the handler cannot see the removed items, so
-            // those items keep their handlers. Each Add wires its new item.
+            // their handlers are removed first. Each Add wires its new item.
+            foreach (var item in Layouts)
+                item.PropertyChanged -= OnLayoutItemPropertyChanged;
             Layouts.Clear();
             foreach (var item in freshLayouts)
                 Layouts.Add(item);

@@ -450,6 +450,10 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
         private static RibbonSplitButton CreateSplitButton(RibbonButton2 def, IIconProvider icons)
         {
             bool isLarge = def.Size == ToggleState.Large;
+            // A per-tile icon theme overrides the tab-wide provider, as for a plain button.
+            IIconProvider tileIcons = def.IconTheme != null
+                ? IconThemeCatalog.FindTheme(def.IconTheme.Value)
+                : icons;
 
             var splitButton = new RibbonSplitButton
             {
@@ -457,8 +461,8 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 Text = def.Label,
                 ShowText = true,
                 ShowImage = true,
-                Image = icons.GetIcon(def.Command, 16),
-                LargeImage = icons.GetIcon(def.Command, 32),
+                Image = tileIcons.GetIcon(def.Command, 16),
+                LargeImage = tileIcons.GetIcon(def.Command, 32),
                 Size = isLarge ? RibbonItemSize.Large : RibbonItemSize.Standard,
                 Orientation = isLarge ? System.Windows.Controls.Orientation.Vertical : System.Windows.Controls.Orientation.Horizontal,
                 IsSplit = false,
@@ -736,9 +740,11 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                     {
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(def.Url) { UseShellExecute = true });
                     }
-                    catch
+                    catch (System.Exception ex)
                     {
-                        // No handler for the URL; nothing sensible to recover to from an ICommand here.
+                        // No handler for the URL; nothing to recover to from an ICommand here, so
+                        // the failure is logged and shown on the command line.
+                        LogException(nameof(Execute), ex);
                     }
                 }
                 else

@@ -373,11 +373,12 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                             ? (RibbonItem)CreateSplitButton(itemDef, icons)
                             : CreateButton(itemDef, icons);
 
-                        // Large items sit directly in the panel and do not reset currentRow, so
-                        // small items after a large one join the same earlier row.
+                        // Large items sit directly in the panel and end the current row, so small
+                        // items after a large one start a new row and the defined order is kept.
                         if (itemDef.Size == DefinitionItemSize.Large)
                         {
                             source.Items.Add(item);
+                            currentRow = null;
                             continue;
                         }
 
@@ -776,9 +777,11 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                     {
                         Process.Start(new ProcessStartInfo(def.CommandUrl) { UseShellExecute = true });
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        // Keep silent in the UI.
+                        // Logged and shown on the command line, so a click that opens nothing can
+                        // be traced.
+                        LogException(nameof(ExecuteDefinition), ex);
                     }
                     return;
                 }
