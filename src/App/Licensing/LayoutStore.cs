@@ -121,11 +121,7 @@ namespace App.Licensing
                 }
 
                 // Overwrites any earlier data, so a shorter save leaves no stale chunks behind.
-                // The buffer is copied into the record, so this one is released at once.
-                using (ResultBuffer buffer = ToResultBuffer(json))
-                {
-                    record.Data = buffer;
-                }
+                WriteText(record, json);
                 tr.Commit();
             }
 
@@ -153,12 +149,7 @@ namespace App.Licensing
                 }
 
                 var record = (Xrecord)tr.GetObject(namedObjects.GetAt(AssembliesKey), OpenMode.ForRead);
-                string json;
-                // The getter hands out a new buffer each time, released once its text is read.
-                using (ResultBuffer buffer = record.Data)
-                {
-                    json = ReadText(buffer);
-                }
+                string json = ReadText(record);
                 // Commits before parsing; the text is already copied out, so parsing runs with no
                 // transaction open.
                 tr.Commit();
@@ -221,11 +212,7 @@ namespace App.Licensing
                     tr.AddNewlyCreatedDBObject(record, true);
                 }
 
-                // The buffer is copied into the record, so this one is released at once.
-                using (ResultBuffer buffer = ToResultBuffer(json))
-                {
-                    record.Data = buffer;
-                }
+                WriteText(record, json);
                 tr.Commit();
             }
 
@@ -259,12 +246,7 @@ namespace App.Licensing
                 }
 
                 var record = (Xrecord)tr.GetObject(extension.GetAt(ViewportMappingKey), OpenMode.ForRead);
-                string json;
-                // The getter hands out a new buffer each time, released once its text is read.
-                using (ResultBuffer buffer = record.Data)
-                {
-                    json = ReadText(buffer);
-                }
+                string json = ReadText(record);
                 tr.Commit();
                 return Guard(
                     "read viewport mapping",
@@ -358,11 +340,7 @@ namespace App.Licensing
                     tr.AddNewlyCreatedDBObject(record, true);
                 }
 
-                // The buffer is copied into the record, so this one is released at once.
-                using (ResultBuffer buffer = ToResultBuffer(json))
-                {
-                    record.Data = buffer;
-                }
+                WriteText(record, json);
                 tr.Commit();
             }
 
@@ -401,12 +379,7 @@ namespace App.Licensing
                 }
 
                 var record = (Xrecord)tr.GetObject(extension.GetAt(LayoutMetadataKey), OpenMode.ForRead);
-                string json;
-                // The getter hands out a new buffer each time, released once its text is read.
-                using (ResultBuffer buffer = record.Data)
-                {
-                    json = ReadText(buffer);
-                }
+                string json = ReadText(record);
                 tr.Commit();
                 return Guard(
                     "read layout metadata",
@@ -441,6 +414,30 @@ namespace App.Licensing
             catch
             {
                 return "a layout";
+            }
+        }
+
+        /// <summary>
+        /// Stores the text in the record. The buffer is copied into the record, so this one is
+        /// released at once.
+        /// </summary>
+        private static void WriteText(Xrecord record, string text)
+        {
+            using (ResultBuffer buffer = ToResultBuffer(text))
+            {
+                record.Data = buffer;
+            }
+        }
+
+        /// <summary>
+        /// The record's text. The getter hands out a new buffer each time, released once its text
+        /// is read.
+        /// </summary>
+        private static string ReadText(Xrecord record)
+        {
+            using (ResultBuffer buffer = record.Data)
+            {
+                return ReadText(buffer);
             }
         }
 

@@ -237,7 +237,7 @@ public static partial class ViewportHelpers
                 var allRefIds = btr.GetBlockReferenceIds(true, false);
                 // A dynamic block reference whose properties were changed points at an anonymous
                 // copy of the definition, so the references of that copy are visited as well.
-                if (sourceRef.IsDynamicBlock)
+                if (sourceRef.BlockTableRecord != ownerTree)
                     foreach (ObjectId copyRefId in ((BlockTableRecord)trans.GetObject(sourceRef.BlockTableRecord, OpenMode.ForRead)).GetBlockReferenceIds(true, false))
                         allRefIds.Add(copyRefId);
 
