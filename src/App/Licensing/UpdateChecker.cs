@@ -14,9 +14,8 @@ namespace App.Licensing
     public static class UpdateChecker
     {
         /// <summary>
-        /// Interval in hours between checks, as named; the throttle test in ShouldCheckForUpdates
-        /// compares against a literal 24 rather than this constant, so changing one does not change
-        /// the other.
+        /// Interval in hours between checks; the throttle test in ShouldCheckForUpdates compares
+        /// against this constant.
         /// </summary>
         public const int CheckIntervalHours = 24;
         private const int _updateAssemblyLoadSyncTimeoutMs = 5000;
@@ -130,7 +129,7 @@ namespace App.Licensing
                     return true;
                 }
 
-                return (DateTime.UtcNow - last).TotalHours >= 24;
+                return (DateTime.UtcNow - last).TotalHours >= CheckIntervalHours;
             }
             catch
             {
