@@ -18,7 +18,7 @@ namespace App.Licensing
         /// against this constant.
         /// </summary>
         public const int CheckIntervalHours = 24;
-        private const int _updateAssemblyLoadSyncTimeoutMs = 5000;
+        private const int UpdateCheckTimeoutMs = 5000;
         private static int _updateCheckStarted;
         
         public static void StartUpdateCheck()
@@ -63,7 +63,7 @@ namespace App.Licensing
                 var checkTask = new UpdateChecker2(null).CheckAsync();
                 // After five seconds the result is dropped, but checkTask itself is not cancelled
                 // and keeps running.
-                var completed = await Task.WhenAny(checkTask, Task.Delay(_updateAssemblyLoadSyncTimeoutMs)).ConfigureAwait(false);
+                var completed = await Task.WhenAny(checkTask, Task.Delay(UpdateCheckTimeoutMs)).ConfigureAwait(false);
 
                 if (!ReferenceEquals(completed, checkTask))
                 {
