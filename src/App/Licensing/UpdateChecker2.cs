@@ -16,14 +16,14 @@ namespace App.Licensing
         /// <summary>The canonical manifest URL.</summary>
         public const string DefaultManifestUrl = "https://updates.example/version/blgp.json";
 
-        private const int k_timeoutSeconds = 15;
+        private const int TimeoutSeconds = 15;
 
-        private readonly string i_url;
+        private readonly string _url;
 
         /// <param name="manifestUrl">Manifest URL. Blank selects the canonical URL.</param>
         public UpdateChecker2(string manifestUrl = null)
         {
-            i_url = string.IsNullOrWhiteSpace(manifestUrl) ? DefaultManifestUrl : manifestUrl;
+            _url = string.IsNullOrWhiteSpace(manifestUrl) ? DefaultManifestUrl : manifestUrl;
         }
 
         /// <summary>
@@ -54,13 +54,13 @@ namespace App.Licensing
                     {
                         // A failed retry is logged under its own label, so the log shows that both
                         // attempts failed.
-                        DiagnosticsLog.LogException(string.Concat("GR_CheckUpdates: TLS12 retry against ", i_url), retryEx);
+                        DiagnosticsLog.LogException(string.Concat("GR_CheckUpdates: TLS12 retry against ", _url), retryEx);
                         return NoInformation(current);
                     }
                 }
 
                 // Network, DNS, TLS handshake or timeout: reported silently as "no information".
-                DiagnosticsLog.LogException(string.Concat("GR_CheckUpdates: fetching ", i_url), ex);
+                DiagnosticsLog.LogException(string.Concat("GR_CheckUpdates: fetching ", _url), ex);
                 return NoInformation(current);
             }
         }
@@ -69,11 +69,11 @@ namespace App.Licensing
         {
             // The shared client applies the 15-second timeout; a timeout surfaces as an exception
             // and ends up in CheckAsync's catch.
-            using (HttpResponseMessage response = await s_httpClient.GetAsync(i_url).ConfigureAwait(false))
+            using (HttpResponseMessage response = await _httpClient.GetAsync(_url).ConfigureAwait(false))
             {
                 if (response.IsSuccessStatusCode == false)
                 {
-                    DiagnosticsLog.LogMessage($"GR_CheckUpdates: HTTP {(int)response.StatusCode} {response.StatusCode} from {i_url} — treating " +
+                    DiagnosticsLog.LogMessage($"GR_CheckUpdates: HTTP {(int)response.StatusCode} {response.StatusCode} from {_url} — treating " +
                             "as 'no update information available'");
                     // A non-success status yields Unavailable rather than NoInformation: a check
                     // that reached the server but whose information is unavailable, which lets
@@ -219,7 +219,7 @@ namespace App.Licensing
 
         private static HttpClient CreateClient()
         {
-            var client = new HttpClient { Timeout = TimeSpan.FromSeconds(k_timeoutSeconds) };
+            var client = new HttpClient { Timeout = TimeSpan.FromSeconds(TimeoutSeconds) };
             client.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true };
             client.DefaultRequestHeaders.UserAgent.ParseAdd("BatchLayoutGeneratorPro/" + CurrentVersion());
             return client;
@@ -229,6 +229,6 @@ namespace App.Licensing
         /// One client shared by every checker instance reuses its connections; its headers are
         /// fixed when the type is first used.
         /// </summary>
-        private static readonly HttpClient s_httpClient = CreateClient();
+        private static readonly HttpClient _httpClient = CreateClient();
     }
 }
