@@ -17,7 +17,7 @@ namespace BatchLayoutGeneratorPro.Tests
     /// </summary>
     public class UpdateCheckTests
     {
-        private static UpdateInfo Check(string url) => new UpdateChecker2(url).CheckAsync().GetAwaiter().GetResult();
+        private static UpdateInfo Check(string url) => new ManifestUpdateChecker(url).CheckAsync().GetAwaiter().GetResult();
 
         [Theory]
         [InlineData("1.1.0", null, true, false)]

@@ -60,7 +60,7 @@ namespace App.Licensing
         {
             try
             {
-                var checkTask = new UpdateChecker2(null).CheckAsync();
+                var checkTask = new ManifestUpdateChecker(null).CheckAsync();
                 // After five seconds the result is dropped, but checkTask itself is not cancelled
                 // and keeps running.
                 var completed = await Task.WhenAny(checkTask, Task.Delay(UpdateCheckTimeoutMs)).ConfigureAwait(false);

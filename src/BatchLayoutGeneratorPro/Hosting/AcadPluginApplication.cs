@@ -27,7 +27,7 @@ namespace BatchLayoutGeneratorPro.Hosting
                 new AcadDialogService(),
                 new HkcuRegistryStore(),
                 AcadRibbonBuilder.Instance,
-                new UpdateChecker2(),
+                new ManifestUpdateChecker(),
                 licence);
 
             // The theme is read when icons are needed, so a changed theme applies on rebuild.

@@ -11,7 +11,7 @@ namespace App.Licensing
     /// <summary>
     /// Compares the running build with the published JSON version manifest.
     /// </summary>
-    public sealed class UpdateChecker2 : IUpdateChecker
+    public sealed class ManifestUpdateChecker : IUpdateChecker
     {
         /// <summary>The canonical manifest URL.</summary>
         public const string DefaultManifestUrl = "https://updates.example/version/blgp.json";
@@ -21,7 +21,7 @@ namespace App.Licensing
         private readonly string _url;
 
         /// <param name="manifestUrl">Manifest URL. Blank selects the canonical URL.</param>
-        public UpdateChecker2(string manifestUrl = null)
+        public ManifestUpdateChecker(string manifestUrl = null)
         {
             _url = string.IsNullOrWhiteSpace(manifestUrl) ? DefaultManifestUrl : manifestUrl;
         }
@@ -172,7 +172,7 @@ namespace App.Licensing
         /// </summary>
         private static string CurrentVersion()
         {
-            Version version = typeof(UpdateChecker2).Assembly.GetName().Version;
+            Version version = typeof(ManifestUpdateChecker).Assembly.GetName().Version;
             if (version == null) return "0.0.0";
             // Build is -1 when the assembly version has only two parts; ToString(3) would throw in
             // that case, hence ToString(2).
