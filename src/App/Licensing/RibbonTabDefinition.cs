@@ -1,11 +1,11 @@
 using System; using System.Collections.Generic; using System.Linq; using BatchLayoutGeneratorPro.Core.UI.Ribbon;
 namespace App.Licensing;
 /// <summary>Immutable command button or one of its configured dropdown child definitions.</summary>
-public sealed class RibbonButton2
+public sealed class RibbonButtonDefinition
 {
-    private readonly string _id; private readonly string _label; private readonly IconKey _command; private readonly string _toolTip; private readonly ToggleState _size; private readonly string _commandToken; private readonly string _url; private readonly string _commandArgument; private readonly IReadOnlyList<RibbonButton2> _dropDownItems; private readonly Nullable<IconTheme> _iconTheme; private readonly string _resolvedToken;
+    private readonly string _id; private readonly string _label; private readonly IconKey _command; private readonly string _toolTip; private readonly ToggleState _size; private readonly string _commandToken; private readonly string _url; private readonly string _commandArgument; private readonly IReadOnlyList<RibbonButtonDefinition> _dropDownItems; private readonly Nullable<IconTheme> _iconTheme; private readonly string _resolvedToken;
 
-    public RibbonButton2(string id, string label, IconKey command, string toolTip, ToggleState size, string commandToken, string url = null, string resolvedToken = null, string commandArgument = null, IReadOnlyList<RibbonButton2> dropDownItems = null, Nullable<IconTheme> iconTheme = null)
+    public RibbonButtonDefinition(string id, string label, IconKey command, string toolTip, ToggleState size, string commandToken, string url = null, string resolvedToken = null, string commandArgument = null, IReadOnlyList<RibbonButtonDefinition> dropDownItems = null, Nullable<IconTheme> iconTheme = null)
     {
         // XOR check: a button needs exactly one action, a command token or a URL. Both set or both
         // blank throws, so the LinkedIn button passes null for commandToken.
@@ -42,7 +42,7 @@ public sealed class RibbonButton2
     public string CommandToken => _commandToken;
     public string Url => _url;
     public string CommandArgument => _commandArgument;
-    public IReadOnlyList<RibbonButton2> DropDownItems => _dropDownItems;
+    public IReadOnlyList<RibbonButtonDefinition> DropDownItems => _dropDownItems;
     public Nullable<IconTheme> IconTheme => _iconTheme;
     public string ResolvedToken => _resolvedToken;
     /// <summary>
@@ -52,15 +52,15 @@ public sealed class RibbonButton2
     public string SingleLineLabel => Label.Replace("\n", " ");
 }
 /// <summary>Immutable panel definition. Order in the list defines ribbon left-to-right order.</summary>
-public sealed class RibbonPanel2
+public sealed class RibbonPanelDefinition
 {
-    private readonly string _id; private readonly string _title; private readonly IReadOnlyList<RibbonButton2> _commands;
+    private readonly string _id; private readonly string _title; private readonly IReadOnlyList<RibbonButtonDefinition> _commands;
 
     /// <summary>
     /// The constructor keeps the given list as is. Callers pass arrays, so the left-to-right order
     /// is the array order.
     /// </summary>
-    public RibbonPanel2(string id, string label, IReadOnlyList<RibbonButton2> buttons)
+    public RibbonPanelDefinition(string id, string label, IReadOnlyList<RibbonButtonDefinition> buttons)
     {
         _id = id;
         _title = label;
@@ -69,14 +69,14 @@ public sealed class RibbonPanel2
 
     public string Id => _id;
     public string Label => _title;
-    public IReadOnlyList<RibbonButton2> Buttons => _commands;
+    public IReadOnlyList<RibbonButtonDefinition> Buttons => _commands;
 }
 /// <summary>Immutable tab definition holding its panels in display order.</summary>
-public sealed class RibbonTab2
+public sealed class RibbonTabDefinition
 {
-    private readonly string _id; private readonly string _label; private readonly IReadOnlyList<RibbonPanel2> _panels;
+    private readonly string _id; private readonly string _label; private readonly IReadOnlyList<RibbonPanelDefinition> _panels;
 
-    public RibbonTab2(string id, string label, IReadOnlyList<RibbonPanel2> panels)
+    public RibbonTabDefinition(string id, string label, IReadOnlyList<RibbonPanelDefinition> panels)
     {
         _id = id;
         _label = label;
@@ -85,7 +85,7 @@ public sealed class RibbonTab2
 
     public string Id => _id;
     public string Label => _label;
-    public IReadOnlyList<RibbonPanel2> Panels => _panels;
+    public IReadOnlyList<RibbonPanelDefinition> Panels => _panels;
 }
 /// <summary>Single source of truth for the Layout Pro tab shape.</summary>
 public static class RibbonLayout
@@ -96,49 +96,49 @@ public static class RibbonLayout
     /// Builds a new tab graph on each call. Panel order is Smart Blocks, Generation, Management,
     /// About &amp; Contact, taken from the list below.
     /// </summary>
-    public static RibbonTab2 BuildTab()
+    public static RibbonTabDefinition BuildTab()
     {
-        RibbonPanel2 smartBlocks = new RibbonPanel2("GRLAYOUTPRO_PANEL_SMARTBLOCKS", "Smart Blocks", new RibbonButton2[]
+        RibbonPanelDefinition smartBlocks = new RibbonPanelDefinition("GRLAYOUTPRO_PANEL_SMARTBLOCKS", "Smart Blocks", new RibbonButtonDefinition[]
         {
-            new RibbonButton2("GRLAYOUTPRO_BTN_ASSEMBLIES", "Assembly\nManager", IconKey.Assemblies, "Define, edit, and delete layout assemblies stored in the drawing.", ToggleState.Off, "GR_Assemblies"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_INSERTASSEMBLY", "Insert\nAssembly", IconKey.InsertAssembly, "Insert an assembly's viewport Smart Blocks into Model Space.", ToggleState.Off, "GR_InsertAssembly"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_RENUMBER", "Spatial\nRenumber", IconKey.Renumber, "Renumber selected Smart Blocks by spatial order (left-to-right, top-to-bottom, or pick order).", ToggleState.Off, "GR_RenumberLayouts"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_PALETTE", "Role\nPalette", IconKey.Palette, "Open the modeless palette for assigning viewport roles to boundaries.", ToggleState.Off, "GR_Palette")
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_ASSEMBLIES", "Assembly\nManager", IconKey.Assemblies, "Define, edit, and delete layout assemblies stored in the drawing.", ToggleState.Off, "GR_Assemblies"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_INSERTASSEMBLY", "Insert\nAssembly", IconKey.InsertAssembly, "Insert an assembly's viewport Smart Blocks into Model Space.", ToggleState.Off, "GR_InsertAssembly"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_RENUMBER", "Spatial\nRenumber", IconKey.Renumber, "Renumber selected Smart Blocks by spatial order (left-to-right, top-to-bottom, or pick order).", ToggleState.Off, "GR_RenumberLayouts"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_PALETTE", "Role\nPalette", IconKey.Palette, "Open the modeless palette for assigning viewport roles to boundaries.", ToggleState.Off, "GR_Palette")
         });
-        RibbonPanel2 generation = new RibbonPanel2("GRLAYOUTPRO_PANEL_GENERATION", "Generation", new RibbonButton2[]
+        RibbonPanelDefinition generation = new RibbonPanelDefinition("GRLAYOUTPRO_PANEL_GENERATION", "Generation", new RibbonButtonDefinition[]
         {
-            new RibbonButton2("GRLAYOUTPRO_BTN_GENERATE", "Generate\nLayouts", IconKey.Generate, "Batch-generate Paper Space layouts from the selected Smart Blocks.", ToggleState.Off, "GR_GenerateLayouts"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_SYNC", "Sync\nLayouts", IconKey.Sync, "Update existing layouts in place from their Smart Blocks (selection or Entire drawing).", ToggleState.Off, "GR_SyncLayouts")
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_GENERATE", "Generate\nLayouts", IconKey.Generate, "Batch-generate Paper Space layouts from the selected Smart Blocks.", ToggleState.Off, "GR_GenerateLayouts"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_SYNC", "Sync\nLayouts", IconKey.Sync, "Update existing layouts in place from their Smart Blocks (selection or Entire drawing).", ToggleState.Off, "GR_SyncLayouts")
         });
         // The style items are built before the Management panel because the Ribbon Style button
         // takes them as its dropdown children.
-        RibbonButton2[] styleItems = CreateRibbonStyleItems();
-        RibbonPanel2 management = new RibbonPanel2("GRLAYOUTPRO_PANEL_MANAGEMENT", "Management", new RibbonButton2[]
+        RibbonButtonDefinition[] styleItems = CreateRibbonStyleItems();
+        RibbonPanelDefinition management = new RibbonPanelDefinition("GRLAYOUTPRO_PANEL_MANAGEMENT", "Management", new RibbonButtonDefinition[]
         {
-            new RibbonButton2("GRLAYOUTPRO_BTN_LAYOUTMANAGER", "Layouts\nManager", IconKey.LayoutManager, "Bulk rename and reorder layout tabs in a modeless manager.", ToggleState.Off, "GR_LayoutManager"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_EXPORT", "Export\nLayouts", IconKey.Export, "Batch-export layouts to individual DWG files.", ToggleState.Off, "GR_EXPORTLAYOUT"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_SETTINGS", "Global\nSettings", IconKey.Settings, "Configure global styling: fonts, labels, frames, and hatching.", ToggleState.Off, "GR_Settings"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_RIBBONSTYLE", "Ribbon\nStyle", IconKey.RibbonStyle, "Choose the ribbon icon theme: FlatLine, Duotone, TwoTone, SolidGlyph, or Blueprint.  The typed GR_RibbonStyle command offers the same choices.", ToggleState.Off, "GR_RibbonStyle", dropDownItems: styleItems)
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_LAYOUTMANAGER", "Layouts\nManager", IconKey.LayoutManager, "Bulk rename and reorder layout tabs in a modeless manager.", ToggleState.Off, "GR_LayoutManager"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_EXPORT", "Export\nLayouts", IconKey.Export, "Batch-export layouts to individual DWG files.", ToggleState.Off, "GR_EXPORTLAYOUT"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_SETTINGS", "Global\nSettings", IconKey.Settings, "Configure global styling: fonts, labels, frames, and hatching.", ToggleState.Off, "GR_Settings"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_RIBBONSTYLE", "Ribbon\nStyle", IconKey.RibbonStyle, "Choose the ribbon icon theme: FlatLine, Duotone, TwoTone, SolidGlyph, or Blueprint.  The typed GR_RibbonStyle command offers the same choices.", ToggleState.Off, "GR_RibbonStyle", dropDownItems: styleItems)
         });
-        RibbonPanel2 about = new RibbonPanel2("GRLAYOUTPRO_PANEL_ABOUT", "About & Contact", new RibbonButton2[]
+        RibbonPanelDefinition about = new RibbonPanelDefinition("GRLAYOUTPRO_PANEL_ABOUT", "About & Contact", new RibbonButtonDefinition[]
         {
-            new RibbonButton2("GRLAYOUTPRO_BTN_HELP", "Help", IconKey.Help, "Open the Layout Pro help in your browser — every command, the full workflow, and troubleshooting.", ToggleState.Off, "GR_Help"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_ABOUT", "About", IconKey.About, "Product information, version, and support contact.", ToggleState.Off, "GR_About"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_CHECKUPDATES", "Check for\nUpdates", IconKey.CheckUpdates, "Check online whether a newer version of Batch Layout Generator Pro is available.", ToggleState.Off, "GR_CheckUpdates"),
-            new RibbonButton2("GRLAYOUTPRO_BTN_LINKEDIN", "LinkedIn", IconKey.LinkedIn, "Open the product LinkedIn page in your browser.", ToggleState.Off, null, LinkedInUrl, "LinkedIn")
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_HELP", "Help", IconKey.Help, "Open the Layout Pro help in your browser — every command, the full workflow, and troubleshooting.", ToggleState.Off, "GR_Help"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_ABOUT", "About", IconKey.About, "Product information, version, and support contact.", ToggleState.Off, "GR_About"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_CHECKUPDATES", "Check for\nUpdates", IconKey.CheckUpdates, "Check online whether a newer version of Batch Layout Generator Pro is available.", ToggleState.Off, "GR_CheckUpdates"),
+            new RibbonButtonDefinition("GRLAYOUTPRO_BTN_LINKEDIN", "LinkedIn", IconKey.LinkedIn, "Open the product LinkedIn page in your browser.", ToggleState.Off, null, LinkedInUrl, "LinkedIn")
         });
-        List<RibbonPanel2> panels = new List<RibbonPanel2> { smartBlocks, generation, management, about };
-        return new RibbonTab2(TabId, TabLabel, panels);
+        List<RibbonPanelDefinition> panels = new List<RibbonPanelDefinition> { smartBlocks, generation, management, about };
+        return new RibbonTabDefinition(TabId, TabLabel, panels);
     }
 
     /// <summary>
     /// Builds one dropdown entry per IconTheme value in enum order, so a new theme gets a menu
     /// entry with no edit here.
     /// </summary>
-    private static RibbonButton2[] CreateRibbonStyleItems()
+    private static RibbonButtonDefinition[] CreateRibbonStyleItems()
     {
         IconTheme[] themes = (IconTheme[])Enum.GetValues(typeof(IconTheme));
-        RibbonButton2[] items = new RibbonButton2[themes.Length];
+        RibbonButtonDefinition[] items = new RibbonButtonDefinition[themes.Length];
         for (int i = 0; i < themes.Length; i++)
         {
             IconTheme theme = themes[i];
@@ -147,7 +147,7 @@ public static class RibbonLayout
             string name = IconThemeCatalog.GetThemeName(theme);
             // Every child uses IconKey.Generate and ToggleState.On, and iconTheme is set so each
             // entry can be drawn in its own theme.
-            items[i] = new RibbonButton2("GRLAYOUTPRO_BTN_RIBBONSTYLE_" + name.ToUpperInvariant(), name, IconKey.Generate, "Switch the ribbon icons to the " + name + " theme.", ToggleState.On, "GR_RibbonStyle", commandArgument: name, iconTheme: theme);
+            items[i] = new RibbonButtonDefinition("GRLAYOUTPRO_BTN_RIBBONSTYLE_" + name.ToUpperInvariant(), name, IconKey.Generate, "Switch the ribbon icons to the " + name + " theme.", ToggleState.On, "GR_RibbonStyle", commandArgument: name, iconTheme: theme);
         }
         return items;
     }

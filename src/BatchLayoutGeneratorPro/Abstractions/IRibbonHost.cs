@@ -16,7 +16,7 @@ namespace BatchLayoutGeneratorPro.Abstractions
         bool VerboseLogging { get; set; }
         string DiagnosticsLogPath { get; }
         void Attach(
-            RibbonTab2 definition,
+            RibbonTabDefinition definition,
             Func<IIconProvider> iconFactoryResolver);
         void Rebuild();
         void Detach();

@@ -17,7 +17,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace BatchLayoutGeneratorPro.UI.Ribbon
 {
     /// <summary>
-    /// Process-wide singleton that places the tab described by a RibbonTab2 on the AutoCAD ribbon
+    /// Process-wide singleton that places the tab described by a RibbonTabDefinition on the AutoCAD ribbon
     /// and keeps it there through ribbon creation, document switches and workspace changes.
     /// </summary>
     public sealed class AcadRibbonBuilder : BatchLayoutGeneratorPro.Abstractions.IRibbonHost
@@ -38,7 +38,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
         {
         }
 
-        private RibbonTab2 _definition;
+        private RibbonTabDefinition _definition;
         private Func<IIconProvider> _resolveIconFactory;
         private bool _waitingForRibbon;
 
@@ -61,7 +61,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
         /// May be called more than once; each armed flag keeps a handler from being subscribed
         /// twice, and a later call replaces the definition and icon resolver.
         /// </summary>
-        public void Attach(RibbonTab2 definition, Func<IIconProvider> iconFactoryResolver)
+        public void Attach(RibbonTabDefinition definition, Func<IIconProvider> iconFactoryResolver)
         {
             try
             {
@@ -285,7 +285,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 return;
             }
 
-            RibbonTab2 def = _definition;
+            RibbonTabDefinition def = _definition;
             // Makes BuildTab idempotent: every trigger can call it freely and the tab is never
             // duplicated.
             bool alreadyPresent = ribbon.FindTab(def.Id) != null;
@@ -305,7 +305,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 IsVisible = true
             };
 
-            foreach (RibbonPanel2 panelDef in def.Panels)
+            foreach (RibbonPanelDefinition panelDef in def.Panels)
             {
                 var panelSource = new RibbonPanelSource
                 {
@@ -318,7 +318,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 // All small buttons of a panel share one row panel, separated by row breaks, so
                 // they stack vertically beside the large buttons whatever order they appear in.
                 RibbonRowPanel currentRow = null;
-                foreach (RibbonButton2 itemDef in panelDef.Buttons)
+                foreach (RibbonButtonDefinition itemDef in panelDef.Buttons)
                 {
                     // A non-null DropDownItems list, even an empty one, makes the item a split
                     // button.
@@ -399,7 +399,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
             }
         }
 
-        private static RibbonButton CreateButton(RibbonButton2 def, IIconProvider icons)
+        private static RibbonButton CreateButton(RibbonButtonDefinition def, IIconProvider icons)
         {
             // Each tile resolves its own icon theme when set, otherwise uses the tab-wide provider.
             bool isLarge = def.Size == ToggleState.Large;
@@ -447,7 +447,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
 
         private const string HelpFileName = "Batch_Layout_Generator_Help.html";
 
-        private static RibbonSplitButton CreateSplitButton(RibbonButton2 def, IIconProvider icons)
+        private static RibbonSplitButton CreateSplitButton(RibbonButtonDefinition def, IIconProvider icons)
         {
             bool isLarge = def.Size == ToggleState.Large;
             // A per-tile icon theme overrides the tab-wide provider, as for a plain button.
@@ -470,7 +470,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 ListStyle = RibbonSplitButtonListStyle.List
             };
 
-            foreach (RibbonButton2 childDef in def.DropDownItems)
+            foreach (RibbonButtonDefinition childDef in def.DropDownItems)
             {
                 RibbonButton childButton = CreateButton(childDef, icons);
                 splitButton.Items.Add(childButton);
@@ -723,10 +723,10 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
 
             public void Execute(object parameter)
             {
-                // The parameter is either the RibbonButton2 itself or the ribbon item whose
+                // The parameter is either the RibbonButtonDefinition itself or the ribbon item whose
                 // CommandParameter holds it.
-                RibbonButton2 def = parameter as RibbonButton2
-                                    ?? (parameter as Autodesk.Windows.RibbonCommandItem)?.CommandParameter as RibbonButton2;
+                RibbonButtonDefinition def = parameter as RibbonButtonDefinition
+                                    ?? (parameter as Autodesk.Windows.RibbonCommandItem)?.CommandParameter as RibbonButtonDefinition;
                 if (def == null)
                 {
                     return;
