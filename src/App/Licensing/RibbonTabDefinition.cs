@@ -3,9 +3,9 @@ namespace App.Licensing;
 /// <summary>Immutable command button or one of its configured dropdown child definitions.</summary>
 public sealed class RibbonButtonDefinition
 {
-    private readonly string _id; private readonly string _label; private readonly IconKey _command; private readonly string _toolTip; private readonly ToggleState _size; private readonly string _commandToken; private readonly string _url; private readonly string _commandArgument; private readonly IReadOnlyList<RibbonButtonDefinition> _dropDownItems; private readonly Nullable<IconTheme> _iconTheme; private readonly string _resolvedToken;
+    private readonly string _id; private readonly string _label; private readonly IconKey _icon; private readonly string _toolTip; private readonly ToggleState _size; private readonly string _commandToken; private readonly string _url; private readonly string _commandArgument; private readonly IReadOnlyList<RibbonButtonDefinition> _dropDownItems; private readonly Nullable<IconTheme> _iconTheme; private readonly string _resolvedToken;
 
-    public RibbonButtonDefinition(string id, string label, IconKey command, string toolTip, ToggleState size, string commandToken, string url = null, string resolvedToken = null, string commandArgument = null, IReadOnlyList<RibbonButtonDefinition> dropDownItems = null, Nullable<IconTheme> iconTheme = null)
+    public RibbonButtonDefinition(string id, string label, IconKey icon, string toolTip, ToggleState size, string commandToken, string url = null, string resolvedToken = null, string commandArgument = null, IReadOnlyList<RibbonButtonDefinition> dropDownItems = null, Nullable<IconTheme> iconTheme = null)
     {
         // XOR check: a button needs exactly one action, a command token or a URL. Both set or both
         // blank throws, so the LinkedIn button passes null for commandToken.
@@ -21,7 +21,7 @@ public sealed class RibbonButtonDefinition
         }
         _id = id;
         _label = label;
-        _command = command;
+        _icon = icon;
         _toolTip = toolTip;
         _size = size;
         _commandToken = commandToken;
@@ -36,7 +36,7 @@ public sealed class RibbonButtonDefinition
 
     public string Id => _id;
     public string Label => _label;
-    public IconKey Command => _command;
+    public IconKey Icon => _icon;
     public string ToolTip => _toolTip;
     public ToggleState Size => _size;
     public string CommandToken => _commandToken;
