@@ -54,7 +54,7 @@ public sealed class RibbonButtonDefinition
 /// <summary>Immutable panel definition. Order in the list defines ribbon left-to-right order.</summary>
 public sealed class RibbonPanelDefinition
 {
-    private readonly string _id; private readonly string _title; private readonly IReadOnlyList<RibbonButtonDefinition> _commands;
+    private readonly string _id; private readonly string _label; private readonly IReadOnlyList<RibbonButtonDefinition> _buttons;
 
     /// <summary>
     /// The constructor keeps the given list as is. Callers pass arrays, so the left-to-right order
@@ -63,13 +63,13 @@ public sealed class RibbonPanelDefinition
     public RibbonPanelDefinition(string id, string label, IReadOnlyList<RibbonButtonDefinition> buttons)
     {
         _id = id;
-        _title = label;
-        _commands = buttons;
+        _label = label;
+        _buttons = buttons;
     }
 
     public string Id => _id;
-    public string Label => _title;
-    public IReadOnlyList<RibbonButtonDefinition> Buttons => _commands;
+    public string Label => _label;
+    public IReadOnlyList<RibbonButtonDefinition> Buttons => _buttons;
 }
 /// <summary>Immutable tab definition holding its panels in display order.</summary>
 public sealed class RibbonTabDefinition
