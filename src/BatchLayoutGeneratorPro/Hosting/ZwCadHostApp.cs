@@ -52,17 +52,17 @@ public sealed class ZwCadHostApp : IHostApp
     public void UpdateScreen() => ZwApp.UpdateScreen();
 
     /// <summary>
-    /// Invariant A — a paper-space layout must be activated before it is read.
+    /// A paper-space layout must be activated before it is read.
     /// </summary>
     public bool RequiresLayoutActivationForPaperSpaceRead => true;
 
     /// <summary>
-    /// Invariant B — ZwCAD layout renames go through the <c>LayoutManager</c>.
+    /// ZwCAD layout renames go through the <c>LayoutManager</c>.
     /// </summary>
     public bool RequiresLayoutManagerRename => true;
 
     /// <summary>
-    /// Invariant C — the layout tabs need a refresh after reordering.
+    /// The layout tabs need a refresh after reordering.
     /// </summary>
     public bool RequiresTabRefreshAfterReorder => true;
 
