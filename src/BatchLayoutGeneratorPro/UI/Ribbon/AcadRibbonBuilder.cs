@@ -472,8 +472,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
 
             foreach (RibbonButton2 childDef in def.DropDownItems)
             {
-                RibbonButton childButton = CreateButton(childDef, icons);
-                splitButton.Items.Add(childButton);
+                splitButton.Items.Add(CreateButton(childDef, icons));
             }
 
             var toolTip = new RibbonToolTip
@@ -757,10 +756,9 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                         command += def.CommandArgument + " ";
                     }
 
-                    Document doc = Application.DocumentManager.MdiActiveDocument;
                     // Sent to run once the current command context allows it; nothing happens when
                     // no document is open.
-                    doc?.SendStringToExecute(command, true, false, true);
+                    Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(command, true, false, true);
                 }
             }
         }
