@@ -370,7 +370,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                     {
                         // Any non-null Children list, even an empty one, produces a split button.
                         RibbonItem item = itemDef.Children != null
-                            ? (RibbonItem)CreateSplitButton(itemDef, icons)
+                            ? CreateSplitButton(itemDef, icons)
                             : CreateButton(itemDef, icons);
 
                         // Large items sit directly in the panel and end the current row, so small
