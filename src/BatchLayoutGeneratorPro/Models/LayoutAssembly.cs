@@ -284,14 +284,14 @@ namespace BatchLayoutGeneratorPro.Models
         public override string ToString()
         {
             var status = IsActive ? "Active" : "Inactive";
-            var pageInfo = PageList?.Count ?? 0;
-            var vpInfo = TotalViewportCount;
+            var pageCount = PageList?.Count ?? 0;
+            var viewportCount = TotalViewportCount;
             // File.Exists hits the disk on every call, so ToString can report MISSING for a path
             // that existed when the assembly was saved.
             var dwtInfo = IsDWTFilePresent ? Path.GetFileName(DWTPath) : $"MISSING: {DWTPath}";
 
             return $"[{status}] {Name} " +
-                   $"({pageInfo} page{(pageInfo == 1 ? "" : "s")} / {vpInfo} viewport{(vpInfo == 1 ? "" : "s")}) – {dwtInfo}";
+                   $"({pageCount} page{(pageCount == 1 ? "" : "s")} / {viewportCount} viewport{(viewportCount == 1 ? "" : "s")}) – {dwtInfo}";
         }
 
         /// <summary>
