@@ -643,19 +643,19 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
         {
             try
             {
-                System.Reflection.Assembly sts = typeof(System.Text.Json.JsonSerializer).Assembly;
+                System.Reflection.Assembly asm = typeof(System.Text.Json.JsonSerializer).Assembly;
                 string where;
                 try
                 {
                     // Location can throw or be empty for assemblies not loaded from a file.
-                    where = string.IsNullOrEmpty(sts.Location) ? "<bundled/runtime>" : sts.Location;
+                    where = string.IsNullOrEmpty(asm.Location) ? "<bundled/runtime>" : asm.Location;
                 }
                 catch (Exception)
                 {
                     where = "<unavailable>";
                 }
 
-                Log($"System.Text.Json loaded: Version={sts.GetName().Version}, Location={where}");
+                Log($"System.Text.Json loaded: Version={asm.GetName().Version}, Location={where}");
             }
             catch (Exception ex)
             {
