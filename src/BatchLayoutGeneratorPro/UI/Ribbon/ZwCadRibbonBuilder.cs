@@ -370,7 +370,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                     {
                         // Any non-null Children list, even an empty one, produces a split button.
                         RibbonItem item = itemDef.Children != null
-                            ? (RibbonItem)CreateSplitButton(itemDef, icons)
+                            ? CreateSplitButton(itemDef, icons)
                             : CreateButton(itemDef, icons);
 
                         // Large items sit directly in the panel and end the current row, so small
@@ -643,19 +643,19 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
         {
             try
             {
-                System.Reflection.Assembly sts = typeof(System.Text.Json.JsonSerializer).Assembly;
+                System.Reflection.Assembly asm = typeof(System.Text.Json.JsonSerializer).Assembly;
                 string where;
                 try
                 {
                     // Location can throw or be empty for assemblies not loaded from a file.
-                    where = string.IsNullOrEmpty(sts.Location) ? "<bundled/runtime>" : sts.Location;
+                    where = string.IsNullOrEmpty(asm.Location) ? "<bundled/runtime>" : asm.Location;
                 }
                 catch (Exception)
                 {
                     where = "<unavailable>";
                 }
 
-                Log($"System.Text.Json loaded: Version={sts.GetName().Version}, Location={where}");
+                Log($"System.Text.Json loaded: Version={asm.GetName().Version}, Location={where}");
             }
             catch (Exception ex)
             {
