@@ -13,14 +13,14 @@ namespace App.Licensing
 {
     public static class LayoutExporter
     {
-        public static List<ExportLayoutItem> ReadExportableLayouts(Database a, Editor b)
+        public static List<ExportLayoutItem> ReadExportableLayouts(Database database, Editor editor)
         {
             var results = new List<ExportLayoutItem>();
             try
             {
-                using (Transaction tr = a.TransactionManager.StartTransaction())
+                using (Transaction tr = database.TransactionManager.StartTransaction())
                 {
-                    DBDictionary lays = (DBDictionary)tr.GetObject(a.LayoutDictionaryId, OpenMode.ForRead);
+                    DBDictionary lays = (DBDictionary)tr.GetObject(database.LayoutDictionaryId, OpenMode.ForRead);
                     foreach (DBDictionaryEntry entry in lays)
                     {
                         // The model space entry is skipped; only paper layouts are offered for
@@ -38,30 +38,29 @@ namespace App.Licensing
             }
             catch(Exception ex)
             {
-                b.WriteMessage($"\n[GR] Could not read layouts for export: {ex.Message}");
+                editor.WriteMessage($"\n[GR] Could not read layouts for export: {ex.Message}");
                 // Null, not an empty list, signals a read failure; callers must tell the two
                 // apart.
                 return null;
             }
         }
 
-        public static void RunExport(ExportLayoutViewModel ems,
+        public static void RunExport(ExportLayoutViewModel viewModel,
                                 Document document,
                                 Editor ed,
-                                IEnumerable<ExportLayoutItem> ask)
+                                IEnumerable<ExportLayoutItem> layouts)
         {
-            var ws = HostServices.App;
-            Document active = ws.ActiveDocument;
+            Document active = HostServices.App.ActiveDocument;
             // The export deletes layouts in the document it is given, so it must match the drawing
             // the user is looking at; otherwise the run stops.
             if (active == null || !ReferenceEquals(active, document))
             {
-                ems.ExportProgressText = "Export cancelled: the active drawing changed. The list has been reloaded for the current drawing.";
-                ed.WriteMessage($"\n[GR] {ems.ExportProgressText}");
+                viewModel.ExportProgressText = "Export cancelled: the active drawing changed. The list has been reloaded for the current drawing.";
+                ed.WriteMessage($"\n[GR] {viewModel.ExportProgressText}");
                 return;
             }
 
-            var selectedItems = ask.Where(i => i.IsSelected).ToList();
+            var selectedItems = layouts.Where(i => i.IsSelected).ToList();
 
             if (selectedItems.Count == 0)
             {
@@ -69,7 +68,7 @@ namespace App.Licensing
                 return;
             }
 
-            if (String.IsNullOrWhiteSpace(ems.OutputDirectory))
+            if (String.IsNullOrWhiteSpace(viewModel.OutputDirectory))
             {
                 ed.WriteMessage("\n[GR] Export cancelled — output directory is not set.");
                 return;
@@ -84,10 +83,10 @@ namespace App.Licensing
                 return;
             }
 
-            string dir = ems.OutputDirectory;
-            string own = document.Database.Filename;
-            int ok = 0;
-            int lost = 0;
+            string dir = viewModel.OutputDirectory;
+            string ownFile = document.Database.Filename;
+            int succeeded = 0;
+            int failed = 0;
 
             try
             {
@@ -97,10 +96,10 @@ namespace App.Licensing
                     // user's drawing on disk holds every layout.
                     document.Database.SaveAs(document.Database.Filename, true, DwgVersion.AC1032, document.Database.SecurityParameters);
                 }
-                ems.IsExporting = true;
-                ems.ExportTotal = selectedItems.Count;
-                ems.ExportProgress = 0;
-                ems.ExportProgressText = String.Empty;
+                viewModel.IsExporting = true;
+                viewModel.ExportTotal = selectedItems.Count;
+                viewModel.ExportProgress = 0;
+                viewModel.ExportProgressText = String.Empty;
                 CommandManager.InvalidateRequerySuggested();
                 // Pumping the dispatcher lets the progress display redraw while this loop runs on
                 // the UI thread.
@@ -110,8 +109,8 @@ namespace App.Licensing
                 {
                     // The displayed number is one-based: with 3 selected, the first pass reads
                     // "Exporting 1 of 3".
-                    int package = ems.ExportProgress + 1;
-                    ems.ExportProgressText = $"Exporting {package} of {ems.ExportTotal}: {item.OriginalLayoutName}";
+                    int displayNumber = viewModel.ExportProgress + 1;
+                    viewModel.ExportProgressText = $"Exporting {displayNumber} of {viewModel.ExportTotal}: {item.OriginalLayoutName}";
                     CommandManager.InvalidateRequerySuggested();
                     DispatcherPump.PumpMessages();
 
@@ -121,14 +120,14 @@ namespace App.Licensing
                     try
                     {
                         ExportSingleLayout(document, item.OriginalLayoutName, path);
-                        ++ok;
+                        ++succeeded;
                     }
                     catch (Exception ex)
                     {
                         ed.WriteMessage($"\n[GR] Failed to export layout \"{item.OriginalLayoutName}\" → \"{path}\": {ex.Message}");
-                        ++lost;
+                        ++failed;
                     }
-                    ems.ExportProgress++;
+                    viewModel.ExportProgress++;
                     DispatcherPump.PumpMessages();
                 }
 
@@ -136,18 +135,18 @@ namespace App.Licensing
                 // export leaves the exported files as they are.
                 using (document.LockDocument())
                 {
-                    document.Database.SaveAs(own, true, DwgVersion.AC1032, document.Database.SecurityParameters);
+                    document.Database.SaveAs(ownFile, true, DwgVersion.AC1032, document.Database.SecurityParameters);
                 }
 
-                if (lost == 0)
+                if (failed == 0)
                 {
-                    ed.WriteMessage($"\n[GR] Export complete — {ok} layout(s) written to \"{dir}\".");
-                    HostServices.Dialogs.ShowAlert($"Successfully exported {ok} layout(s) to:\n{dir}");
+                    ed.WriteMessage($"\n[GR] Export complete — {succeeded} layout(s) written to \"{dir}\".");
+                    HostServices.Dialogs.ShowAlert($"Successfully exported {succeeded} layout(s) to:\n{dir}");
                 }
                 else
                 {
-                    ed.WriteMessage($"\n[GR] Export finished — {ok} succeeded, {lost} failed. See command line for per-file errors.");
-                    HostServices.Dialogs.ShowAlert($"Export finished with errors.\n{ok} succeeded, {lost} failed.\nCheck the command line for details.");
+                    ed.WriteMessage($"\n[GR] Export finished — {succeeded} succeeded, {failed} failed. See command line for per-file errors.");
+                    HostServices.Dialogs.ShowAlert($"Export finished with errors.\n{succeeded} succeeded, {failed} failed.\nCheck the command line for details.");
                 }
             }
             catch (Exception ex)
@@ -159,32 +158,32 @@ namespace App.Licensing
             {
                 // Always runs, so the exporting flag and the command states are reset even after
                 // an abort.
-                ems.IsExporting = false;
-                ems.ExportProgressText = String.Empty;
+                viewModel.IsExporting = false;
+                viewModel.ExportProgressText = String.Empty;
                 CommandManager.InvalidateRequerySuggested();
             }
         }
 
-        private static void ExportSingleLayout(Document a, string b, string c)
+        private static void ExportSingleLayout(Document document, string layoutName, string path)
         {
             try
             {
-                using (var _ = a.LockDocument())
+                using (var _ = document.LockDocument())
                 {
                     // The kept layout is made current first, because the current layout cannot be
                     // deleted.
-                    LayoutManager.Current.CurrentLayout = b;
+                    LayoutManager.Current.CurrentLayout = layoutName;
 
-                    using (var tr = a.TransactionManager.StartTransaction())
+                    using (var tr = document.TransactionManager.StartTransaction())
                     {
-                        var lays = (DBDictionary)tr.GetObject(a.Database.LayoutDictionaryId, OpenMode.ForRead);
+                        var lays = (DBDictionary)tr.GetObject(document.Database.LayoutDictionaryId, OpenMode.ForRead);
                         // Collect the names first, then delete, so the dictionary is not
                         // modified while it is being enumerated.
                         var others = new List<string>();
 
                         foreach (DBDictionaryEntry l in lays)
                         {
-                            if (!l.Key.Equals("Model", StringComparison.OrdinalIgnoreCase) && !l.Key.Equals(b, StringComparison.OrdinalIgnoreCase))
+                            if (!l.Key.Equals("Model", StringComparison.OrdinalIgnoreCase) && !l.Key.Equals(layoutName, StringComparison.OrdinalIgnoreCase))
                             {
                                 others.Add(l.Key);
                             }
@@ -201,7 +200,7 @@ namespace App.Licensing
 
                         // The database is saved under the export path with only the model and this
                         // layout; the abort then brings the erased layouts back for later exports.
-                        a.Database.SaveAs(c, false, DwgVersion.AC1032, a.Database.SecurityParameters);
+                        document.Database.SaveAs(path, false, DwgVersion.AC1032, document.Database.SecurityParameters);
                         tr.Abort();
                     }
                 }
@@ -210,7 +209,7 @@ namespace App.Licensing
             {
                 // The original exception is not kept as the inner exception; only its message
                 // reaches RunExport's per-file log line.
-                throw new Exception("LiveExport Error on " + b + ": " + ex.Message);
+                throw new Exception("LiveExport Error on " + layoutName + ": " + ex.Message);
             }
         }
     }
