@@ -131,13 +131,12 @@ namespace App.Licensing
                 {
                     try
                     {
-                        // --- Phase 1: Deletes ---
                         if (deleteItems.Count > 0)
                         {
                             DeleteLayoutsViaManager(viewModel, doc, ed, deleteItems);
                         }
 
-                        // --- Phase 2: Renames — through the LayoutManager where the host requires it, otherwise in the DB ---
+                        // Renames go through the LayoutManager where the host requires it, otherwise through the database.
                         var dbRenameItems = renameItems;
                         // When the host renames through the manager, the database rename list is
                         // emptied. The transaction below then carries only the reorders, and no
@@ -160,7 +159,7 @@ namespace App.Licensing
                                 viewModel.ApplyProgressValue++;
                             }
 
-                            // --- Phase 3: Reorders — first move every target past its destination, then to the requested destination. ---
+                            // Reorders first move every target past its destination, then to the requested destination.
                             foreach (var item in reorderItems)
                             {
                                 if (item.LayoutId.IsNull)
@@ -211,15 +210,15 @@ namespace App.Licensing
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception acexp)
                     {
-                        string emsg = "Apply failed (AutoCAD): " + acexp.Message;
-                        viewModel.SetStatusPublic(emsg, isSuccess: false, isError: true);
-                        ed.WriteMessage("\n[GR] " + emsg);
+                        string message = "Apply failed (AutoCAD): " + acexp.Message;
+                        viewModel.SetStatusPublic(message, isSuccess: false, isError: true);
+                        ed.WriteMessage("\n[GR] " + message);
                     }
                     catch (System.Exception generic)
                     {
-                        string emsg2 = "Apply failed: " + generic.Message;
-                        viewModel.SetStatusPublic(emsg2, isSuccess: false, isError: true);
-                        ed.WriteMessage("\n[GR] " + emsg2);
+                        string message = "Apply failed: " + generic.Message;
+                        viewModel.SetStatusPublic(message, isSuccess: false, isError: true);
+                        ed.WriteMessage("\n[GR] " + message);
                     }
                 }
 
@@ -336,10 +335,9 @@ namespace App.Licensing
             string previousLayout = string.Empty;
             // If the current layout cannot be read, the empty string disables the later restore.
             try { previousLayout = activeManager.CurrentLayout; } catch (System.Exception) { }
-            // The name is misleading: this is true only when the previous layout is not being
-            // deleted, and it gates the return to that layout in the finally block. A deleted
-            // layout cannot be reactivated.
-            bool switchedToModel = !layoutNames.Contains(previousLayout, StringComparer.OrdinalIgnoreCase);
+            // True only when the previous layout is not being deleted; it gates the return to that
+            // layout in the finally block. A deleted layout cannot be reactivated.
+            bool previousLayoutKept = !layoutNames.Contains(previousLayout, StringComparer.OrdinalIgnoreCase);
             bool activatedModel = false;
             try
             {
@@ -419,7 +417,7 @@ namespace App.Licensing
                 // Return to the previous layout if it was not among the deleted ones.
                 try
                 {
-                    if (switchedToModel && activatedModel && !string.IsNullOrEmpty(previousLayout))
+                    if (previousLayoutKept && activatedModel && !string.IsNullOrEmpty(previousLayout))
                     {
                         activeManager.CurrentLayout = previousLayout;
                     }
