@@ -23,7 +23,7 @@ namespace App.Licensing;
 public static partial class ViewportHelpers
 {
     private const string AttrTagRole = "VPROLE";
-    private const string AttrTagScale = "ACDB_ANNOTATIONSCALES";
+    private const string AnnotationScalesCollectionName = "ACDB_ANNOTATIONSCALES";
 
     // Block and text style naming conventions.
     private const string MasterPrefix = "GR_Sheet_";
@@ -38,7 +38,7 @@ public static partial class ViewportHelpers
         if (manager == null) return list;
         // This is the context collection of the drawing's annotation scales; a database without it
         // yields an empty list.
-        var collection = manager.GetContextCollection(AttrTagScale);
+        var collection = manager.GetContextCollection(AnnotationScalesCollectionName);
         if (collection == null) return list;
 
         foreach (ObjectContext context in collection)
@@ -230,14 +230,14 @@ public static partial class ViewportHelpers
                 // of the first valid id is used for the transaction.
                 if (trans.GetObject(viewportId, OpenMode.ForRead) is not BlockReference sourceRef) continue;
 
-                var ownerTree = sourceRef.IsDynamicBlock ? sourceRef.DynamicBlockTableRecord : sourceRef.BlockTableRecord;
-                var btr = (BlockTableRecord)trans.GetObject(ownerTree, OpenMode.ForRead);
+                var definitionId = sourceRef.IsDynamicBlock ? sourceRef.DynamicBlockTableRecord : sourceRef.BlockTableRecord;
+                var btr = (BlockTableRecord)trans.GetObject(definitionId, OpenMode.ForRead);
                 // Every reference to the shared definition is visited, not only the ids passed in,
                 // so sibling inserts of the same block get the same hatch flag and label.
                 var allRefIds = btr.GetBlockReferenceIds(true, false);
                 // A dynamic block reference whose properties were changed points at an anonymous
                 // copy of the definition, so the references of that copy are visited as well.
-                if (sourceRef.BlockTableRecord != ownerTree)
+                if (sourceRef.BlockTableRecord != definitionId)
                     foreach (ObjectId copyRefId in ((BlockTableRecord)trans.GetObject(sourceRef.BlockTableRecord, OpenMode.ForRead)).GetBlockReferenceIds(true, false))
                         allRefIds.Add(copyRefId);
 
@@ -358,12 +358,12 @@ public static partial class ViewportHelpers
         using (doc.LockDocument())
         using (var trans = db.TransactionManager.StartTransaction())
         {
-            var nodTable = (BlockTable)trans.GetObject(db.BlockTableId, OpenMode.ForRead);
+            var blockTable = (BlockTable)trans.GetObject(db.BlockTableId, OpenMode.ForRead);
             // The label style is created or reset once, before the loop, so all blocks share one
             // style id.
-            var stdStyleId = GetOrCreateTextStyle(db, trans, settings);
+            var labelStyleId = GetOrCreateTextStyle(db, trans, settings);
 
-            foreach (ObjectId btrId in nodTable)
+            foreach (ObjectId btrId in blockTable)
             {
                 var btr  = (BlockTableRecord)trans.GetObject(btrId, OpenMode.ForRead);
                 var name = btr.Name;
@@ -403,7 +403,7 @@ public static partial class ViewportHelpers
                             {
                                 if (settings.TextHeight > 0) att.Height = settings.TextHeight;
                                 att.ColorIndex  = (int)settings.TextColor;
-                                att.TextStyleId = stdStyleId;
+                                att.TextStyleId = labelStyleId;
                                 att.RecordGraphicsModified(true);
                                 break;
                             }
@@ -464,14 +464,14 @@ public static partial class ViewportHelpers
 
         // Keys are the GUID strings, matched case-insensitively against the stored AssemblyId.
         // When ids repeat, the first assembly wins.
-        var assemblyNameById = activeAssemblies
+        var assemblyById = activeAssemblies
             .Where(a => a != null && a.AssemblyId != Guid.Empty)
             .GroupBy(a => a.AssemblyId.ToString(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         // An empty map means no label can change, so the document is neither locked nor
         // regenerated.
-        if (assemblyNameById.Count == 0) return;
+        if (assemblyById.Count == 0) return;
 
         var settings = GlobalSettingsStore.Instance.Settings;
 
@@ -504,10 +504,10 @@ public static partial class ViewportHelpers
                     if (refId.IsNull || refId.IsErased) continue;
                     if (trans.GetObject(refId, OpenMode.ForRead) is not BlockReference reference) continue;
 
-                    var ownerTree = reference.IsDynamicBlock
+                    var definitionId = reference.IsDynamicBlock
                         ? reference.DynamicBlockTableRecord
                         : reference.BlockTableRecord;
-                    if (trans.GetObject(ownerTree, OpenMode.ForRead) is not BlockTableRecord container)
+                    if (trans.GetObject(definitionId, OpenMode.ForRead) is not BlockTableRecord container)
                         continue;
                     // Only viewport blocks inserted directly in model space are checked;
                     // references in layouts or nested blocks are not scanned.
@@ -519,7 +519,7 @@ public static partial class ViewportHelpers
                     catch { continue; }
                     if (data == null) continue;
                     if (string.IsNullOrWhiteSpace(data.AssemblyId)) continue;
-                    if (!assemblyNameById.TryGetValue(data.AssemblyId, out var assemblyMeta)) continue;
+                    if (!assemblyById.TryGetValue(data.AssemblyId, out var assemblyMeta)) continue;
                     // References whose name already matches are skipped, so an unchanged assembly
                     // causes no saves and no label rewrites.
                     if (string.Equals(data.AssemblyName, assemblyMeta.Name, StringComparison.Ordinal)) continue;
@@ -670,32 +670,32 @@ public static partial class ViewportHelpers
 
     private static ObjectId GetOrCreateTextStyle(Database db, Transaction trans, GlobalSettings settings)
     {
-        var stdTable = (TextStyleTable)trans.GetObject(db.TextStyleTableId, OpenMode.ForRead);
-        TextStyleTableRecord stdRecord;
-        ObjectId stdStyleId;
+        var styleTable = (TextStyleTable)trans.GetObject(db.TextStyleTableId, OpenMode.ForRead);
+        TextStyleTableRecord styleRecord;
+        ObjectId labelStyleId;
 
-        if (stdTable.Has(LabelStyleName))
+        if (styleTable.Has(LabelStyleName))
         {
-            stdStyleId = stdTable[LabelStyleName];
-            stdRecord  = (TextStyleTableRecord)trans.GetObject(stdStyleId, OpenMode.ForWrite);
+            labelStyleId = styleTable[LabelStyleName];
+            styleRecord  = (TextStyleTableRecord)trans.GetObject(labelStyleId, OpenMode.ForWrite);
         }
         else
         {
-            stdTable.UpgradeOpen();
-            stdRecord = new TextStyleTableRecord { Name = LabelStyleName };
-            stdStyleId = stdTable.Add(stdRecord);
-            trans.AddNewlyCreatedDBObject(stdRecord, true);
+            styleTable.UpgradeOpen();
+            styleRecord = new TextStyleTableRecord { Name = LabelStyleName };
+            labelStyleId = styleTable.Add(styleRecord);
+            trans.AddNewlyCreatedDBObject(styleRecord, true);
         }
 
         var fontName = string.IsNullOrWhiteSpace(settings.FontName) ? "Arial" : settings.FontName;
         // The bold and italic flags are written on every call, so switching them off in settings
         // also takes effect.
-        stdRecord.Font = new FontDescriptor(fontName, settings.IsBold, settings.IsItalic, 0, 0);
+        styleRecord.Font = new FontDescriptor(fontName, settings.IsBold, settings.IsItalic, 0, 0);
         // A text size of zero keeps the style's height variable, so the height set on each
         // attribute definition still applies.
-        stdRecord.TextSize = 0.0;
+        styleRecord.TextSize = 0.0;
 
-        return stdStyleId;
+        return labelStyleId;
     }
 
     private static void SetLineWeightSafe(Entity ent, int weight)
