@@ -1167,7 +1167,7 @@ namespace App.Licensing
             tr.AddNewlyCreatedDBObject(btr, true);
 
             Polyline frameRect = CreateRectangle(0.0, 0.0, frame.Width, frame.Height, layerId);
-            frameRect.ColorIndex = (int)s.MasterColor;
+            frameRect.ColorIndex = s.MasterColor;
             ApplyLineWeight(frameRect, s.MasterLineWeight);
             ApplyLineType(frameRect, db, tr, s.MasterLineType);
             btr.AppendEntity(frameRect);
@@ -1180,7 +1180,7 @@ namespace App.Licensing
                 LabelPosition(corner, textHeight), "Layout: " + pageName, SheetAttributeTag, "Layout name", textStyleId)
             {
                 Height = textHeight,
-                ColorIndex = (int)s.TextColor,
+                ColorIndex = s.TextColor,
                 LayerId = layerId
             };
             PlaceAttributeTopLeft(attDef, corner, textHeight);
@@ -1212,7 +1212,7 @@ namespace App.Licensing
             tr.AddNewlyCreatedDBObject(btr, true);
 
             Entity frameEntity = CreateViewportFrameEntity(spec, layerId);
-            frameEntity.ColorIndex = (int)s.VpColor;
+            frameEntity.ColorIndex = s.VpColor;
             ApplyLineWeight(frameEntity, s.VpLineWeight);
             ApplyLineType(frameEntity, db, tr, s.VpLineType);
             btr.AppendEntity(frameEntity);
@@ -1243,7 +1243,7 @@ namespace App.Licensing
                 LabelPosition(corner, textHeight), label, VpAttributeTag, "Viewport role", textStyleId)
             {
                 Height = textHeight,
-                ColorIndex = (int)s.TextColor,
+                ColorIndex = s.TextColor,
                 LayerId = layerId
             };
             PlaceAttributeTopLeft(attDef, corner, textHeight);
@@ -1547,8 +1547,7 @@ namespace App.Licensing
         {
             try
             {
-                bool on = vp.On;
-                return on.ToString();
+                return vp.On.ToString();
             }
             catch
             {

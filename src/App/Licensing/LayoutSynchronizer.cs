@@ -680,7 +680,7 @@ public static class LayoutSynchronizer
             var contentVpsForSort = existingViewports
                 .Where(vp => !overallViewportIds.Contains(vp.ObjectId))
                 .OrderBy(vp => vp.Number)
-                .ThenBy(vp => (long)vp.Handle.Value)
+                .ThenBy(vp => vp.Handle.Value)
                 .ToList();
 
             if (contentVpsForSort.Count == 0)

@@ -294,7 +294,7 @@ public static partial class ViewportHelpers
 
         hatch.Associative = false;
         hatch.PatternScale = settings.HatchPatternScale;
-        hatch.ColorIndex = (int)settings.HatchColor;
+        hatch.ColorIndex = settings.HatchColor;
         hatch.Transparency = ToTransparency(settings.HatchTransparency);
 
         var pattern = string.IsNullOrWhiteSpace(settings.HatchPattern)
@@ -402,7 +402,7 @@ public static partial class ViewportHelpers
                         case AttributeDefinition att when !att.Constant:
                             {
                                 if (settings.TextHeight > 0) att.Height = settings.TextHeight;
-                                att.ColorIndex  = (int)settings.TextColor;
+                                att.ColorIndex  = settings.TextColor;
                                 att.TextStyleId = labelStyleId;
                                 att.RecordGraphicsModified(true);
                                 break;
