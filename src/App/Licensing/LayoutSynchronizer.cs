@@ -18,8 +18,8 @@ namespace App.Licensing;
 /// </summary>
 public static class LayoutSynchronizer
 {
-    private const string PreferredViewportTag = "GR_VP_";
-    private const string LegacyViewportTag = "Sheet_";
+    private const string ViewportBlockPrefix = "GR_VP_";
+    private const string LegacySheetPrefix = "Sheet_";
 
     private static string _lastAttempt = "idle";
 
@@ -345,7 +345,7 @@ public static class LayoutSynchronizer
             {
                 if (tr.GetObject(id, OpenMode.ForRead) is not BlockReference br) continue;
                 string eff = GetEffectiveBlockName(tr, br);
-                if (!eff.StartsWith(PreferredViewportTag, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!eff.StartsWith(ViewportBlockPrefix, StringComparison.OrdinalIgnoreCase)) continue;
 
                 rawCandidates.Add(new SmartBlockEntry
                 {
@@ -373,7 +373,7 @@ public static class LayoutSynchronizer
             // Votes are counted per assembly and slot ordinal across all scanned blocks, including
             // pages that were not selected.
             string? roleKey = RoleKey(cand.ViewportInfo.Role, cand.ViewportInfo.CustomRoleLabel);
-            int slot = RepeatOrder(cand);
+            int slot = SlotFromBlockName(cand);
             if (roleKey is not null && slot >= 0)
             {
                 if (!perViewTally.TryGetValue(aId, out var byPage)) perViewTally[aId] = byPage = new Dictionary<int, Dictionary<string, (int, string)>>();
@@ -546,7 +546,7 @@ public static class LayoutSynchronizer
     /// e.g. "GR_VP_A_3_x" with tag "A" gives 2; a missing tag, a different prefix or n below 1 give
     /// -1.
     /// </summary>
-    private static int RepeatOrder(SmartBlockEntry cand)
+    private static int SlotFromBlockName(SmartBlockEntry cand)
     {
         if (cand.ViewportInfo is null || string.IsNullOrWhiteSpace(cand.ViewportInfo.AssemblyViewportTag) || string.IsNullOrWhiteSpace(cand.BlockName))
         {
@@ -554,7 +554,7 @@ public static class LayoutSynchronizer
         }
 
         string safeTag = SanitizeLayoutName(cand.ViewportInfo.AssemblyViewportTag);
-        string prefix = "GR_VP_" + safeTag + "_";
+        string prefix = ViewportBlockPrefix + safeTag + "_";
         if (!cand.BlockName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
         {
             return -1;
@@ -672,8 +672,8 @@ public static class LayoutSynchronizer
             }
             else if (existingViewports.Count > 0)
             {
-                var first = existingViewports.OrderByDescending(vp => vp.Width * vp.Height).First();
-                overallViewportIds.Add(first.ObjectId);
+                var largest = existingViewports.OrderByDescending(vp => vp.Width * vp.Height).First();
+                overallViewportIds.Add(largest.ObjectId);
             }
 
             // Filter out the overall viewport before any sort/pair/apply logic.
@@ -694,7 +694,7 @@ public static class LayoutSynchronizer
             var remainingBlocks = new List<SmartBlockEntry>(pageBlocks);
 
             // Per-slot role: model-block votes, then viewport XRecord, then assembly-config ordinal.
-            var metadata = assembly.PageList?.FirstOrDefault(p => p.PageNumber == pageNumber);
+            var pageConfig = assembly.PageList?.FirstOrDefault(p => p.PageNumber == pageNumber);
             var orderedSlots = new List<ViewportSlot>(contentVpsForSort.Count);
             for (int i = 0; i < contentVpsForSort.Count; i++)
             {
@@ -715,9 +715,9 @@ public static class LayoutSynchronizer
                     slotInfo.RoleLabel = RoleDisplayLabel(slotData.Role, slotData.CustomRoleLabel);
                     slotInfo.Source = "viewport XRecord stamp";
                 }
-                else if (metadata?.ViewportDataList is not null && i < metadata.ViewportDataList.Count && metadata.ViewportDataList[i].Role != ViewportRole.None)
+                else if (pageConfig?.ViewportDataList is not null && i < pageConfig.ViewportDataList.Count && pageConfig.ViewportDataList[i].Role != ViewportRole.None)
                 {
-                    var cfgData = metadata.ViewportDataList[i];
+                    var cfgData = pageConfig.ViewportDataList[i];
                     slotInfo.Role = RoleKey(cfgData.Role, cfgData.CustomRoleLabel);
                     slotInfo.RoleLabel = RoleDisplayLabel(cfgData.Role, cfgData.CustomRoleLabel);
                     slotInfo.Source = "assembly-config ordinal";
@@ -748,7 +748,7 @@ public static class LayoutSynchronizer
                 remainingBlocks.Remove(rep);
             }
 
-            foreach (var group in repeatersForResolve.GroupBy(b => RepeatOrder(b)))
+            foreach (var group in repeatersForResolve.GroupBy(b => SlotFromBlockName(b)))
             {
                 int originIndex = group.Key;
                 // Sorting by handle length then text orders hex handles numerically, e.g. "FF"
@@ -794,7 +794,7 @@ public static class LayoutSynchronizer
                     // Legacy mode tries the block whose name ordinal matches the slot, then falls
                     // back to the first repeat-flagged block and finally to the first block in the
                     // pool.
-                    source = remainingBlocks.FirstOrDefault(b => RepeatOrder(b) == vi);
+                    source = remainingBlocks.FirstOrDefault(b => SlotFromBlockName(b) == vi);
                     pairMode = "legacy exact-ordinal";
                     if (source is null)
                     {
@@ -811,7 +811,7 @@ public static class LayoutSynchronizer
                         // remaining block of that role is taken in pool order.
                         source = remainingBlocks.FirstOrDefault(b =>
                             BlockRoleKey(b) == slot.Role &&
-                            RepeatOrder(b) == vi);
+                            SlotFromBlockName(b) == vi);
                         pairMode = "role + exact-ordinal";
 
                         if (source is null)
@@ -823,7 +823,7 @@ public static class LayoutSynchronizer
                     }
                     else
                     {
-                        source = remainingBlocks.FirstOrDefault(b => RepeatOrder(b) == vi);
+                        source = remainingBlocks.FirstOrDefault(b => SlotFromBlockName(b) == vi);
                         pairMode = "unidentified slot + exact-ordinal";
                         if (source is null)
                         {
@@ -857,8 +857,7 @@ public static class LayoutSynchronizer
                         $"{RoleDisplayLabel(source.ViewportInfo?.Role ?? ViewportRole.None, source.ViewportInfo?.CustomRoleLabel)} [{pairMode}]");
                 }
 
-                var capturedView = CaptureViewport(vp, source);
-                appliedViews.Add(capturedView);
+                appliedViews.Add(ApplyBlockView(vp, source));
 
                 if (source.ViewportInfo is not null)
                 {
@@ -915,7 +914,7 @@ public static class LayoutSynchronizer
         return syncedCount;
     }
 
-    private static ViewportState CaptureViewport(Viewport vp, SmartBlockEntry block)
+    private static ViewportState ApplyBlockView(Viewport vp, SmartBlockEntry block)
     {
         var data = block.ViewportInfo!;
         vp.UpgradeOpen();
@@ -1052,7 +1051,7 @@ public static class LayoutSynchronizer
         foreach (DBDictionaryEntry entry in lt)
         {
             if (string.Equals(entry.Key, "Model", StringComparison.OrdinalIgnoreCase)) continue;
-            if (entry.Key.StartsWith(LegacyViewportTag, StringComparison.OrdinalIgnoreCase)) continue;
+            if (entry.Key.StartsWith(LegacySheetPrefix, StringComparison.OrdinalIgnoreCase)) continue;
             found = entry.Key;
             break;
         }
@@ -1076,7 +1075,7 @@ public static class LayoutSynchronizer
         foreach (var name in anchorLayouts)
         {
             // Tags starting with "Sheet_" are never used as templates.
-            if (name.StartsWith(LegacyViewportTag, StringComparison.OrdinalIgnoreCase)) continue;
+            if (name.StartsWith(LegacySheetPrefix, StringComparison.OrdinalIgnoreCase)) continue;
             if (lt.Contains(name))
             {
                 tr.Commit();
