@@ -412,7 +412,7 @@ namespace App.Licensing
                 LayoutManager mgr = LayoutManager.Current;
                 // The layout that was current before activation is saved on the plan, so that
                 // cleanup can return to it if a temp layout is still current.
-                plan.previousLayoutName = mgr.CurrentLayout;
+                plan.PreviousLayoutName = mgr.CurrentLayout;
                 object priorRegenCtl = GetSystemVariableSafe("LAYOUTREGENCTL");
                 SetSystemVariableSafe("LAYOUTREGENCTL", (short)2);
                 try
@@ -433,9 +433,9 @@ namespace App.Licensing
                 {
                     try
                     {
-                        if (!string.Equals(mgr.CurrentLayout, plan.previousLayoutName, StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(mgr.CurrentLayout, plan.PreviousLayoutName, StringComparison.OrdinalIgnoreCase))
                         {
-                            mgr.CurrentLayout = plan.previousLayoutName;
+                            mgr.CurrentLayout = plan.PreviousLayoutName;
                         }
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception)
@@ -485,8 +485,8 @@ namespace App.Licensing
                     // saved layout, or to Model when none was saved.
                     if (plan.GetTempLayoutNames().Contains(mgr.CurrentLayout, StringComparer.OrdinalIgnoreCase))
                     {
-                        mgr.CurrentLayout = string.IsNullOrEmpty(plan.previousLayoutName)
-                            ? "Model" : plan.previousLayoutName;
+                        mgr.CurrentLayout = string.IsNullOrEmpty(plan.PreviousLayoutName)
+                            ? "Model" : plan.PreviousLayoutName;
                     }
                 }
                 catch (Autodesk.AutoCAD.Runtime.Exception)
@@ -1639,7 +1639,7 @@ namespace App.Licensing
                 new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
             private readonly List<ObjectId> clonedIds = new List<ObjectId>();
 
-            public string previousLayoutName = string.Empty;
+            public string PreviousLayoutName = string.Empty;
             public bool CleanupDone;
 
             public List<string> GetTempLayoutNames()
