@@ -116,7 +116,7 @@ namespace BatchLayoutGeneratorPro.Tests
             }
         }
 
-        private static string Report(LayoutChangeSet r) => $"{r.Position}/{r.Offset} " + string.Join(" | ", r.Orders);
+        private static string Report(LayoutChangeSet r) => $"{r.SheetCount}/{r.ViewportCount} " + string.Join(" | ", r.Warnings);
 
         // ---- one test per job ----------------------------------------------------------------
 

@@ -3,19 +3,20 @@ using System.Collections.Generic;
 namespace App.Licensing
 {
     /// <summary>
-    /// A position and offset together with lists of layout names and orders.
+    /// The sheet and synced viewport counts of a generate or sync run, with the names of the
+    /// layouts it produced and the warnings it reported.
     /// </summary>
     public sealed class LayoutChangeSet
     {
         /// <summary>
-        /// Position and Offset are plain integers, and no range is enforced.
+        /// SheetCount and ViewportCount are plain integers, and no range is enforced.
         /// </summary>
-        public int Position { get; set; }
+        public int SheetCount { get; set; }
 
-        public int Offset { get; set; }
+        public int ViewportCount { get; set; }
 
         public List<string> Names { get; } = new List<string>();
 
-        public List<string> Orders { get; } = new List<string>();
+        public List<string> Warnings { get; } = new List<string>();
     }
 }

@@ -63,7 +63,7 @@ public static class LayoutSynchronizer
         var targetPairs = ExtractTargetPairsFromSelection(selectedSmartBlocks);
         if (targetPairs.Count == 0)
         {
-            report.Orders.Add("None of the selected objects are viewport Smart Blocks carrying a valid assembly ID and page number.");
+            report.Warnings.Add("None of the selected objects are viewport Smart Blocks carrying a valid assembly ID and page number.");
             return report;
         }
 
@@ -75,7 +75,7 @@ public static class LayoutSynchronizer
         var candidates = ScanViewportBlocks(db, targetPairs, out var derivedSlotRolesByAssembly);
         if (candidates.Count == 0)
         {
-            report.Orders.Add("No viewport Smart Blocks were found in Model Space for the selected assembly/page combinations.");
+            report.Warnings.Add("No viewport Smart Blocks were found in Model Space for the selected assembly/page combinations.");
             return report;
         }
 
@@ -90,7 +90,7 @@ public static class LayoutSynchronizer
 
                 if (!assembliesById.TryGetValue(assemblyId, out var assembly))
                 {
-                    report.Orders.Add($"Assembly with ID \"{assemblyId}\" was not found in the Named Object Dictionary.  Its blocks will be skipped.  Re-insert the assembly or re-run the Assembly Manager to fix this.");
+                    report.Warnings.Add($"Assembly with ID \"{assemblyId}\" was not found in the Named Object Dictionary.  Its blocks will be skipped.  Re-insert the assembly or re-run the Assembly Manager to fix this.");
                     continue;
                 }
 
@@ -107,9 +107,9 @@ public static class LayoutSynchronizer
                     // page; only sync updates it.
                     if (existingSheets.TryGetValue(pageNumber, out var existing))
                     {
-                        report.Orders.Add($"Skipped Page {pageNumber}: Layout \"{existing.Name}\" " +
-                                          $"already exists (Assembly: \"{assembly.Name}\"). " +
-                                          $"Use GR_SyncLayouts to update it.");
+                        report.Warnings.Add($"Skipped Page {pageNumber}: Layout \"{existing.Name}\" " +
+                                            $"already exists (Assembly: \"{assembly.Name}\"). " +
+                                            $"Use GR_SyncLayouts to update it.");
                         editor.WriteMessage($"\n[GR] Skipped Page {pageNumber} – layout " +
                                             $"\"{existing.Name}\" already exists.");
                         continue;
@@ -123,8 +123,8 @@ public static class LayoutSynchronizer
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception eex)
                     {
-                        report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} failed " +
-                                          $"during {_lastAttempt} ({eex.ErrorStatus}): {eex.Message}");
+                        report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} failed " +
+                                            $"during {_lastAttempt} ({eex.ErrorStatus}): {eex.Message}");
                         editor.WriteMessage($"\n[GR] Page {pageNumber} of \"{assembly.Name}\" could not be " +
                                             $"generated — the CAD kernel rejected the '{_lastAttempt}' step " +
                                             $"({eex.ErrorStatus}). Details: {BatchLayoutGeneratorPro.Abstractions.HostServices.Ribbon.DiagnosticsLogPath}");
@@ -133,8 +133,8 @@ public static class LayoutSynchronizer
                     }
                     catch (Exception ex)
                     {
-                        report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} failed " +
-                                          $"during {_lastAttempt}: {ex.Message}");
+                        report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} failed " +
+                                            $"during {_lastAttempt}: {ex.Message}");
                         editor.WriteMessage($"\n[GR] Page {pageNumber} of \"{assembly.Name}\" could not be " +
                                             $"generated ('{_lastAttempt}' step failed: {ex.Message}). " +
                                             $"Details: {BatchLayoutGeneratorPro.Abstractions.HostServices.Ribbon.DiagnosticsLogPath}");
@@ -201,7 +201,7 @@ public static class LayoutSynchronizer
         var targetPairs = ExtractTargetPairsFromSelection(selectedSmartBlocks);
         if (targetPairs.Count == 0)
         {
-            report.Orders.Add("None of the selected objects are viewport Smart Blocks carrying a valid assembly ID and page number.");
+            report.Warnings.Add("None of the selected objects are viewport Smart Blocks carrying a valid assembly ID and page number.");
             return report;
         }
 
@@ -211,7 +211,7 @@ public static class LayoutSynchronizer
         var candidates = ScanViewportBlocks(db, targetPairs, out var derivedSlotRolesByAssembly);
         if (candidates.Count == 0)
         {
-            report.Orders.Add("No viewport Smart Blocks were found in Model Space for the selected assembly/page combinations.");
+            report.Warnings.Add("No viewport Smart Blocks were found in Model Space for the selected assembly/page combinations.");
             return report;
         }
 
@@ -226,7 +226,7 @@ public static class LayoutSynchronizer
 
                 if (!assembliesById.TryGetValue(assemblyId, out var assembly))
                 {
-                    report.Orders.Add($"Assembly with ID \"{assemblyId}\" was not found in the Named Object Dictionary.  Its blocks will be skipped.");
+                    report.Warnings.Add($"Assembly with ID \"{assemblyId}\" was not found in the Named Object Dictionary.  Its blocks will be skipped.");
                     continue;
                 }
 
@@ -257,8 +257,8 @@ public static class LayoutSynchronizer
                         // layout of the expected name is skipped.
                         if (layoutId.IsNull || layoutId.IsErased)
                         {
-                            report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
-                                              $"no stamped or name-matched layout found – run GR_GenerateLayouts first. Skipped.");
+                            report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
+                                                $"no stamped or name-matched layout found – run GR_GenerateLayouts first. Skipped.");
                             continue;
                         }
 
@@ -269,16 +269,16 @@ public static class LayoutSynchronizer
                         derivedSlotRolesByAssembly.TryGetValue(assemblyId, out var derived);
                         int syncedCount = SynchronizeSheet(doc, db, layoutId, pageBlocks, report, pageNumber, assembly, derived);
 
-                        report.Position++;
-                        report.Offset += syncedCount;
+                        report.SheetCount++;
+                        report.ViewportCount += syncedCount;
                         report.Names.Add(expectedName);
                         editor.WriteMessage($"\n[GR] Sheet \"{expectedName}\" synced " +
                                             $"({syncedCount} viewport(s) updated).");
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception eex)
                     {
-                        report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} sync failed " +
-                                          $"during {_lastAttempt} ({eex.ErrorStatus}): {eex.Message}");
+                        report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} sync failed " +
+                                            $"during {_lastAttempt} ({eex.ErrorStatus}): {eex.Message}");
                         editor.WriteMessage($"\n[GR] Page {pageNumber} of \"{assembly.Name}\" could not be " +
                                             $"synced — the CAD kernel rejected the '{_lastAttempt}' step " +
                                             $"({eex.ErrorStatus}). Details: {BatchLayoutGeneratorPro.Abstractions.HostServices.Ribbon.DiagnosticsLogPath}");
@@ -287,8 +287,8 @@ public static class LayoutSynchronizer
                     }
                     catch (Exception ex)
                     {
-                        report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} sync failed " +
-                                          $"during {_lastAttempt}: {ex.Message}");
+                        report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} sync failed " +
+                                            $"during {_lastAttempt}: {ex.Message}");
                         editor.WriteMessage($"\n[GR] Page {pageNumber} of \"{assembly.Name}\" could not be " +
                                             $"synced ('{_lastAttempt}' step failed: {ex.Message}). " +
                                             $"Details: {BatchLayoutGeneratorPro.Abstractions.HostServices.Ribbon.DiagnosticsLogPath}");
@@ -474,7 +474,7 @@ public static class LayoutSynchronizer
             imported = ImportExternalLayout(db, assembly.DWTPath, sourceLayoutName, resolvedName);
             if (!imported)
             {
-                report.Orders.Add($"Failed to import external layout from \"{assembly.DWTPath}\". Falling back to local templates.");
+                report.Warnings.Add($"Failed to import external layout from \"{assembly.DWTPath}\". Falling back to local templates.");
             }
         }
 
@@ -489,8 +489,8 @@ public static class LayoutSynchronizer
             {
                 template = CreateTemporaryTemplateLayout(lm, db);
                 createdTemplate = true;
-                report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: no template " +
-                                  $"layout found – created a blank sheet with no viewport placeholders.");
+                report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: no template " +
+                                    $"layout found – created a blank sheet with no viewport placeholders.");
             }
 
             // CloneLayout takes a one-based tab position: append after the last layout.
@@ -503,8 +503,8 @@ public static class LayoutSynchronizer
         ObjectId newLayoutId = lm.GetLayoutId(resolvedName);
         if (newLayoutId.IsNull)
         {
-            report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
-                              $"cloned layout \"{resolvedName}\" could not be reopened.");
+            report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
+                                $"cloned layout \"{resolvedName}\" could not be reopened.");
             return;
         }
 
@@ -523,9 +523,9 @@ public static class LayoutSynchronizer
         }
         catch (Exception ex)
         {
-            report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
-                              $"layout was created but metadata stamp failed – " +
-                              $"GR_SyncLayouts will not find it by metadata. ({ex.Message})");
+            report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
+                                $"layout was created but metadata stamp failed – " +
+                                $"GR_SyncLayouts will not find it by metadata. ({ex.Message})");
         }
 
         _lastAttempt = "switch-layout";
@@ -534,8 +534,8 @@ public static class LayoutSynchronizer
         _lastAttempt = "sync-viewports";
         int syncedCount = SynchronizeSheet(doc, db, newLayoutId, pageBlocks, report, pageNumber, assembly, derivedSlotRoles);
 
-        report.Position++;
-        report.Offset += syncedCount;
+        report.SheetCount++;
+        report.ViewportCount += syncedCount;
         report.Names.Add(resolvedName);
 
         editor.WriteMessage($"\n[GR] Sheet \"{resolvedName}\" generated ({syncedCount} viewport(s) synced).");
@@ -685,7 +685,7 @@ public static class LayoutSynchronizer
 
             if (contentVpsForSort.Count == 0)
             {
-                report.Orders.Add($"Page {pageNumber}: the cloned layout has no content viewports to populate.");
+                report.Warnings.Add($"Page {pageNumber}: the cloned layout has no content viewports to populate.");
                 tr.Commit();
                 return 0;
             }
@@ -906,7 +906,7 @@ public static class LayoutSynchronizer
             }
             catch (Exception ex)
             {
-                report.Orders.Add("Failed to write MappedViewportHandle to block " + write.Tag + ": " + ex.Message);
+                report.Warnings.Add("Failed to write MappedViewportHandle to block " + write.Tag + ": " + ex.Message);
                 DiagnosticsLog.LogException("MappedViewportHandle write-back to '" + write.Tag + "'", ex);
             }
         }
@@ -1017,7 +1017,7 @@ public static class LayoutSynchronizer
                         vp.On = true;
                         vp.RecordGraphicsModified(true);
                         
-                        report.Orders.Add($"Page {pageNumber}: viewport {vp.Handle} view drifted after " +
+                        report.Warnings.Add($"Page {pageNumber}: viewport {vp.Handle} view drifted after " +
                             "commit and was re-applied (kernel post-write regen).");
                     }
                 }
@@ -1154,7 +1154,7 @@ public static class LayoutSynchronizer
         {
             if (DeleteLayoutTracked(lm, db, desiredName))
             {
-                report.Orders.Add($"Replaced existing layout \"{desiredName}\".");
+                report.Warnings.Add($"Replaced existing layout \"{desiredName}\".");
                 return desiredName;
             }
         }
@@ -1166,8 +1166,8 @@ public static class LayoutSynchronizer
         {
             unique = baseName + "_" + (extra++);
         }
-        report.Orders.Add($"Layout \"{desiredName}\" already exists and could not be replaced; " +
-                          $"created \"{unique}\" instead.");
+        report.Warnings.Add($"Layout \"{desiredName}\" already exists and could not be replaced; " +
+                            $"created \"{unique}\" instead.");
         return unique;
     }
 

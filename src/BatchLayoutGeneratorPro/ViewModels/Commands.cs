@@ -312,18 +312,18 @@ namespace BatchLayoutGeneratorPro.ViewModels
                         LayoutSynchronizer.GenerateLayouts(acDoc, selectedIds);
 
                     ed.WriteMessage(
-                        $"\n[GR] Done. {result.Position} sheet(s) created, " +
-                        $"{result.Offset} viewport(s) synced.");
+                        $"\n[GR] Done. {result.SheetCount} sheet(s) created, " +
+                        $"{result.ViewportCount} viewport(s) synced.");
                     // Zero created and zero synced means no selected object was a recognised
                     // viewport block, so a hint is printed in addition to the totals.
-                    if (result.Position == 0 && result.Offset == 0)
+                    if (result.SheetCount == 0 && result.ViewportCount == 0)
                     {
                         ed.WriteMessage(
                             $"\n[GR] {selectedIds.Count} object(s) were selected but none " +
                             "produced a sheet. Check they are GR_VP_ Smart Blocks with role/page " +
                             "data (select them with GR_Palette open to inspect).");
                     }
-                    foreach (var warning in result.Orders)
+                    foreach (var warning in result.Warnings)
                     {
                         ed.WriteMessage("\n[GR]   \u2022 " + warning);
                     }
@@ -425,9 +425,9 @@ namespace BatchLayoutGeneratorPro.ViewModels
                         LayoutSynchronizer.SyncExistingLayouts(acDoc, selectedIds);
 
                     ed.WriteMessage(
-                        $"\n[GR] Done. {result.Position} sheet(s) updated, " +
-                        $"{result.Offset} viewport(s) synced.");
-                    foreach (var warning in result.Orders)
+                        $"\n[GR] Done. {result.SheetCount} sheet(s) updated, " +
+                        $"{result.ViewportCount} viewport(s) synced.");
+                    foreach (var warning in result.Warnings)
                     {
                         ed.WriteMessage("\n[GR]   \u2022 " + warning);
                     }
