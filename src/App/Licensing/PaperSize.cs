@@ -1,22 +1,23 @@
 namespace App.Licensing
 {
     /// <summary>
-    /// Width and Height are stored as given; no units or orientation are enforced.
+    /// An annotation scale's name with its paper and drawing units, stored as given; no range is
+    /// enforced.
     /// </summary>
     public sealed class PaperSize
     {
-        public PaperSize(string name, double width, double height)
+        public PaperSize(string name, double paperUnits, double drawingUnits)
         {
             // A null name becomes empty, so Name is never null.
             Name = name ?? string.Empty;
-            Width = width;
-            Height = height;
+            PaperUnits = paperUnits;
+            DrawingUnits = drawingUnits;
         }
 
         public string Name { get; }
 
-        public double Width { get; }
+        public double PaperUnits { get; }
 
-        public double Height { get; }
+        public double DrawingUnits { get; }
     }
 }

@@ -645,8 +645,8 @@ public static partial class ViewportHelpers
             // given value. Worked example: a scale with 1 paper unit to 50 drawing units has a
             // ratio of 0.02.
             var info = GetAnnotationScales(db)
-                .FirstOrDefault(s => s.Height != 0.0
-                                  && Math.Abs(s.Width / s.Height - scale) < 1e-9);
+                .FirstOrDefault(s => s.DrawingUnits != 0.0
+                                  && Math.Abs(s.PaperUnits / s.DrawingUnits - scale) < 1e-9);
             // The *VARIES* placeholder is never shown as a scale name.
             if (info != null && info.Name != "*VARIES*")
                 return info.Name + " (" + ratioText + ")";

@@ -727,7 +727,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 // excludes it by name.
                 _availableScales.Add(new AnnotationScaleItem("*VARIES*", -1, -1));
                 foreach (var s in scales)
-                    _availableScales.Add(new AnnotationScaleItem(s.Name, s.Width, s.Height));
+                    _availableScales.Add(new AnnotationScaleItem(s.Name, s.PaperUnits, s.DrawingUnits));
 
                 // The *VARIES* item has just been added, so this is always true on success. A
                 // failure before this line leaves the flag false, and loading is tried again on
