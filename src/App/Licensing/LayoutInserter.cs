@@ -412,7 +412,7 @@ namespace App.Licensing
                 LayoutManager mgr = LayoutManager.Current;
                 // The layout that was current before activation is saved on the plan, so that
                 // cleanup can return to it if a temp layout is still current.
-                plan.previousLayoutName = mgr.CurrentLayout;
+                plan.PreviousLayoutName = mgr.CurrentLayout;
                 object priorRegenCtl = GetSystemVariableSafe("LAYOUTREGENCTL");
                 SetSystemVariableSafe("LAYOUTREGENCTL", (short)2);
                 try
@@ -433,9 +433,9 @@ namespace App.Licensing
                 {
                     try
                     {
-                        if (!string.Equals(mgr.CurrentLayout, plan.previousLayoutName, StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(mgr.CurrentLayout, plan.PreviousLayoutName, StringComparison.OrdinalIgnoreCase))
                         {
-                            mgr.CurrentLayout = plan.previousLayoutName;
+                            mgr.CurrentLayout = plan.PreviousLayoutName;
                         }
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception)
@@ -485,8 +485,8 @@ namespace App.Licensing
                     // saved layout, or to Model when none was saved.
                     if (plan.GetTempLayoutNames().Contains(mgr.CurrentLayout, StringComparer.OrdinalIgnoreCase))
                     {
-                        mgr.CurrentLayout = string.IsNullOrEmpty(plan.previousLayoutName)
-                            ? "Model" : plan.previousLayoutName;
+                        mgr.CurrentLayout = string.IsNullOrEmpty(plan.PreviousLayoutName)
+                            ? "Model" : plan.PreviousLayoutName;
                     }
                 }
                 catch (Autodesk.AutoCAD.Runtime.Exception)
@@ -1167,7 +1167,7 @@ namespace App.Licensing
             tr.AddNewlyCreatedDBObject(btr, true);
 
             Polyline frameRect = CreateRectangle(0.0, 0.0, frame.Width, frame.Height, layerId);
-            frameRect.ColorIndex = (int)s.MasterColor;
+            frameRect.ColorIndex = s.MasterColor;
             ApplyLineWeight(frameRect, s.MasterLineWeight);
             ApplyLineType(frameRect, db, tr, s.MasterLineType);
             btr.AppendEntity(frameRect);
@@ -1180,7 +1180,7 @@ namespace App.Licensing
                 LabelPosition(corner, textHeight), "Layout: " + pageName, SheetAttributeTag, "Layout name", textStyleId)
             {
                 Height = textHeight,
-                ColorIndex = (int)s.TextColor,
+                ColorIndex = s.TextColor,
                 LayerId = layerId
             };
             PlaceAttributeTopLeft(attDef, corner, textHeight);
@@ -1212,7 +1212,7 @@ namespace App.Licensing
             tr.AddNewlyCreatedDBObject(btr, true);
 
             Entity frameEntity = CreateViewportFrameEntity(spec, layerId);
-            frameEntity.ColorIndex = (int)s.VpColor;
+            frameEntity.ColorIndex = s.VpColor;
             ApplyLineWeight(frameEntity, s.VpLineWeight);
             ApplyLineType(frameEntity, db, tr, s.VpLineType);
             btr.AppendEntity(frameEntity);
@@ -1243,7 +1243,7 @@ namespace App.Licensing
                 LabelPosition(corner, textHeight), label, VpAttributeTag, "Viewport role", textStyleId)
             {
                 Height = textHeight,
-                ColorIndex = (int)s.TextColor,
+                ColorIndex = s.TextColor,
                 LayerId = layerId
             };
             PlaceAttributeTopLeft(attDef, corner, textHeight);
@@ -1547,8 +1547,7 @@ namespace App.Licensing
         {
             try
             {
-                bool on = vp.On;
-                return on.ToString();
+                return vp.On.ToString();
             }
             catch
             {
@@ -1640,7 +1639,7 @@ namespace App.Licensing
                 new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
             private readonly List<ObjectId> clonedIds = new List<ObjectId>();
 
-            public string previousLayoutName = string.Empty;
+            public string PreviousLayoutName = string.Empty;
             public bool CleanupDone;
 
             public List<string> GetTempLayoutNames()

@@ -18,8 +18,8 @@ namespace App.Licensing;
 /// </summary>
 public static class LayoutSynchronizer
 {
-    private const string PreferredViewportTag = "GR_VP_";
-    private const string LegacyViewportTag = "Sheet_";
+    private const string ViewportBlockPrefix = "GR_VP_";
+    private const string LegacySheetPrefix = "Sheet_";
 
     private static string _lastAttempt = "idle";
 
@@ -63,7 +63,7 @@ public static class LayoutSynchronizer
         var targetPairs = ExtractTargetPairsFromSelection(selectedSmartBlocks);
         if (targetPairs.Count == 0)
         {
-            report.Orders.Add("None of the selected objects are viewport Smart Blocks carrying a valid assembly ID and page number.");
+            report.Warnings.Add("None of the selected objects are viewport Smart Blocks carrying a valid assembly ID and page number.");
             return report;
         }
 
@@ -75,7 +75,7 @@ public static class LayoutSynchronizer
         var candidates = ScanViewportBlocks(db, targetPairs, out var derivedSlotRolesByAssembly);
         if (candidates.Count == 0)
         {
-            report.Orders.Add("No viewport Smart Blocks were found in Model Space for the selected assembly/page combinations.");
+            report.Warnings.Add("No viewport Smart Blocks were found in Model Space for the selected assembly/page combinations.");
             return report;
         }
 
@@ -90,7 +90,7 @@ public static class LayoutSynchronizer
 
                 if (!assembliesById.TryGetValue(assemblyId, out var assembly))
                 {
-                    report.Orders.Add($"Assembly with ID \"{assemblyId}\" was not found in the Named Object Dictionary.  Its blocks will be skipped.  Re-insert the assembly or re-run the Assembly Manager to fix this.");
+                    report.Warnings.Add($"Assembly with ID \"{assemblyId}\" was not found in the Named Object Dictionary.  Its blocks will be skipped.  Re-insert the assembly or re-run the Assembly Manager to fix this.");
                     continue;
                 }
 
@@ -107,9 +107,9 @@ public static class LayoutSynchronizer
                     // page; only sync updates it.
                     if (existingSheets.TryGetValue(pageNumber, out var existing))
                     {
-                        report.Orders.Add($"Skipped Page {pageNumber}: Layout \"{existing.Name}\" " +
-                                          $"already exists (Assembly: \"{assembly.Name}\"). " +
-                                          $"Use GR_SyncLayouts to update it.");
+                        report.Warnings.Add($"Skipped Page {pageNumber}: Layout \"{existing.Name}\" " +
+                                            $"already exists (Assembly: \"{assembly.Name}\"). " +
+                                            $"Use GR_SyncLayouts to update it.");
                         editor.WriteMessage($"\n[GR] Skipped Page {pageNumber} – layout " +
                                             $"\"{existing.Name}\" already exists.");
                         continue;
@@ -123,8 +123,8 @@ public static class LayoutSynchronizer
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception eex)
                     {
-                        report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} failed " +
-                                          $"during {_lastAttempt} ({eex.ErrorStatus}): {eex.Message}");
+                        report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} failed " +
+                                            $"during {_lastAttempt} ({eex.ErrorStatus}): {eex.Message}");
                         editor.WriteMessage($"\n[GR] Page {pageNumber} of \"{assembly.Name}\" could not be " +
                                             $"generated — the CAD kernel rejected the '{_lastAttempt}' step " +
                                             $"({eex.ErrorStatus}). Details: {BatchLayoutGeneratorPro.Abstractions.HostServices.Ribbon.DiagnosticsLogPath}");
@@ -133,8 +133,8 @@ public static class LayoutSynchronizer
                     }
                     catch (Exception ex)
                     {
-                        report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} failed " +
-                                          $"during {_lastAttempt}: {ex.Message}");
+                        report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} failed " +
+                                            $"during {_lastAttempt}: {ex.Message}");
                         editor.WriteMessage($"\n[GR] Page {pageNumber} of \"{assembly.Name}\" could not be " +
                                             $"generated ('{_lastAttempt}' step failed: {ex.Message}). " +
                                             $"Details: {BatchLayoutGeneratorPro.Abstractions.HostServices.Ribbon.DiagnosticsLogPath}");
@@ -201,7 +201,7 @@ public static class LayoutSynchronizer
         var targetPairs = ExtractTargetPairsFromSelection(selectedSmartBlocks);
         if (targetPairs.Count == 0)
         {
-            report.Orders.Add("None of the selected objects are viewport Smart Blocks carrying a valid assembly ID and page number.");
+            report.Warnings.Add("None of the selected objects are viewport Smart Blocks carrying a valid assembly ID and page number.");
             return report;
         }
 
@@ -211,7 +211,7 @@ public static class LayoutSynchronizer
         var candidates = ScanViewportBlocks(db, targetPairs, out var derivedSlotRolesByAssembly);
         if (candidates.Count == 0)
         {
-            report.Orders.Add("No viewport Smart Blocks were found in Model Space for the selected assembly/page combinations.");
+            report.Warnings.Add("No viewport Smart Blocks were found in Model Space for the selected assembly/page combinations.");
             return report;
         }
 
@@ -226,7 +226,7 @@ public static class LayoutSynchronizer
 
                 if (!assembliesById.TryGetValue(assemblyId, out var assembly))
                 {
-                    report.Orders.Add($"Assembly with ID \"{assemblyId}\" was not found in the Named Object Dictionary.  Its blocks will be skipped.");
+                    report.Warnings.Add($"Assembly with ID \"{assemblyId}\" was not found in the Named Object Dictionary.  Its blocks will be skipped.");
                     continue;
                 }
 
@@ -257,8 +257,8 @@ public static class LayoutSynchronizer
                         // layout of the expected name is skipped.
                         if (layoutId.IsNull || layoutId.IsErased)
                         {
-                            report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
-                                              $"no stamped or name-matched layout found – run GR_GenerateLayouts first. Skipped.");
+                            report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
+                                                $"no stamped or name-matched layout found – run GR_GenerateLayouts first. Skipped.");
                             continue;
                         }
 
@@ -269,16 +269,16 @@ public static class LayoutSynchronizer
                         derivedSlotRolesByAssembly.TryGetValue(assemblyId, out var derived);
                         int syncedCount = SynchronizeSheet(doc, db, layoutId, pageBlocks, report, pageNumber, assembly, derived);
 
-                        report.Position++;
-                        report.Offset += syncedCount;
+                        report.SheetCount++;
+                        report.ViewportCount += syncedCount;
                         report.Names.Add(expectedName);
                         editor.WriteMessage($"\n[GR] Sheet \"{expectedName}\" synced " +
                                             $"({syncedCount} viewport(s) updated).");
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception eex)
                     {
-                        report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} sync failed " +
-                                          $"during {_lastAttempt} ({eex.ErrorStatus}): {eex.Message}");
+                        report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} sync failed " +
+                                            $"during {_lastAttempt} ({eex.ErrorStatus}): {eex.Message}");
                         editor.WriteMessage($"\n[GR] Page {pageNumber} of \"{assembly.Name}\" could not be " +
                                             $"synced — the CAD kernel rejected the '{_lastAttempt}' step " +
                                             $"({eex.ErrorStatus}). Details: {BatchLayoutGeneratorPro.Abstractions.HostServices.Ribbon.DiagnosticsLogPath}");
@@ -287,8 +287,8 @@ public static class LayoutSynchronizer
                     }
                     catch (Exception ex)
                     {
-                        report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} sync failed " +
-                                          $"during {_lastAttempt}: {ex.Message}");
+                        report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber} sync failed " +
+                                            $"during {_lastAttempt}: {ex.Message}");
                         editor.WriteMessage($"\n[GR] Page {pageNumber} of \"{assembly.Name}\" could not be " +
                                             $"synced ('{_lastAttempt}' step failed: {ex.Message}). " +
                                             $"Details: {BatchLayoutGeneratorPro.Abstractions.HostServices.Ribbon.DiagnosticsLogPath}");
@@ -345,7 +345,7 @@ public static class LayoutSynchronizer
             {
                 if (tr.GetObject(id, OpenMode.ForRead) is not BlockReference br) continue;
                 string eff = GetEffectiveBlockName(tr, br);
-                if (!eff.StartsWith(PreferredViewportTag, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!eff.StartsWith(ViewportBlockPrefix, StringComparison.OrdinalIgnoreCase)) continue;
 
                 rawCandidates.Add(new SmartBlockEntry
                 {
@@ -373,7 +373,7 @@ public static class LayoutSynchronizer
             // Votes are counted per assembly and slot ordinal across all scanned blocks, including
             // pages that were not selected.
             string? roleKey = RoleKey(cand.ViewportInfo.Role, cand.ViewportInfo.CustomRoleLabel);
-            int slot = RepeatOrder(cand);
+            int slot = SlotFromBlockName(cand);
             if (roleKey is not null && slot >= 0)
             {
                 if (!perViewTally.TryGetValue(aId, out var byPage)) perViewTally[aId] = byPage = new Dictionary<int, Dictionary<string, (int, string)>>();
@@ -474,7 +474,7 @@ public static class LayoutSynchronizer
             imported = ImportExternalLayout(db, assembly.DWTPath, sourceLayoutName, resolvedName);
             if (!imported)
             {
-                report.Orders.Add($"Failed to import external layout from \"{assembly.DWTPath}\". Falling back to local templates.");
+                report.Warnings.Add($"Failed to import external layout from \"{assembly.DWTPath}\". Falling back to local templates.");
             }
         }
 
@@ -489,8 +489,8 @@ public static class LayoutSynchronizer
             {
                 template = CreateTemporaryTemplateLayout(lm, db);
                 createdTemplate = true;
-                report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: no template " +
-                                  $"layout found – created a blank sheet with no viewport placeholders.");
+                report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: no template " +
+                                    $"layout found – created a blank sheet with no viewport placeholders.");
             }
 
             // CloneLayout takes a one-based tab position: append after the last layout.
@@ -503,8 +503,8 @@ public static class LayoutSynchronizer
         ObjectId newLayoutId = lm.GetLayoutId(resolvedName);
         if (newLayoutId.IsNull)
         {
-            report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
-                              $"cloned layout \"{resolvedName}\" could not be reopened.");
+            report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
+                                $"cloned layout \"{resolvedName}\" could not be reopened.");
             return;
         }
 
@@ -523,9 +523,9 @@ public static class LayoutSynchronizer
         }
         catch (Exception ex)
         {
-            report.Orders.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
-                              $"layout was created but metadata stamp failed – " +
-                              $"GR_SyncLayouts will not find it by metadata. ({ex.Message})");
+            report.Warnings.Add($"Assembly \"{assembly.Name}\" / Page {pageNumber}: " +
+                                $"layout was created but metadata stamp failed – " +
+                                $"GR_SyncLayouts will not find it by metadata. ({ex.Message})");
         }
 
         _lastAttempt = "switch-layout";
@@ -534,8 +534,8 @@ public static class LayoutSynchronizer
         _lastAttempt = "sync-viewports";
         int syncedCount = SynchronizeSheet(doc, db, newLayoutId, pageBlocks, report, pageNumber, assembly, derivedSlotRoles);
 
-        report.Position++;
-        report.Offset += syncedCount;
+        report.SheetCount++;
+        report.ViewportCount += syncedCount;
         report.Names.Add(resolvedName);
 
         editor.WriteMessage($"\n[GR] Sheet \"{resolvedName}\" generated ({syncedCount} viewport(s) synced).");
@@ -546,7 +546,7 @@ public static class LayoutSynchronizer
     /// e.g. "GR_VP_A_3_x" with tag "A" gives 2; a missing tag, a different prefix or n below 1 give
     /// -1.
     /// </summary>
-    private static int RepeatOrder(SmartBlockEntry cand)
+    private static int SlotFromBlockName(SmartBlockEntry cand)
     {
         if (cand.ViewportInfo is null || string.IsNullOrWhiteSpace(cand.ViewportInfo.AssemblyViewportTag) || string.IsNullOrWhiteSpace(cand.BlockName))
         {
@@ -554,7 +554,7 @@ public static class LayoutSynchronizer
         }
 
         string safeTag = SanitizeLayoutName(cand.ViewportInfo.AssemblyViewportTag);
-        string prefix = "GR_VP_" + safeTag + "_";
+        string prefix = ViewportBlockPrefix + safeTag + "_";
         if (!cand.BlockName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
         {
             return -1;
@@ -672,20 +672,20 @@ public static class LayoutSynchronizer
             }
             else if (existingViewports.Count > 0)
             {
-                var first = existingViewports.OrderByDescending(vp => vp.Width * vp.Height).First();
-                overallViewportIds.Add(first.ObjectId);
+                var largest = existingViewports.OrderByDescending(vp => vp.Width * vp.Height).First();
+                overallViewportIds.Add(largest.ObjectId);
             }
 
             // Filter out the overall viewport before any sort/pair/apply logic.
             var contentVpsForSort = existingViewports
                 .Where(vp => !overallViewportIds.Contains(vp.ObjectId))
                 .OrderBy(vp => vp.Number)
-                .ThenBy(vp => (long)vp.Handle.Value)
+                .ThenBy(vp => vp.Handle.Value)
                 .ToList();
 
             if (contentVpsForSort.Count == 0)
             {
-                report.Orders.Add($"Page {pageNumber}: the cloned layout has no content viewports to populate.");
+                report.Warnings.Add($"Page {pageNumber}: the cloned layout has no content viewports to populate.");
                 tr.Commit();
                 return 0;
             }
@@ -694,7 +694,7 @@ public static class LayoutSynchronizer
             var remainingBlocks = new List<SmartBlockEntry>(pageBlocks);
 
             // Per-slot role: model-block votes, then viewport XRecord, then assembly-config ordinal.
-            var metadata = assembly.PageList?.FirstOrDefault(p => p.PageNumber == pageNumber);
+            var pageConfig = assembly.PageList?.FirstOrDefault(p => p.PageNumber == pageNumber);
             var orderedSlots = new List<ViewportSlot>(contentVpsForSort.Count);
             for (int i = 0; i < contentVpsForSort.Count; i++)
             {
@@ -715,9 +715,9 @@ public static class LayoutSynchronizer
                     slotInfo.RoleLabel = RoleDisplayLabel(slotData.Role, slotData.CustomRoleLabel);
                     slotInfo.Source = "viewport XRecord stamp";
                 }
-                else if (metadata?.ViewportDataList is not null && i < metadata.ViewportDataList.Count && metadata.ViewportDataList[i].Role != ViewportRole.None)
+                else if (pageConfig?.ViewportDataList is not null && i < pageConfig.ViewportDataList.Count && pageConfig.ViewportDataList[i].Role != ViewportRole.None)
                 {
-                    var cfgData = metadata.ViewportDataList[i];
+                    var cfgData = pageConfig.ViewportDataList[i];
                     slotInfo.Role = RoleKey(cfgData.Role, cfgData.CustomRoleLabel);
                     slotInfo.RoleLabel = RoleDisplayLabel(cfgData.Role, cfgData.CustomRoleLabel);
                     slotInfo.Source = "assembly-config ordinal";
@@ -748,7 +748,7 @@ public static class LayoutSynchronizer
                 remainingBlocks.Remove(rep);
             }
 
-            foreach (var group in repeatersForResolve.GroupBy(b => RepeatOrder(b)))
+            foreach (var group in repeatersForResolve.GroupBy(b => SlotFromBlockName(b)))
             {
                 int originIndex = group.Key;
                 // Sorting by handle length then text orders hex handles numerically, e.g. "FF"
@@ -794,7 +794,7 @@ public static class LayoutSynchronizer
                     // Legacy mode tries the block whose name ordinal matches the slot, then falls
                     // back to the first repeat-flagged block and finally to the first block in the
                     // pool.
-                    source = remainingBlocks.FirstOrDefault(b => RepeatOrder(b) == vi);
+                    source = remainingBlocks.FirstOrDefault(b => SlotFromBlockName(b) == vi);
                     pairMode = "legacy exact-ordinal";
                     if (source is null)
                     {
@@ -811,7 +811,7 @@ public static class LayoutSynchronizer
                         // remaining block of that role is taken in pool order.
                         source = remainingBlocks.FirstOrDefault(b =>
                             BlockRoleKey(b) == slot.Role &&
-                            RepeatOrder(b) == vi);
+                            SlotFromBlockName(b) == vi);
                         pairMode = "role + exact-ordinal";
 
                         if (source is null)
@@ -823,7 +823,7 @@ public static class LayoutSynchronizer
                     }
                     else
                     {
-                        source = remainingBlocks.FirstOrDefault(b => RepeatOrder(b) == vi);
+                        source = remainingBlocks.FirstOrDefault(b => SlotFromBlockName(b) == vi);
                         pairMode = "unidentified slot + exact-ordinal";
                         if (source is null)
                         {
@@ -857,8 +857,7 @@ public static class LayoutSynchronizer
                         $"{RoleDisplayLabel(source.ViewportInfo?.Role ?? ViewportRole.None, source.ViewportInfo?.CustomRoleLabel)} [{pairMode}]");
                 }
 
-                var capturedView = CaptureViewport(vp, source);
-                appliedViews.Add(capturedView);
+                appliedViews.Add(ApplyBlockView(vp, source));
 
                 if (source.ViewportInfo is not null)
                 {
@@ -907,7 +906,7 @@ public static class LayoutSynchronizer
             }
             catch (Exception ex)
             {
-                report.Orders.Add("Failed to write MappedViewportHandle to block " + write.Tag + ": " + ex.Message);
+                report.Warnings.Add("Failed to write MappedViewportHandle to block " + write.Tag + ": " + ex.Message);
                 DiagnosticsLog.LogException("MappedViewportHandle write-back to '" + write.Tag + "'", ex);
             }
         }
@@ -915,7 +914,7 @@ public static class LayoutSynchronizer
         return syncedCount;
     }
 
-    private static ViewportState CaptureViewport(Viewport vp, SmartBlockEntry block)
+    private static ViewportState ApplyBlockView(Viewport vp, SmartBlockEntry block)
     {
         var data = block.ViewportInfo!;
         vp.UpgradeOpen();
@@ -1018,7 +1017,7 @@ public static class LayoutSynchronizer
                         vp.On = true;
                         vp.RecordGraphicsModified(true);
                         
-                        report.Orders.Add($"Page {pageNumber}: viewport {vp.Handle} view drifted after " +
+                        report.Warnings.Add($"Page {pageNumber}: viewport {vp.Handle} view drifted after " +
                             "commit and was re-applied (kernel post-write regen).");
                     }
                 }
@@ -1052,7 +1051,7 @@ public static class LayoutSynchronizer
         foreach (DBDictionaryEntry entry in lt)
         {
             if (string.Equals(entry.Key, "Model", StringComparison.OrdinalIgnoreCase)) continue;
-            if (entry.Key.StartsWith(LegacyViewportTag, StringComparison.OrdinalIgnoreCase)) continue;
+            if (entry.Key.StartsWith(LegacySheetPrefix, StringComparison.OrdinalIgnoreCase)) continue;
             found = entry.Key;
             break;
         }
@@ -1076,7 +1075,7 @@ public static class LayoutSynchronizer
         foreach (var name in anchorLayouts)
         {
             // Tags starting with "Sheet_" are never used as templates.
-            if (name.StartsWith(LegacyViewportTag, StringComparison.OrdinalIgnoreCase)) continue;
+            if (name.StartsWith(LegacySheetPrefix, StringComparison.OrdinalIgnoreCase)) continue;
             if (lt.Contains(name))
             {
                 tr.Commit();
@@ -1155,7 +1154,7 @@ public static class LayoutSynchronizer
         {
             if (DeleteLayoutTracked(lm, db, desiredName))
             {
-                report.Orders.Add($"Replaced existing layout \"{desiredName}\".");
+                report.Warnings.Add($"Replaced existing layout \"{desiredName}\".");
                 return desiredName;
             }
         }
@@ -1167,8 +1166,8 @@ public static class LayoutSynchronizer
         {
             unique = baseName + "_" + (extra++);
         }
-        report.Orders.Add($"Layout \"{desiredName}\" already exists and could not be replaced; " +
-                          $"created \"{unique}\" instead.");
+        report.Warnings.Add($"Layout \"{desiredName}\" already exists and could not be replaced; " +
+                            $"created \"{unique}\" instead.");
         return unique;
     }
 
