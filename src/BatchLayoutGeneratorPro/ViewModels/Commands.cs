@@ -159,7 +159,6 @@ namespace BatchLayoutGeneratorPro.ViewModels
             // insertion, because the command writes to the drawing.
             using (doc.LockDocument())
             {
-                // ---- STEP 0 ----------------------------------------------
                 // Load every LayoutAssembly configuration saved in this
                 // drawing. If none exist, redirect the user to GR_Assemblies.
                 var savedConfigs = LayoutStore.LoadAssemblies(db);
@@ -184,7 +183,6 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     return;
                 }
 
-                // ---- STEP 1 ----------------------------------------------
                 // If exactly one usable configuration exists, skip the picker
                 // dialog entirely and use it. Otherwise show the multi-select
                 // AssemblyPicker sheet so the user can choose several.
@@ -225,7 +223,6 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     "Modifying source templates later requires re-insertion. " +
                     "Do NOT explode the generated Smart Blocks.");
 
-                // ---- STEP 2 ----------------------------------------------
                 // One insertion point per chosen assembly.
                 for (int idx = 0; idx < chosenAssemblies.Count; idx++)
                 {
