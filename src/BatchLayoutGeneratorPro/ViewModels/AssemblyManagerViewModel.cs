@@ -12,7 +12,6 @@ using Microsoft.Win32;
 using App.Licensing;
 using BatchLayoutGeneratorPro.Infrastructure;
 using BatchLayoutGeneratorPro.Models;
-using __Exception = System.Exception;
 
 namespace BatchLayoutGeneratorPro.ViewModels
 {
@@ -102,7 +101,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 // error status set in the catch suppresses the "assemblies loaded" message below.
                 loaded = LayoutStore.LoadAssemblies(db);
             }
-            catch (__Exception ex)
+            catch (System.Exception ex)
             {
                 SetStatus("Warning: Could not load assemblies from drawing — " + ex.Message,
                           success: false, error: true);
@@ -551,7 +550,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 // Refresh page count display on the selected row
                 UpdateSelectedAssemblyPageCount();
             }
-            catch (__Exception ex)
+            catch (System.Exception ex)
             {
                 SetStatus("Error loading layouts: " + ex.Message, success: false, error: true);
             }
@@ -637,7 +636,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
 
                 RequestClose?.Invoke(this, EventArgs.Empty);
             }
-            catch (__Exception ex)
+            catch (System.Exception ex)
             {
                 // The window stays open on failure so the user can retry or cancel, and
                 // HasUnsavedChanges is left set.
