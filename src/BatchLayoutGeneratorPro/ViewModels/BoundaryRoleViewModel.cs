@@ -214,14 +214,12 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     return;
                 }
 
-                int sanitised = value.Value;
+                int pageNumber = value.Value;
                 // Blocks are written only when the value has actually changed.
-                bool canApply = SetField(ref _pageNumber, sanitised);
+                if (SetField(ref _pageNumber, pageNumber))
+                    ApplyToAllSelected(d => d.PageNumber = pageNumber);
 
-                if (canApply)
-                    ApplyToAllSelected(d => d.PageNumber = sanitised);
-
-                if (sanitised != value.Value)
+                if (pageNumber != value.Value)
                     OnPropertyChanged();
             }
         }
