@@ -481,7 +481,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
             // If items are selected, only those are transformed; non-selected items
             // keep their current NewName. If nothing is selected, all items are transformed.
             IReadOnlyList<LayoutRenameItem> workingSet =
-                _selectedItems.Count > 0 ? (IReadOnlyList<LayoutRenameItem>)_selectedItems : Layouts;
+                _selectedItems.Count > 0 ? _selectedItems : Layouts;
 
             bool hasAnyTransform =
                 !string.IsNullOrEmpty(_searchText)      ||
