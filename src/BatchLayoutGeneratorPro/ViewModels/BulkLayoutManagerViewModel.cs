@@ -552,8 +552,8 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     // For example, start 1, step 5 and 3 items gives 1 + 2*5 = 11, so 2 digits are
                     // used: "01", "06", "11". Deleted items still count toward this width. A
                     // negative start number adds a minus sign to the width.
-                    int totalLayouts = _startNumber + (workingSet.Count - 1) * _increment;
-                    int padding      = totalLayouts.ToString().Length;
+                    int largestNumber = _startNumber + (workingSet.Count - 1) * _increment;
+                    int padding       = largestNumber.ToString().Length;
                     string numberToken = runningNumber.ToString().PadLeft(padding, '0');
 
                     if (_numberingPosition == NumberingPosition.Prefix)
