@@ -102,7 +102,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
         /// The step is clamped to at least 1. A zero or negative step would repeat or reverse
         /// numbers and produce duplicate names. For example, setting -3 stores 1.
         /// </summary>
-        public int Increment { get => _increment; set { var clamped = Math.Max(1, value); if (!SetField(ref _increment, clamped)) return; ApplyLivePreview(); } }
+        public int Increment { get => _increment; set { if (!SetField(ref _increment, Math.Max(1, value))) return; ApplyLivePreview(); } }
         public NumberingPosition NumberingPosition { get => _numberingPosition; set { if (!SetField(ref _numberingPosition, value)) return; ApplyLivePreview(); } }
 
         /// <summary>True while the export loop is running; disables buttons and shows the overlay.</summary>
