@@ -312,7 +312,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
 
             // Numbers are only used by selected layouts, in collection order, so selecting or
             // deselecting a layout shifts the numbers of the layouts after it.
-            int previewIndex = _startNumber;
+            int runningNumber = _startNumber;
 
             foreach (var item in targets)
             {
@@ -334,14 +334,14 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     // 08, 10, 12.
                     int lastNumberUsed = _startNumber + (targets.Count - 1) * _increment;
                     int width = lastNumberUsed.ToString().Length;
-                    string numberText = previewIndex.ToString().PadLeft(width, '0');
+                    string numberText = runningNumber.ToString().PadLeft(width, '0');
 
                     if (_numberingPosition == NumberingPosition.Prefix)
                         name = numberText + name;
                     else
                         name = name + numberText;
 
-                    previewIndex += _increment;
+                    runningNumber += _increment;
                 }
 
                 // Each assignment raises PropertyChanged, and the item handler revalidates once
