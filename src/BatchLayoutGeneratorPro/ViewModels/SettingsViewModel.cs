@@ -248,8 +248,8 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 : "no expiry";
             // The seat clause is omitted entirely without both numbers, giving "Licensed by key —
             // no expiry" rather than a dangling comma.
-            var seatClause = (snap.ActivationUsage is { } u2 && snap.ActivationLimit is { } l2)
-                ? $", {u2} of {l2} machines"
+            var seatClause = (snap.ActivationUsage is { } seatsUsed && snap.ActivationLimit is { } seatLimit)
+                ? $", {seatsUsed} of {seatLimit} machines"
                 : string.Empty;
 
             LicenseSourceText = $"Licensed by key — {expiryClause}{seatClause}";
