@@ -755,8 +755,8 @@ namespace BatchLayoutGeneratorPro.ViewModels
 
             // The scale is a paper-to-model ratio; 0.002 gives 500, shown as "1:500". Rounding to
             // a whole number means 0.003 shows as "1:333".
-            var paperUnits = 1.0 / customScale;
-            return "1:" + Math.Round(paperUnits).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var drawingUnits = 1.0 / customScale;
+            return "1:" + Math.Round(drawingUnits).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public sealed class AciColorOption
