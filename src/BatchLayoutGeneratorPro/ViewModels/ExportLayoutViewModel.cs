@@ -102,7 +102,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
         /// The step is clamped to at least 1. A zero or negative step would repeat or reverse
         /// numbers and produce duplicate names. For example, setting -3 stores 1.
         /// </summary>
-        public int Increment { get => _increment; set { var clamped = Math.Max(1, value); if (!SetField(ref _increment, clamped)) return; ApplyLivePreview(); } }
+        public int Increment { get => _increment; set { if (!SetField(ref _increment, Math.Max(1, value))) return; ApplyLivePreview(); } }
         public NumberingPosition NumberingPosition { get => _numberingPosition; set { if (!SetField(ref _numberingPosition, value)) return; ApplyLivePreview(); } }
 
         /// <summary>True while the export loop is running; disables buttons and shows the overlay.</summary>
@@ -312,7 +312,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
 
             // Numbers are only used by selected layouts, in collection order, so selecting or
             // deselecting a layout shifts the numbers of the layouts after it.
-            int previewIndex = _startNumber;
+            int runningNumber = _startNumber;
 
             foreach (var item in targets)
             {
@@ -334,14 +334,14 @@ namespace BatchLayoutGeneratorPro.ViewModels
                     // 08, 10, 12.
                     int lastNumberUsed = _startNumber + (targets.Count - 1) * _increment;
                     int width = lastNumberUsed.ToString().Length;
-                    string numberText = previewIndex.ToString().PadLeft(width, '0');
+                    string numberText = runningNumber.ToString().PadLeft(width, '0');
 
                     if (_numberingPosition == NumberingPosition.Prefix)
                         name = numberText + name;
                     else
                         name = name + numberText;
 
-                    previewIndex += _increment;
+                    runningNumber += _increment;
                 }
 
                 // Each assignment raises PropertyChanged, and the item handler revalidates once

@@ -248,8 +248,8 @@ namespace BatchLayoutGeneratorPro.ViewModels
                 : "no expiry";
             // The seat clause is omitted entirely without both numbers, giving "Licensed by key —
             // no expiry" rather than a dangling comma.
-            var seatClause = (snap.ActivationUsage is { } u2 && snap.ActivationLimit is { } l2)
-                ? $", {u2} of {l2} machines"
+            var seatClause = (snap.ActivationUsage is { } seatsUsed && snap.ActivationLimit is { } seatLimit)
+                ? $", {seatsUsed} of {seatLimit} machines"
                 : string.Empty;
 
             LicenseSourceText = $"Licensed by key — {expiryClause}{seatClause}";
@@ -755,8 +755,8 @@ namespace BatchLayoutGeneratorPro.ViewModels
 
             // The scale is a paper-to-model ratio; 0.002 gives 500, shown as "1:500". Rounding to
             // a whole number means 0.003 shows as "1:333".
-            var paperUnits = 1.0 / customScale;
-            return "1:" + Math.Round(paperUnits).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var drawingUnits = 1.0 / customScale;
+            return "1:" + Math.Round(drawingUnits).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public sealed class AciColorOption
