@@ -8,13 +8,13 @@ namespace BatchLayoutGeneratorPro.Abstractions
     /// </summary>
     public interface IRibbonHost
     {
+        bool IsBuilt { get; }
+        bool VerboseLogging { get; set; }
+        string DiagnosticsLogPath { get; }
         /// <summary>
         /// Attach takes a resolver, not an icon provider, so icons can be fetched again when
         /// Rebuild runs.
         /// </summary>
-        bool IsBuilt { get; }
-        bool VerboseLogging { get; set; }
-        string DiagnosticsLogPath { get; }
         void Attach(
             RibbonTabDefinition definition,
             Func<IIconProvider> iconFactoryResolver);

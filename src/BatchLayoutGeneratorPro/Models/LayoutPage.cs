@@ -116,7 +116,7 @@ namespace BatchLayoutGeneratorPro.Models
                 v.Role == viewportData.Role))
             {
                 // The key is the handle and role together. The same boundary can therefore appear
-                // once as Main and once as Detail, but not twice as Main. The comparison is
+                // once as Plan and once as Detail, but not twice as Plan. The comparison is
                 // ordinal and case-sensitive, so "24f7" and "24F7" count as different handles.
                 throw new InvalidOperationException(
                     $"A viewport with handle '{viewportData.ModelBoundaryHandle}' " +
@@ -142,7 +142,7 @@ namespace BatchLayoutGeneratorPro.Models
         /// <summary>
         /// Retrieves all viewports on this page with the specified role.
         /// </summary>
-        /// <param name="role">Role to filter by (Perimeter, Main, Detail, Notes, or Custom).</param>
+        /// <param name="role">Role to filter by (Plan, Profile, Detail, Custom and so on).</param>
         /// <returns>Filtered viewports matching the role.</returns>
         public IEnumerable<ViewportData> GetViewportsByRole(ViewportRole role)
         {

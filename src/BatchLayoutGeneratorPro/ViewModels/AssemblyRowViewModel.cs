@@ -9,7 +9,7 @@ namespace BatchLayoutGeneratorPro.ViewModels
 {
     /// <summary>
     /// Lightweight view-model wrapper around <see cref="LayoutAssembly"/>.
-    /// Used by the MainPalette ListBox to drive ItemsSource binding without
+    /// Used by the Assembly Manager grid to drive ItemsSource binding without
     /// leaking UI concerns back into the domain models.
     /// </summary>
     public sealed class AssemblyRowViewModel : INotifyPropertyChanged

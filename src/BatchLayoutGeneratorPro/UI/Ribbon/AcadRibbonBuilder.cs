@@ -725,7 +725,7 @@ namespace BatchLayoutGeneratorPro.UI.Ribbon
                 // The parameter is either the RibbonButtonDefinition itself or the ribbon item whose
                 // CommandParameter holds it.
                 RibbonButtonDefinition def = parameter as RibbonButtonDefinition
-                                    ?? (parameter as Autodesk.Windows.RibbonCommandItem)?.CommandParameter as RibbonButtonDefinition;
+                                             ?? (parameter as Autodesk.Windows.RibbonCommandItem)?.CommandParameter as RibbonButtonDefinition;
                 if (def == null)
                 {
                     return;
