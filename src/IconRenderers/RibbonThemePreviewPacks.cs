@@ -2,7 +2,7 @@ using System; using System.Windows; using System.Windows.Media; using System.Win
 namespace IconRenderers;
 internal sealed class FlatLineIconRenderer : IconRenderer
 {
-    private static readonly Color RoomFill = Color.FromRgb(198, 204, 212);
+    private static readonly Color Line = Color.FromRgb(198, 204, 212);
 
     public override IconTheme Theme => IconTheme.FlatLine;
 
@@ -12,7 +12,7 @@ internal sealed class FlatLineIconRenderer : IconRenderer
     /// </summary>
     protected override void DrawIcon(DrawingGroup group, IconSpec spec, double scale, int pixelSize)
     {
-        Brush fill = CreateBrush(RoomFill, 1d);
+        Brush fill = CreateBrush(Line, 1d);
         Pen pen = CreatePen(fill, ClampStroke(scale), PenLineCap.Round, PenLineJoin.Round);
         AddPenPath(group, spec.Contour, scale, pen);
         AddPenPath(group, spec.GetFirstVariant(), scale, pen);
@@ -39,8 +39,8 @@ internal sealed class DuotoneIconRenderer : IconRenderer
 }
 internal sealed class TwoToneIconRenderer : IconRenderer
 {
-    private static readonly Color Outline = Color.FromRgb(58, 64, 72);
-    private static readonly Color Service = Color.FromRgb(154, 162, 172);
+    private static readonly Color Background = Color.FromRgb(58, 64, 72);
+    private static readonly Color Contour = Color.FromRgb(154, 162, 172);
     private static readonly Color Accent = Color.FromRgb(232, 151, 58);
 
     public override IconTheme Theme => IconTheme.TwoTone;
@@ -50,8 +50,8 @@ internal sealed class TwoToneIconRenderer : IconRenderer
         double stroke = ClampStroke(scale);
         // Each theme paints in the same order: background fill, contour, first-variant strokes,
         // then second-variant fill on top.
-        AddBrushPath(group, spec.GetThirdVariant(), scale, CreateBrush(Outline, 0.9));
-        AddPenPath(group, spec.Contour, scale, CreatePen(CreateBrush(Service, 1d), stroke, PenLineCap.Round, PenLineJoin.Round));
+        AddBrushPath(group, spec.GetThirdVariant(), scale, CreateBrush(Background, 0.9));
+        AddPenPath(group, spec.Contour, scale, CreatePen(CreateBrush(Contour, 1d), stroke, PenLineCap.Round, PenLineJoin.Round));
         AddPenPath(group, spec.GetFirstVariant(), scale, CreatePen(CreateBrush(Accent, 1d), stroke, PenLineCap.Round, PenLineJoin.Round));
         AddBrushPath(group, spec.GetSecondVariant(), scale, CreateBrush(Accent, 1d));
     }
